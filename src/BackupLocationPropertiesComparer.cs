@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+
+namespace MountToolLib
+{
+
+    public class BackupLocationPropertiesComparer : IComparer<IBackupLocationProperties>
+    {
+        /// <summary>
+        /// A null sorts before any non-null value. When both are null, this returns -1, not 0.
+        /// </summary>
+        public int Compare(IBackupLocationProperties x, IBackupLocationProperties y)
+        {
+            if (x == null)
+                return -1;
+            if (y == null)
+                return 1;
+
+            return x.RestorePoint.CompareTo(y.RestorePoint);
+        }
+    }
+}

@@ -1,0 +1,76 @@
+namespace MountToolLib
+{
+    using CortexIT.FileCatalogue;
+    using CortexIT.Logging;
+    using CortexIT.Replicator;
+    using CortexIT.Replicator.FileCache;
+    using CortexIT.Traverser;
+    using CortexIT.UserId;
+    using CortexIT.VSSInterop;
+    using MountToolLib.Providers.VSS;
+    using System;
+    using System.Collections.Generic;
+
+    public class FileCataloguePostProcessor
+    {
+        private FileCatalogueBuilder.Instructions catalogueBuilderInstructions;
+
+        public FileCataloguePostProcessor(FileCatalogueBuilder.Instructions instructions)
+        {
+            catalogueBuilderInstructions = instructions;
+        }
+
+        /// <summary>
+        /// Adds Hyper-V or Exchange guest details to the catalogue. It does nothing unless one of
+        /// the two VSS writers is present, and it logs failures instead of throwing them.
+        /// </summary>
+        public void Process(WriterMetadataCollection writerMetadataCollection, IVssSelections vssSelections, Func<Path, Path> vssSnapshotPathTranslator)
+        {
+            if (catalogueBuilderInstructions.HasHyperVVss || catalogueBuilderInstructions.HasExchangeVss)
+            {
+                string username = string.Empty;
+                string password = string.Empty;
+                string domain = string.Empty;
+                // When several logons are listed, only the last one is used; with no logons the
+                // credentials stay empty strings.
+                foreach (LogonUPD eupd in catalogueBuilderInstructions.HyperVExchangeGuestLogon)
+                {
+                    username = eupd.Username;
+                    password = eupd.Password;
+                    domain = eupd.Domain;
+                }
+                VssCatalogueHelper helper = new VssCatalogueHelper();
+                CortexIT.FileCatalogue.BackupManagement.IHyperVGuestInfoCollector defaultCollector = GuestInfoCollectorFactory.NewGuestInfoCollector();
+                try
+                {
+                    IEnumerable<string> directoryServersSelected = catalogueBuilderInstructions.HyperVExchangeDirectoryServers;
+                    using (FileCache cache = new FileCache())
+                    {
+                        if (catalogueBuilderInstructions.HasHyperVVss)
+                        {
+                            try
+                            {
+                                // A failure while collecting Hyper-V XML is logged separately so
+                                // that the summary below is still created.
+                                List<Path> hyperVGuestXMLFiles = helper.GetAllKnownHyperVGuestXMLFiles(writerMetadataCollection, vssSelections, null);
+                                if (hyperVGuestXMLFiles.Count > 0)
+                                {
+                                    cache.AddFiles(hyperVGuestXMLFiles, vssSnapshotPathTranslator);
+                                }
+                            }
+                            catch (Exception exception)
+                            {
+                                EventLog.LogError(CortexIT.Logging.ErrorLevel.Error, "FileCataloguePostProcessor", "", "Failed to add HyperV XML to file cache", exception);
+                            }
+                        }
+                        helper.CreateVssSummary(catalogueBuilderInstructions.CataloguePath, username, password, domain, directoryServersSelected, null, defaultCollector);
+                    }
+                }
+                catch (Exception exception2)
+                {
+                    EventLog.LogError(CortexIT.Logging.ErrorLevel.Error, "FileCataloguePostProcessor", "", "Failed to post process file catalogue", exception2);
+                }
+            }
+        }
+    }
+}

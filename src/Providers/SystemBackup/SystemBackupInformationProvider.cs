@@ -1,0 +1,14 @@
+using MountToolLib.Providers.VSS;
+using MountToolLib.Providers.VHD;
+using WelmeVio.IO;
+using WelmeVio.Info;
+
+namespace MountToolLib.Providers.SystemBackup
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class SystemBackupInformationProvider
+    {
+    }
+}

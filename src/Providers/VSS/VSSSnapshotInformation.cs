@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using WelmeVio.IO;
+using WelmeVio.VSSInterop;
+using WelmeVio.Traverser;
+using WelmeVio.Replicator;
+using System.Security.Cryptography;
+using System.IO;
+
+
+namespace MountToolLib.Providers.VSS
+{
+	/// <summary>
+	/// Groups snapshot records by the volume they were taken from.
+	/// </summary>
+	public class VSSSnapshotInformation
+	{
+	    private List<VSSBackupLocationProperties> list;
+
+		/// <summary>
+		/// Returns a list of all Drives that have backup images
+		/// </summary>
+		public List<DriveLetter> GetDevicePathsWithImages()
+		{
+			List<string> originalVolumeNames = new List<string>();
+			foreach(VSSBackupLocationProperties record in this.list)
+			{
+				string originalVolumeName = record.OriginalVolumeName;
+				if(!originalVolumeNames.Contains(originalVolumeName))
+				{
+					originalVolumeNames.Add(originalVolumeName);
+				}
+			}
+			List<DriveLetter> drives = new List<DriveLetter>();
+			foreach(string originalVolumeName in originalVolumeNames)
+			{
+                DriveLetter mountPoint = VSSSnapshotInformation.GetCurrentSourceDrive(originalVolumeName);
+				if(mountPoint != null)
+				{
+					drives.Add(mountPoint);
+				}
+			}
+			drives.Sort();
+			return drives;
+		}
+
+		public List<IBackupLocationProperties> GetRestorePoints(DriveLetter drive)
+		{
+			string deviceName = Volume.GetVolumeName(drive.Path);
+			return this.GetRestorePoints( deviceName);
+		}
+
+		/// <summary>
+		/// The comparison ignores case; the result is sorted with BackupLocationPropertiesComparer.
+		/// </summary>
+		public List<IBackupLocationProperties> GetRestorePoints(string volumeName)
+		{
+			List<IBackupLocationProperties> results = new List<IBackupLocationProperties>();
+			foreach(VSSBackupLocationProperties info in this.list)
+			{
+				if(info.OriginalVolumeName.ToLower() == volumeName.ToLower())
+				{
+					results.Add(info);
+				}
+			}
+			results.Sort(new BackupLocationPropertiesComparer());
+			return results;
+		}
+
+		/// <summary>
+		/// Returns the first mount point that does not begin with a backslash, taken to be a drive
+		/// letter path, or null if there is none.
+		/// </summary>
+		public static DriveLetter GetCurrentSourceDrive(string volumePath)
+		{
+            foreach (string m in Volume.GetVolumeMountPoints(volumePath))
+            {
+                if (!m.StartsWith(@"\"))
+                {
+                    return new DriveLetter(m[0]);
+                }
+            }
+		    return null;
+		}
+	}
+}

@@ -1,0 +1,85 @@
+using System.Xml;
+
+namespace MountToolLib.Providers.VSS.Writers
+{
+    public class HyperVSnapshotXMLDataParser : BaseXMLParser, IXMLParser
+    {
+        /// <summary>
+        /// Expects "properties", "logical_id" and "configuration" elements; if one is missing,
+        /// indexing returns null and the parse throws.
+        /// </summary>
+        public object GetXMLDataFromXMLDocument(XmlDocument XMLData)
+        {
+            const string ATTRIBUTENAME_PATHNAME =   "pathname";
+            const string GUID_MODIFIER =            "VHD";
+
+            HyperVSnapshotXMLData output = new HyperVSnapshotXMLData();
+
+            foreach(XmlNode node in XMLData.GetElementsByTagName("properties")[0].ChildNodes)
+            {
+                switch(node.Name)
+                {
+                    case "global_id":
+                        output.GlobalID = node.InnerText;
+                        break;
+                    case "name":
+                        output.Name = node.InnerText;
+                        break;
+                    case "parent_instance_id":
+                        output.ParentInstanceID = node.InnerText;
+                        break;
+                    case "last_state_change_time":
+                        output.LastStateChangeTime = node.InnerText;
+                        break;
+                }
+            }
+            output.LogicalID = XMLData.GetElementsByTagName("logical_id")[0].InnerText;
+
+            XmlNode backupNode;
+            string backupNodeName;
+            string guidDeviceName;
+            string drive;
+            string pathname;
+            // Casting each child to XmlElement throws if a text or comment node is present.
+            foreach (XmlElement deviceNode in XMLData.GetElementsByTagName("configuration")[0].ChildNodes)
+            {
+                //could be XmlText, XmlElement, or XmlComment
+                backupNodeName = deviceNode.Name.ToString();
+                // Names that start and end with an underscore mark device GUID nodes. An empty
+                // name would throw here.
+                if(backupNodeName.Substring(0, 1) == "_" && backupNodeName.Substring(backupNodeName.Length-1, 1) == "_" )
+                {
+                    //backupNodeName is GUID
+                    foreach (XmlNode n in deviceNode.GetElementsByTagName("type"))
+                    {
+                        if (n.InnerText == GUID_MODIFIER)
+                        {
+                            // The parent of the type node is the drive node; its parent in turn is
+                            // the controller.
+                            backupNode = n.ParentNode;
+                            drive = backupNode.Name;
+                            pathname = string.Empty;
+
+                            foreach (XmlNode pn in backupNode.ChildNodes)//thanks MS for not providing GetElementsByName
+                            {
+                                if (pn.Name == ATTRIBUTENAME_PATHNAME)
+                                {
+                                    pathname = pn.InnerText;
+                                    break;
+                                }
+                            }
+
+                            // Disks without a path name are skipped.
+                            if (! string.IsNullOrWhiteSpace(pathname))
+                            {
+                                guidDeviceName = backupNode.ParentNode.Name;
+                                output.Devices.Add(new DeviceGuid(backupNodeName, guidDeviceName, drive, pathname));
+                            }
+                        }
+                    }
+                }
+            }
+            return output;
+        }
+    }
+}
