@@ -1,12 +1,13 @@
 namespace MountToolLib
 {
-    using CortexIT.FileCatalogue;
-    using CortexIT.Logging;
-    using CortexIT.Replicator;
-    using CortexIT.Replicator.FileCache;
-    using CortexIT.Traverser;
-    using CortexIT.UserId;
-    using CortexIT.VSSInterop;
+    using WelmeVio.FileCatalogue;
+    using WelmeVio.Logging;
+    using WelmeVio.Replicator;
+    using WelmeVio.Replicator.FileCache;
+    using WelmeVio.Traverser;
+    using WelmeVio.UserId;
+    using WelmeVio.VSSInterop;
+    using WelmeVio.VSSInterop.WriterMetadata;
     using MountToolLib.Providers.VSS;
     using System;
     using System.Collections.Generic;
@@ -40,7 +41,7 @@ namespace MountToolLib
                     domain = eupd.Domain;
                 }
                 VssCatalogueHelper helper = new VssCatalogueHelper();
-                CortexIT.FileCatalogue.BackupManagement.IHyperVGuestInfoCollector defaultCollector = GuestInfoCollectorFactory.NewGuestInfoCollector();
+                WelmeVio.FileCatalogue.BackupManagement.IHyperVGuestInfoCollector defaultCollector = GuestInfoCollectorFactory.NewGuestInfoCollector();
                 try
                 {
                     IEnumerable<string> directoryServersSelected = catalogueBuilderInstructions.HyperVExchangeDirectoryServers;
@@ -60,7 +61,7 @@ namespace MountToolLib
                             }
                             catch (Exception exception)
                             {
-                                EventLog.LogError(CortexIT.Logging.ErrorLevel.Error, "FileCataloguePostProcessor", "", "Failed to add HyperV XML to file cache", exception);
+                                EventLog.LogError(WelmeVio.Logging.ErrorLevel.Error, "FileCataloguePostProcessor", "", "Failed to add HyperV XML to file cache", exception);
                             }
                         }
                         helper.CreateVssSummary(catalogueBuilderInstructions.CataloguePath, username, password, domain, directoryServersSelected, null, defaultCollector);
@@ -68,7 +69,7 @@ namespace MountToolLib
                 }
                 catch (Exception exception2)
                 {
-                    EventLog.LogError(CortexIT.Logging.ErrorLevel.Error, "FileCataloguePostProcessor", "", "Failed to post process file catalogue", exception2);
+                    EventLog.LogError(WelmeVio.Logging.ErrorLevel.Error, "FileCataloguePostProcessor", "", "Failed to post process file catalogue", exception2);
                 }
             }
         }

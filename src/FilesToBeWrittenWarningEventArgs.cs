@@ -1,6 +1,6 @@
 namespace MountToolLib
 {
-    using CortexIT.Traverser;
+    using WelmeVio.Traverser;
     using System;
     using System.Collections.Generic;
 

@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using MountToolLib.Providers.VHD;
 using WelmeVio;
 using WelmeVio.Replicator;
-using WelmeVio.Replicator.VolumeShadowCopy;
 using WelmeVio.Logging;
 using WelmeVio.VSSInterop.WriterMetadata;
 using WelmeVio.Traverser;

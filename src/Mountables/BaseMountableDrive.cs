@@ -1,15 +1,11 @@
 using System;
 using System.IO;
 using System.Runtime.Serialization;
-using MountToolLib.Exceptions;
-using LibFunctional;
 using WelmeVio.IO;
-using MountToolLib.FileCatalogue;
 using MountToolLib.Traverser;
 using WelmeVio.Traverser;
 using WelmeVio.Globalization;
 using WelmeVio.Settings;
-using MountToolLib.Utils;
 using MountToolLib.Providers.Mountable;
 using MountToolLib.Configuration;
 

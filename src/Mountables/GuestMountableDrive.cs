@@ -5,29 +5,20 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
 using MountToolLib.Providers.VHD;
-using CortexIT.Core;
-using CortexIT.Functional;
-using CortexIT.IO;
-using CortexIT.Logging;
+using WelmeVio.IO;
+using WelmeVio.Logging;
 using MountToolLib.Mountables;
-using CortexIT.Traverser;
-using CortexIT.Traverser.IOContext;
-using MountToolLib.Exceptions;
-using CortexIT.Settings;
-using CortexIT.UI;
-using MountToolLib.Workers;
+using WelmeVio.Traverser;
+using WelmeVio.Settings;
 using MountToolLib.Providers.GuestSnapshot;
 using MountToolLib.Properties;
-using CortexIT.VSS;
-using CortexIT.Globalization;
-using CortexIT.Traverser.Context;
-using Path = CortexIT.Traverser.Path;
+using Path = WelmeVio.Traverser.Path;
 
 namespace MountToolLib.Mountables
 {
     [Serializable]
     [ClassSetting((ClassSectionType)6)]
-    public class GuestMountableDrive : BaseMountableDrive, IGetMountedPathForHostFile
+    public class GuestMountableDrive : BaseMountableDrive, IGetMountedPathForHostFile, IGuestMountableDrive
     {
         const String BAD_VHD_DEVICE = "\\Device\\VHDVolume";
 

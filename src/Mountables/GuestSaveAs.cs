@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using MountToolLib.Configuration;
 using WelmeVio.Traverser;
-using LibFunctional;
 using WelmeVio.IO;
 using System.IO;
 using WelmeVio.Logging;
 using WelmeVio.Settings;
 using MountToolLib;
+using Path = WelmeVio.Traverser.Path;
 
 namespace MountToolLib.Mountables {
     /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using CortexIT.Globalization;
+using WelmeVio.Globalization;
 
 namespace MountToolLib.Mountables
 {

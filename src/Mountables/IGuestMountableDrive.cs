@@ -1,5 +1,4 @@
 using WelmeVio.Traverser;
-using WelmeVio.Traverser.FileSystem;
 
 namespace MountToolLib.Mountables
 {

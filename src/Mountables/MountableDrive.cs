@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using WelmeVio.Globalization;
 using WelmeVio.IO;
 using WelmeVio.Logging;
-using WelmeVio.Replicator.VolumeShadowCopy;
 using WelmeVio.Settings;
 using WelmeVio.Traverser;
 using WelmeVio.VSSInterop;

@@ -18,7 +18,7 @@ namespace RealimgTiny
     /// </summary>
     public static class RealimgTinyErrors
     {
-        public const int ERROR_RI_SUCCESS = 0;
+        public const int RIMGTINY_SUCCESS = 0;
         public const int ERROR_RI_UNSUCCESSFUL = 1;
         /// <summary>
         /// ERROR_FIRST and ERROR_LAST bound the contiguous range that GetErrorString maps to text;
@@ -419,7 +419,7 @@ namespace RealimgTiny
                 }
                 if (!flag)
                 {
-                    throw new VHDMountable.RealSCSIGetMountedDiskInfoException();
+                    throw new MountToolLib.Providers.Mountable.VHDMountable.RealSCSIGetMountedDiskInfoException();
                 }
             }
             finally
@@ -552,7 +552,7 @@ namespace RealimgTiny
                 {
                     num4 = GetMountedDiskInfo(diskId, out disk);
                 }
-                catch (VHDMountable.RealSCSIGetMountedDiskInfoException)
+                catch (MountToolLib.Providers.Mountable.VHDMountable.RealSCSIGetMountedDiskInfoException)
                 {
                     // The retry remounts the image without unmounting the disk from the failed
                     // attempt.

@@ -3,7 +3,6 @@ namespace MountToolLib.Providers.GuestSnapshot
     using System;
     using System.Xml.Serialization;
     using WelmeVio.Logging;
-    using WelmeVio.Zip;
     using System.Collections.Generic;
     using System.IO;
     using MountToolLib.Providers;

@@ -9,7 +9,6 @@ using WelmeVio.Logging;
 using WelmeVio.IO;
 using WelmeVio.Traverser;
 using WelmeVio.Replicator;
-using WelmeVio.Replicator.Traverser;
 using WelmeVio.Settings;
 using WelmeVio.VSSInterop;
 

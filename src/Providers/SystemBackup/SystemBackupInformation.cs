@@ -5,7 +5,6 @@ using MountToolLib.Providers.VSS;
 using MountToolLib.Providers.VHD;
 using MountToolLib.Mountables;
 using WelmeVio.IO;
-using WelmeVio.Info;
 
 namespace MountToolLib.Providers.SystemBackup
 {

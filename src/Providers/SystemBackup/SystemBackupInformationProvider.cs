@@ -1,7 +1,6 @@
 using MountToolLib.Providers.VSS;
 using MountToolLib.Providers.VHD;
 using WelmeVio.IO;
-using WelmeVio.Info;
 
 namespace MountToolLib.Providers.SystemBackup
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using WelmeVio.IO;
-using WelmeVio.Runtime.Serialization;
 using WelmeVio.Settings;
 using WelmeVio.Globalization;
 using System.Runtime.Serialization;

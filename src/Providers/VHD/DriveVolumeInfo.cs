@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using WelmeVio.IO;
-using WelmeVio.Runtime.Serialization;
 using WelmeVio.Settings;
 using WelmeVio.Globalization;
 using WelmeVio.Functional;

@@ -8,7 +8,6 @@ using WelmeVio.Diagnostics;
 using WelmeVio.IO;
 using WelmeVio.Logging;
 using WelmeVio.Traverser;
-using WelmeVio.Zip;
 using WelmeVio.Replicator;
 using WelmeVio.Replicator.Privileges;
 

@@ -51,3 +51,13 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
         }
     }
 }
+
+namespace MountToolLib.Providers.Mountable.VHDMountable
+{
+    /// <summary>
+    /// A mountable virtual hard disk that can also create and attach disk images.
+    /// </summary>
+    public interface IVHDMountableCreator : IVHDMountableInfo, IVHDCreator
+    {
+    }
+}

@@ -39,47 +39,44 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 
     /// <summary>
     /// The marshaler copies fields by position, so field order and sizes must match the native
-    /// VDS_DISK_PROP exactly. The private fields are never read here, but removing one would shift
-    /// every field after it.
+    /// VDS_DISK_PROP exactly.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct VDS_DISK_PROP
     {
         public Guid id;
-        public VDS_DISK_STATUS status;
-        public VDS_DISK_STATUS ReserveStatus;
-        /// <summary>
-        /// Holds either the MBR signature or the GPT disk GUID. Read dwSignature only when
-        /// partitionStyle is VDS_PST_MBR, and DiskGuid only when it is VDS_PST_GPT.
-        /// </summary>
-        public Signature Signature;
-        public VDS_PARTITION_STYLE partitionStyle;
-
-        [MarshalAs(UnmanagedType.LPWStr)]
-        private string pRevision;
-
-        [MarshalAs(UnmanagedType.LPWStr)]
-        private string pszDiskAddress;
-
-        [MarshalAs(UnmanagedType.LPWStr)]
-        private string pwszName;
-
-        [MarshalAs(UnmanagedType.LPWStr)]
-        private string pwszFriendlyName;
-
-        [MarshalAs(UnmanagedType.LPWStr)]
-        private string pwszIdentification;
-
-        private ulong ullSize;
-
+        public VDS_DISK_STATUS Status;
+        public VDS_LUN_RESERVE_MODE ReserveMode;
+        public VDS_HEALTH health;
+        public uint dwDeviceType;
+        public uint dwMediaType;
+        public ulong ullSize;
         public uint ulBytesPerSector;
         public uint ulSectorsPerTrack;
         public uint ulTracksPerCylinder;
         public uint ulFlags;
-        public uint ulNumberOfCylinders;
         public VDS_STORAGE_BUS_TYPE BusType;
-        public uint TargetPortGroup;
-        public VDS_LUN_RESERVE_MODE ReserveMode;
+        public VDS_PARTITION_STYLE PartitionStyle;
+        /// <summary>
+        /// Holds either the MBR signature or the GPT disk GUID. Read dwSignature only when
+        /// PartitionStyle is VDS_PST_MBR, and DiskGuid only when it is VDS_PST_GPT.
+        /// </summary>
+        public Signature Signature;
+
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string pwszDiskAddress;
+
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string pwszName;
+
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string pwszFriendlyName;
+
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string pwszAdaptorName;
+
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string pwszDevicePath;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -475,6 +472,53 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
         void AssignDriveLetter(ulong ullOffset, char wcLetter);
         void DeleteDriveLetter(ulong ullOffset, char wcLetter);
         void GetDriveLetter(ulong ullOffset, out char pwcLetter);
+    }
+
+    [ComImport]
+    [Guid("0818A8EF-9BA9-40D8-A6F9-E22833CC771E")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IVdsService
+    {
+        [PreserveSig] int IsServiceReady();
+        void WaitForServiceReady();
+        void GetProperties(IntPtr pServiceProp);
+        void QueryProviders(VDS_QUERY_PROVIDER_FLAG masks, out IEnumVdsObject ppEnum);
+        void QueryMaskedDisks(out IEnumVdsObject ppEnum);
+        void QueryUnallocatedDisks(out IEnumVdsObject ppEnum);
+        void GetObject(Guid objectId, int type, [MarshalAs(UnmanagedType.IUnknown)] out object ppObjectUnk);
+        void QueryDriveLetters(char wcFirstLetter, uint count, IntPtr pDriveLetterPropArray);
+        void QueryFileSystemTypes(out IntPtr ppFileSystemTypeProps, out uint plNumberOfFileSystems);
+        void Reenumerate();
+        void Refresh();
+        void CleanupObsoleteMountPoints();
+        void Advise([MarshalAs(UnmanagedType.IUnknown)] object pSink, out uint pdwCookie);
+        void Unadvise(uint dwCookie);
+        void Reboot();
+        void SetFlags(uint ulFlags);
+        void ClearFlags(uint ulFlags);
+    }
+
+    [ComImport]
+    [Guid("B481498C-8354-45F9-84A0-0BDD2832A91F")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IVdsVdProvider
+    {
+        void QueryVDisks(out IEnumVdsObject ppEnum);
+        void CreateVDisk(ref VIRTUAL_STORAGE_TYPE virtualDeviceType, [MarshalAs(UnmanagedType.LPWStr)] string pPath, [MarshalAs(UnmanagedType.LPWStr)] string pStringSecurityDescriptor, int flags, uint providerSpecificFlags, uint reserved, IntPtr pCreateDiskParameters, [MarshalAs(UnmanagedType.IUnknown)] out object ppAsync);
+        void AddVDisk(ref VIRTUAL_STORAGE_TYPE virtualDeviceType, [MarshalAs(UnmanagedType.LPWStr)] string pPath, out IVdsVDisk ppVDisk);
+        void GetDiskFromVDisk(IVdsVDisk pVDisk, out IVdsDisk ppDisk);
+        void GetVDiskFromDisk(IVdsDisk pDisk, out IVdsVDisk ppVDisk);
+    }
+
+    [ComImport]
+    [Guid("1E062B84-E5E6-4B4B-8A25-67B81E8F13E8")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IVdsVDisk
+    {
+        void Open(int accessMask, int flags, uint readWriteDepth, out IVdsOpenVDisk ppOpenVDisk);
+        void GetProperties(out VDS_VDISK_PROPERTIES pDiskProperties);
+        void GetHostVolume(out IVdsVolume ppVolume);
+        void GetDeviceName([MarshalAs(UnmanagedType.LPWStr)] out string ppDeviceName);
     }
 
     [ComImport]

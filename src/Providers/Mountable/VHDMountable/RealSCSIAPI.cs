@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.IO;
 
-using Path = CortexIT.Traverser.Path;
+using Path = WelmeVio.Traverser.Path;
 
-using CortexIT.Logging;
+using WelmeVio.Logging;
 
 using RealimgTiny;
 
@@ -49,8 +49,8 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
                 // Available only from Vista up to, but not including, Windows 10, when the
                 // registry allows it and the driver reports a nonzero version.
                 return 
-                    !CortexIT.SupportedApplications.WindowsInfo.Instance.PreVista && 
-                    !CortexIT.SupportedApplications.WindowsInfo.Instance.Version10OrLater &&
+                    !WelmeVio.SupportedApplications.WindowsInfo.Instance.PreVista && 
+                    !WelmeVio.SupportedApplications.WindowsInfo.Instance.Version10OrLater &&
                     AllowRealSCSIAPI && 
                     DriverVersion != 0;
             }
@@ -109,6 +109,11 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
             return diskInfo;
         }
 
+        public bool APIValidateVHD(string vhdToMount)
+        {
+            return RealSCSIWrapper.Instance.IsValid(vhdToMount);
+        }
+
         /// <summary>
         /// forceIGNORED is never passed to the wrapper.
         /// </summary>
@@ -136,13 +141,13 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
         {
             // The size is rounded up to whole 512-byte blocks before creation, e.g. 1000 becomes
             // 1024.
-            ulong internalSize = CortexIT.IO.StorageInfo.RoundUpToBlockSize(maxInternalSize, CortexIT.IO.StorageInfo.BlockSize512);
+            ulong internalSize = WelmeVio.IO.StorageInfo.RoundUpToBlockSize(maxInternalSize, WelmeVio.IO.StorageInfo.BlockSize512);
             RealSCSIWrapper.Instance.CreateFixed(filePath, internalSize);
         }
 
         public void APICreateDynamicVHD(string filePath, ulong maxInternalSize)
         {
-            ulong internalSize = CortexIT.IO.StorageInfo.RoundUpToBlockSize(maxInternalSize, CortexIT.IO.StorageInfo.BlockSize512);
+            ulong internalSize = WelmeVio.IO.StorageInfo.RoundUpToBlockSize(maxInternalSize, WelmeVio.IO.StorageInfo.BlockSize512);
             RealSCSIWrapper.Instance.CreateDynamic(filePath, internalSize);
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace MountToolLib.Providers.Volume.VirtualDiskService
+namespace MountToolLib.Providers.Mountable.VHDMountable
 {
 	public class VDSDisk
 	{

@@ -1,6 +1,6 @@
 using System;
 
-namespace MountToolLib.Providers.Volume.VirtualDiskService
+namespace MountToolLib.Providers.Mountable.VHDMountable
 {
 	public class VDSVDisk : VDSDisk, IDriveSpecifier
 	{

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using LibFunctional;
-using WelmeVio.Core;
 using System.Management;
 using WelmeVio.IO;
 using WelmeVio.Logging;

@@ -1,0 +1,115 @@
+// Stand-in for the maker's WelmeVio.Replicator (file replication and the VSS entry points) and
+// WelmeVio.RefCountManager, acting on the stand-in host.
+using System;
+using System.IO;
+using WelmeVio.VSSInterop;
+using WelmeVio.VSSInterop.WriterMetadata;
+using Path = WelmeVio.Traverser.Path;
+
+namespace WelmeVio.Replicator
+{
+    public static class DirectoryRemover
+    {
+        /// <summary>Removes the folder and everything in it.</summary>
+        public static void RemoveDirectory(Path path)
+        {
+            string real = HostMachine.Resolve(path.LogicalPath);
+            if (Directory.Exists(real))
+            {
+                Directory.Delete(real, true);
+            }
+        }
+    }
+
+    public class Options
+    {
+    }
+
+    public delegate void CreateHardLinkErrorHandler(Path existing, Path link, int errorCode);
+
+    public class LocalFileReplicator
+    {
+        private readonly Options options;
+
+        public LocalFileReplicator(Options options)
+        {
+            this.options = options;
+        }
+
+        /// <summary>Raised with the system error code when a link cannot be made.</summary>
+        public event CreateHardLinkErrorHandler CreateHardLinkError;
+
+        public void CreateHardLink(Path existing, Path link)
+        {
+            throw new NotImplementedException("LocalFileReplicator.CreateHardLink comes with the stand-in host's disks");
+        }
+    }
+
+    public static class VssFactory
+    {
+        public static IVssQuery CreateForQuery()
+        {
+            throw new NotImplementedException("VssFactory.CreateForQuery comes with the stand-in host's shadow copies");
+        }
+
+        public static class SnapshotMgmt
+        {
+            public static IVssSnapshotMgmt Create()
+            {
+                throw new NotImplementedException("VssFactory.SnapshotMgmt comes with the stand-in host's shadow copies");
+            }
+        }
+
+        public static class VssApplicationSupport
+        {
+            public static WriterMetadataCollection MetadataCollection
+            {
+                get { throw new NotImplementedException("Writer metadata comes with the engine-hosted parts"); }
+            }
+
+            public static class WriterGuids
+            {
+                public static Guid HyperV
+                {
+                    get { return new Guid("66841cd4-6ded-4f4b-8f17-fd23f8ddc3de"); }
+                }
+            }
+        }
+    }
+}
+
+namespace WelmeVio.RefCountManager
+{
+    using System.Collections.Generic;
+
+    /// <summary>Reference counts per Guid, one set per T, kept in the stand-in host.</summary>
+    public class GuidRefCountManager<T>
+    {
+        private static readonly GuidRefCountManager<T> instance = new GuidRefCountManager<T>();
+
+        public static GuidRefCountManager<T> Instance
+        {
+            get { return instance; }
+        }
+
+        public int IncrementRefCount(Guid key)
+        {
+            throw new NotImplementedException("Reference counts come with the stand-in host's shadow copies");
+        }
+
+        public int DecrementRefCount(Guid key)
+        {
+            throw new NotImplementedException("Reference counts come with the stand-in host's shadow copies");
+        }
+
+        public IEnumerable<Guid> GetKeys()
+        {
+            throw new NotImplementedException("Reference counts come with the stand-in host's shadow copies");
+        }
+
+        public void Reset(Guid key)
+        {
+            throw new NotImplementedException("Reference counts come with the stand-in host's shadow copies");
+        }
+    }
+}

@@ -1,0 +1,121 @@
+// Stand-in for the maker's WelmeVio.VSSInterop (Volume Shadow Copy Service): the shadow copies
+// are the stand-in host's snapshots/<guid>/ folders.
+using System;
+using System.Collections.Generic;
+
+namespace WelmeVio.VSSInterop
+{
+    public enum ExposureType
+    {
+        Local,
+        Remote
+    }
+
+    [Flags]
+    public enum SnapshotLibraryAttributes
+    {
+        None = 0,
+        ClientAccessible = 0x4
+    }
+
+    public enum VSS_PROTECTION_LEVEL
+    {
+        VSS_PROTECTION_LEVEL_ORIGINAL_VOLUME = 0,
+        VSS_PROTECTION_LEVEL_SNAPSHOT = 1
+    }
+
+    public interface IVssSnapshotProperties
+    {
+        DateTime CreationTimestamp { get; }
+        string ExposedName { get; }
+        string OriginalVolumeName { get; }
+        string OriginatingMachine { get; }
+        SnapshotLibraryAttributes SnapshotAttributes { get; }
+        string SnapshotDeviceObject { get; }
+        Guid SnapshotId { get; }
+    }
+
+    public interface IVssQuery : IDisposable
+    {
+        IVssSnapshotProperties GetSnapshotProperties(Guid snapshotId);
+        string ExposeSnapshot(Guid snapshotId, ExposureType exposureType, string path);
+        void UnexposeSnapshot(Guid snapshotId);
+    }
+
+    [Serializable]
+    public class SnapshotException : Exception
+    {
+        public SnapshotException(string message) : base(message) { }
+    }
+
+    public interface IVssSnapshotMgmt : IDisposable
+    {
+    }
+
+    public interface IVssSnapshotMgmt3 : IVssSnapshotMgmt
+    {
+        IVssVolumeProtectionInfo GetVolumeProtectLevel(string volumeName);
+        void SetVolumeProtectLevel(string volumeName, VSS_PROTECTION_LEVEL level);
+    }
+
+    public interface IVssVolumeProtectionInfo
+    {
+        VSS_PROTECTION_LEVEL ProtectionLevel { get; }
+        bool VolumeIsOfflineForProtection { get; }
+    }
+}
+
+namespace WelmeVio.VSSInterop.WriterMetadata
+{
+    /// <summary>The metadata that the VSS writers of the machine report.</summary>
+    public class WriterMetadataCollection
+    {
+        private readonly List<WriterComponentMetadata> components = new List<WriterComponentMetadata>();
+
+        public IEnumerable<WriterComponentMetadata> Components
+        {
+            get { return components; }
+        }
+
+        internal void Add(WriterComponentMetadata component)
+        {
+            components.Add(component);
+        }
+    }
+
+    public class WriterComponentMetadata
+    {
+        private readonly List<WriterFileMetadata> files = new List<WriterFileMetadata>();
+
+        internal WriterComponentMetadata(Guid writerId, string componentName)
+        {
+            WriterId = writerId;
+            ComponentName = componentName;
+        }
+
+        public Guid WriterId { get; private set; }
+        public string ComponentName { get; private set; }
+
+        public IEnumerable<WriterFileMetadata> Files
+        {
+            get { return files; }
+        }
+
+        internal void Add(WriterFileMetadata file)
+        {
+            files.Add(file);
+        }
+    }
+
+    public class WriterFileMetadata
+    {
+        internal WriterFileMetadata(string path, string fileSpec)
+        {
+            Path = path;
+            FileSpec = fileSpec;
+        }
+
+        public string FileSpec { get; private set; }
+        public string Path { get; private set; }
+    }
+}

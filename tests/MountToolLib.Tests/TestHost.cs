@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MountToolLib.Tests
+{
+    /// <summary>
+    /// One stand-in host folder for the whole test run, and the small inputs the tests build in it.
+    /// </summary>
+    public static class TestHost
+    {
+        public static readonly string Root;
+
+        static TestHost()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "mounttool-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Root);
+            Environment.SetEnvironmentVariable("MOUNTTOOL_HOST", Path.Combine(Root, "host"));
+        }
+
+        /// <summary>A new empty folder.</summary>
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Root, Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// &lt;root&gt;/WindowsImageBackup/&lt;machine&gt;/Backup .../ with a components file naming one
+        /// volume C: "OS" and an image for it; returns the backup folder.
+        /// </summary>
+        public static string WriteBackup(string root, string machine, Guid volume, string imageContent = "image")
+        {
+            string backup = Path.Combine(root, "WindowsImageBackup", machine, "Backup 2024-01-01 000000");
+            Directory.CreateDirectory(backup);
+            string asr = string.Format("<AsrSif><System MachineName=\"{0}\"/><FixedVolumes NumVolumeNames=\"1\"><VolumeName VolumeGuid=\"\\\\?\\Volume{{{1}}}\\\" DosPath=\"C:\\\" Label=\"OS\"/></FixedVolumes></AsrSif>", machine, volume);
+            File.WriteAllText(Path.Combine(backup, "a_Components.xml"),
+                "<BACKUP_COMPONENTS snapshotSetId=\"{00000000-0000-0000-0000-000000000001}\">" +
+                "<WRITER_COMPONENTS instanceId=\"x\" writerId=\"be000cbe-11fe-4426-9c58-531aa6355fc4\">" +
+                "<COMPONENT componentName=\"ASR\" componentType=\"filegroup\"><BACKUP_METADATA metadata=\"" + System.Security.SecurityElement.Escape(asr) + "\"/></COMPONENT>" +
+                "</WRITER_COMPONENTS></BACKUP_COMPONENTS>");
+            File.WriteAllText(Path.Combine(backup, volume.ToString("D") + ".vhd"), imageContent);
+            return backup;
+        }
+
+        /// <summary>Adds the Hyper-V writer's metadata naming one guest whose disk is hostFolder\diskName.</summary>
+        public static void WriteHyperVWriter(string backup, string guestId, string guestName, string hostFolder, string diskName)
+        {
+            File.WriteAllText(Path.Combine(backup, "w_66841cd4-6ded-4f4b-8f17-fd23f8ddc3de.xml"),
+                "<WRITER_METADATA><IDENTIFICATION writerId=\"66841cd4-6ded-4f4b-8f17-fd23f8ddc3de\" instanceId=\"i\" friendlyName=\"Hyper-V\"/>" +
+                "<RESTORE_METHOD method=\"RESTORE_IF_CAN_REPLACE\"/>" +
+                "<FILE_GROUP componentName=\"" + guestId + "\" caption=\"Online\\" + guestName + "\" logicalPath=\"\">" +
+                "<FILE_LIST path=\"" + hostFolder + "\" filespec=\"" + diskName + "\"/></FILE_GROUP></WRITER_METADATA>");
+        }
+    }
+}
