@@ -2,8 +2,12 @@
 // disks, partitions and volumes of the stand-in host.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
 using System.Windows.Forms;
+using Mono.Unix;
 using WelmeVio.Traverser;
+using Path = WelmeVio.Traverser.Path;
 
 namespace WelmeVio.IO
 {
@@ -53,11 +57,25 @@ namespace WelmeVio.IO
         }
     }
 
+    /// <summary>What the file system records of a file, including its hard links.</summary>
     public class ExtendedFileInfo
     {
+        /// <summary>Throws Win32Exception (file not found) for a missing file.</summary>
         public static ExtendedFileInfo FromPath(Path path)
         {
-            throw new NotImplementedException("ExtendedFileInfo comes with the stand-in host's drives");
+            string real = HostMachine.Resolve(path.LogicalPath);
+            if (!File.Exists(real))
+            {
+                throw new Win32Exception(2, "The system cannot find the file specified: " + path.LogicalPath);
+            }
+            UnixFileInfo unix = new UnixFileInfo(System.IO.Path.GetFullPath(real));
+            return new ExtendedFileInfo
+            {
+                CreationTime = File.GetCreationTime(real),
+                FileIndex = (ulong)unix.Inode,
+                NumberOfLinks = (uint)unix.LinkCount,
+                VolumeSerialNumber = (uint)unix.Device
+            };
         }
 
         public DateTime CreationTime { get; private set; }

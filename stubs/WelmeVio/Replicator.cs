@@ -49,14 +49,14 @@ namespace WelmeVio.Replicator
     {
         public static IVssQuery CreateForQuery()
         {
-            throw new NotImplementedException("VssFactory.CreateForQuery comes with the stand-in host's shadow copies");
+            return new HostSnapshotQuery();
         }
 
         public static class SnapshotMgmt
         {
             public static IVssSnapshotMgmt Create()
             {
-                throw new NotImplementedException("VssFactory.SnapshotMgmt comes with the stand-in host's shadow copies");
+                return new HostSnapshotMgmt();
             }
         }
 
@@ -94,22 +94,56 @@ namespace WelmeVio.RefCountManager
 
         public int IncrementRefCount(Guid key)
         {
-            throw new NotImplementedException("Reference counts come with the stand-in host's shadow copies");
+            return Add(key, 1);
         }
 
+        /// <summary>Never goes below 0; at 0 the key is dropped.</summary>
         public int DecrementRefCount(Guid key)
         {
-            throw new NotImplementedException("Reference counts come with the stand-in host's shadow copies");
+            return Add(key, -1);
         }
 
+        /// <summary>The keys that hold a count.</summary>
         public IEnumerable<Guid> GetKeys()
         {
-            throw new NotImplementedException("Reference counts come with the stand-in host's shadow copies");
+            List<Guid> keys = new List<Guid>();
+            foreach (string name in HostMachine.Read().RefCounts.Keys)
+            {
+                if (name.StartsWith(Prefix))
+                {
+                    keys.Add(new Guid(name.Substring(Prefix.Length)));
+                }
+            }
+            return keys;
         }
 
         public void Reset(Guid key)
         {
-            throw new NotImplementedException("Reference counts come with the stand-in host's shadow copies");
+            HostMachine.Change(state => state.RefCounts.Remove(Prefix + key));
+        }
+
+        private static string Prefix
+        {
+            get { return typeof(T).Name + ":"; }
+        }
+
+        private static int Add(Guid key, int change)
+        {
+            return HostMachine.Change(state =>
+            {
+                int count;
+                state.RefCounts.TryGetValue(Prefix + key, out count);
+                count = Math.Max(0, count + change);
+                if (count == 0)
+                {
+                    state.RefCounts.Remove(Prefix + key);
+                }
+                else
+                {
+                    state.RefCounts[Prefix + key] = count;
+                }
+                return count;
+            });
         }
     }
 }

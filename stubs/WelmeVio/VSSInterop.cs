@@ -37,6 +37,7 @@ namespace WelmeVio.VSSInterop
 
     public interface IVssQuery : IDisposable
     {
+        IEnumerable<IVssSnapshotProperties> QuerySnapshots();
         IVssSnapshotProperties GetSnapshotProperties(Guid snapshotId);
         string ExposeSnapshot(Guid snapshotId, ExposureType exposureType, string path);
         void UnexposeSnapshot(Guid snapshotId);

@@ -28,6 +28,33 @@ namespace MountToolLib.Tests
             return folder;
         }
 
+        public static string HostFolder
+        {
+            get { return Path.Combine(Root, "host"); }
+        }
+
+        /// <summary>Creates drive X: of the stand-in host; returns its folder.</summary>
+        public static string Drive(char letter, bool removable = false)
+        {
+            string folder = Path.Combine(HostFolder, "drives", letter.ToString());
+            Directory.CreateDirectory(folder);
+            if (removable)
+            {
+                File.WriteAllText(folder + ".removable", "");
+            }
+            return folder;
+        }
+
+        /// <summary>A shadow copy of drive X: taken by machine at createdUtc; returns its folder.</summary>
+        public static string Snapshot(Guid id, char drive, string machine, DateTime createdUtc)
+        {
+            Drive(drive);
+            string folder = Path.Combine(HostFolder, "snapshots", id.ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "snapshot.xml"), string.Format("<Snapshot Drive=\"{0}\" Machine=\"{1}\" Created=\"{2:yyyy-MM-ddTHH:mm:ssZ}\" Attributes=\"0\"/>", drive, machine, createdUtc));
+            return folder;
+        }
+
         /// <summary>
         /// &lt;root&gt;/WindowsImageBackup/&lt;machine&gt;/Backup .../ with a components file naming one
         /// volume C: "OS" and an image for it; returns the backup folder.

@@ -19,6 +19,21 @@ namespace MountToolLib.Providers.VSS
 	    private List<VSSBackupLocationProperties> list;
 
 		/// <summary>
+		/// Reads one record per shadow copy of the machine.
+		/// </summary>
+		public VSSSnapshotInformation()
+		{
+			this.list = new List<VSSBackupLocationProperties>();
+			using (IVssQuery query = VssFactory.CreateForQuery())
+			{
+				foreach (IVssSnapshotProperties snapshot in query.QuerySnapshots())
+				{
+					this.list.Add(new VSSBackupLocationProperties(snapshot));
+				}
+			}
+		}
+
+		/// <summary>
 		/// Returns a list of all Drives that have backup images
 		/// </summary>
 		public List<DriveLetter> GetDevicePathsWithImages()
