@@ -1,6 +1,8 @@
-// Stand-in for Medo.IO.VirtualDisk (a wrapper over Windows' virtdisk.dll): opens, creates,
-// attaches and links .vhd images of the stand-in host.
+// Stand-in for Medo.IO.VirtualDisk (a wrapper over Windows' virtdisk.dll): the .vhd images of the
+// stand-in host, handled by WelmeVio's HostVhd and HostDisks. Like the virtdisk calls it wraps,
+// every member but Attach works on an image that was not opened first.
 using System;
+using WelmeVio;
 
 namespace Medo.IO
 {
@@ -13,23 +15,74 @@ namespace Medo.IO
             this.fileName = fileName;
         }
 
-        public string FileName
+        /// <summary>Throws Win32Exception for a missing file, a .vhdx, or (0xC03A0019) a missing parent.</summary>
+        public void Open()
         {
-            get { return fileName; }
+            HostVhd.CheckOpen(fileName);
         }
 
-        public void Open() { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
-        public void Open(VirtualDiskAccessMask accessMask) { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
-        public void Attach(VirtualDiskAttachOptions options) { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
-        public void Detach() { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
-        public void Close() { }
-        public void Dispose() { Close(); }
-        public void Create(string parentPath) { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
-        public void Create(long size, VirtualDiskCreateOptions options) { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
-        public string GetAttachedPath() { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
-        public string GetParentPath(out bool parentResolved) { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
-        public void SetParentPath(string parentPath) { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
-        public ulong GetVHDSize() { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
-        public void Merge(string destinationPath) { throw new NotImplementedException("VirtualDisk comes with the stand-in host's disks"); }
+        public void Open(VirtualDiskAccessMask accessMask)
+        {
+            HostVhd.CheckOpen(fileName);
+        }
+
+        public void Attach(VirtualDiskAttachOptions options)
+        {
+            HostDisks.Attach(fileName, (options & VirtualDiskAttachOptions.ReadOnly) != 0);
+        }
+
+        public void Detach()
+        {
+            HostDisks.Detach(fileName);
+        }
+
+        public void Close()
+        {
+        }
+
+        public void Dispose()
+        {
+            Close();
+        }
+
+        /// <summary>Creates a differencing image whose parent is parentPath.</summary>
+        public void Create(string parentPath)
+        {
+            HostVhd.CreateDifferencing(fileName, parentPath);
+        }
+
+        public void Create(long size, VirtualDiskCreateOptions options)
+        {
+            HostVhd.Create(fileName, size, (options & VirtualDiskCreateOptions.FullPhysicalAllocation) != 0);
+        }
+
+        /// <summary>\\.\PhysicalDriveN of the attached image, or null when it is not attached.</summary>
+        public string GetAttachedPath()
+        {
+            HostDisk disk = HostDisks.FindByImage(HostMachine.Read(), fileName);
+            return disk == null ? null : @"\\.\PhysicalDrive" + disk.Number;
+        }
+
+        public string GetParentPath(out bool parentResolved)
+        {
+            return HostVhd.ParentOf(fileName, out parentResolved);
+        }
+
+        public void SetParentPath(string parentPath)
+        {
+            HostVhd.SetParent(fileName, parentPath);
+        }
+
+        /// <summary>The virtual size in bytes.</summary>
+        public ulong GetVHDSize()
+        {
+            return HostVhd.GetSize(fileName);
+        }
+
+        /// <summary>Merges this image into destinationPath, one of its parents.</summary>
+        public void Merge(string destinationPath)
+        {
+            HostVhd.Merge(fileName, destinationPath);
+        }
     }
 }

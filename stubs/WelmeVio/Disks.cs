@@ -14,6 +14,12 @@ namespace WelmeVio.IO
     [Serializable]
     public class DiskPartition
     {
+        internal DiskPartition(bool dynamic)
+        {
+            IsDynamic = dynamic;
+        }
+
+        /// <summary>A partition of a dynamic disk (LDM), which holds no basic volume.</summary>
         public bool IsDynamic { get; private set; }
     }
 
@@ -26,6 +32,14 @@ namespace WelmeVio.IO
         private readonly ulong size;
         private readonly string volumeName;
 
+        internal DiskVolume(HostVolume volume)
+        {
+            volumeID = volume.Name;
+            partitionIndex = volume.PartitionIndex;
+            size = volume.Size;
+            volumeName = volume.Label;
+        }
+
         public DiskVolume(DiskVolume other)
         {
             volumeID = other.volumeID;
@@ -36,6 +50,7 @@ namespace WelmeVio.IO
 
         /// <summary>The \\?\Volume{...}\ name.</summary>
         public string VolumeID { get { return volumeID; } }
+        /// <summary>The number of the partition on its disk, from 1.</summary>
         public uint PartitionIndex { get { return partitionIndex; } }
         public ulong Size { get { return size; } }
         /// <summary>The volume label.</summary>
@@ -43,17 +58,34 @@ namespace WelmeVio.IO
 
         public static IEnumerable<DiskVolume> DiskVolumes(uint deviceNumber)
         {
-            throw new NotImplementedException("DiskVolume.DiskVolumes comes with the stand-in host's disks");
+            List<DiskPartition> partitions;
+            List<DiskVolume> volumes;
+            FindMountedVolumes(deviceNumber, out partitions, out volumes, partition => { });
+            return volumes;
         }
 
         public static bool DoesDiskHavePartitions(uint deviceNumber)
         {
-            throw new NotImplementedException("DiskVolume.DoesDiskHavePartitions comes with the stand-in host's disks");
+            return HostDisks.FindByNumber((int)deviceNumber).Partitions.Count > 0;
         }
 
+        /// <summary>The disk's partitions, each handed to partitionCheck, and the volumes on
+        /// them; true when there is a volume.</summary>
         public static bool FindMountedVolumes(uint deviceNumber, out List<DiskPartition> partitions, out List<DiskVolume> volumes, Action<DiskPartition> partitionCheck)
         {
-            throw new NotImplementedException("DiskVolume.FindMountedVolumes comes with the stand-in host's disks");
+            partitions = new List<DiskPartition>();
+            volumes = new List<DiskVolume>();
+            foreach (HostVolume volume in HostDisks.FindByNumber((int)deviceNumber).Partitions)
+            {
+                DiskPartition partition = new DiskPartition(volume.Dynamic);
+                partitionCheck(partition);
+                partitions.Add(partition);
+                if (!volume.Dynamic)
+                {
+                    volumes.Add(new DiskVolume(volume));
+                }
+            }
+            return volumes.Count > 0;
         }
     }
 
@@ -87,36 +119,59 @@ namespace WelmeVio.IO
 
 namespace WelmeVio.HelperApplications
 {
+    /// <summary>The diskpart.exe commands the code uses, carried out on the stand-in host.</summary>
     public static class DiskPart
     {
         public static void AttachVDisk(string vhdPath)
         {
-            throw new NotImplementedException("DiskPart comes with the stand-in host's disks");
+            HostVhd.CheckOpen(vhdPath);
+            HostDisks.Attach(vhdPath, false);
         }
 
         public static void DetachVDisk(string vhdPath)
         {
-            throw new NotImplementedException("DiskPart comes with the stand-in host's disks");
+            HostDisks.Detach(vhdPath);
         }
 
         public static void CreateDifferencingVDisk(string childVhd, string parentVhd)
         {
-            throw new NotImplementedException("DiskPart comes with the stand-in host's disks");
+            HostVhd.CreateDifferencing(childVhd, parentVhd);
         }
 
+        /// <summary>Brings the disk online and takes its volumes away from every folder.</summary>
         public static void EnsureOnlineAndRemoveMountPoints(int diskNumber)
         {
-            throw new NotImplementedException("DiskPart comes with the stand-in host's disks");
+            HostDisks.FindByNumber(diskNumber);
+            List<string> folders = HostMachine.Change(state =>
+            {
+                HostDisk disk = state.Disks.Find(d => d.Number == diskNumber);
+                disk.Online = true;
+                return HostDisks.RemoveMountPoints(state, disk);
+            });
+            folders.ForEach(HostDisks.Hide);
         }
 
         public static void SetAutoMount(bool enable)
         {
-            throw new NotImplementedException("DiskPart comes with the stand-in host's disks");
+            HostMachine.Change(state => state.AutoMount = enable);
         }
 
-        public static void MakeDiskOnOrOffline(int diskNumber, bool online, bool readOnly)
+        /// <summary>noErr: an unknown disk is passed over, as diskpart's NOERR does.</summary>
+        public static void MakeDiskOnOrOffline(int diskNumber, bool online, bool noErr)
         {
-            throw new NotImplementedException("DiskPart comes with the stand-in host's disks");
+            HostMachine.Change(state =>
+            {
+                HostDisk disk = state.Disks.Find(d => d.Number == diskNumber);
+                if (disk == null && !noErr)
+                {
+                    throw new IOException("There is no disk " + diskNumber);
+                }
+                if (disk != null)
+                {
+                    disk.Online = online;
+                }
+                return 0;
+            });
         }
     }
 

@@ -209,6 +209,8 @@ namespace WelmeVio
     [DataContract]
     internal class HostState
     {
+        [DataMember] internal List<HostDisk> Disks = new List<HostDisk>();
+        [DataMember] internal bool AutoMount;
         [DataMember] internal List<MountPoint> MountPoints = new List<MountPoint>();
         [DataMember] internal List<Exposure> Exposures = new List<Exposure>();
         [DataMember] internal Dictionary<string, int> RefCounts = new Dictionary<string, int>();
@@ -216,11 +218,35 @@ namespace WelmeVio
         /// <summary>Fills in what an older state file did not hold.</summary>
         internal HostState Complete()
         {
+            Disks = Disks ?? new List<HostDisk>();
             MountPoints = MountPoints ?? new List<MountPoint>();
             Exposures = Exposures ?? new List<Exposure>();
             RefCounts = RefCounts ?? new Dictionary<string, int>();
             return this;
         }
+    }
+
+    /// <summary>An attached virtual disk.</summary>
+    [DataContract]
+    internal class HostDisk
+    {
+        [DataMember] internal int Number;
+        [DataMember] internal string Image;
+        [DataMember] internal bool ReadOnly;
+        [DataMember] internal bool Online;
+        /// <summary>One entry per partition, dynamic ones included.</summary>
+        [DataMember] internal List<HostVolume> Partitions;
+    }
+
+    /// <summary>A partition of an attached disk and the volume on it.</summary>
+    [DataContract]
+    internal class HostVolume
+    {
+        [DataMember] internal string Name;
+        [DataMember] internal uint PartitionIndex;
+        [DataMember] internal ulong Size;
+        [DataMember] internal string Label;
+        [DataMember] internal bool Dynamic;
     }
 
     /// <summary>A volume seen at a folder.</summary>

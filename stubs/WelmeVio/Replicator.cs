@@ -2,6 +2,7 @@
 // WelmeVio.RefCountManager, acting on the stand-in host.
 using System;
 using System.IO;
+using Mono.Unix;
 using WelmeVio.VSSInterop;
 using WelmeVio.VSSInterop.WriterMetadata;
 using Path = WelmeVio.Traverser.Path;
@@ -41,7 +42,17 @@ namespace WelmeVio.Replicator
 
         public void CreateHardLink(Path existing, Path link)
         {
-            throw new NotImplementedException("LocalFileReplicator.CreateHardLink comes with the stand-in host's disks");
+            try
+            {
+                new UnixFileInfo(HostMachine.Resolve(existing.LogicalPath)).CreateLink(HostMachine.Resolve(link.LogicalPath));
+            }
+            catch (UnixIOException e)
+            {
+                if (CreateHardLinkError != null)
+                {
+                    CreateHardLinkError(existing, link, (int)e.ErrorCode);
+                }
+            }
         }
     }
 

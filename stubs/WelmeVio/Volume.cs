@@ -71,6 +71,14 @@ namespace WelmeVio.IO
             {
                 throw new IOException("No volume at " + path);
             }
+            foreach (HostDisk disk in HostMachine.Read().Disks)
+            {
+                HostVolume volume = disk.Partitions.Find(v => v.Name == volumeName);
+                if (volume != null)
+                {
+                    return volume.Label;
+                }
+            }
             return "";
         }
 
@@ -95,34 +103,49 @@ namespace WelmeVio.IO
             return mountPoints.ToArray();
         }
 
+        /// <summary>Shows a disk's volume at a folder (created when missing); false when no
+        /// attached disk has the volume or the folder already shows a volume.</summary>
         public static bool Assign(string volumeId, string mountPoint)
         {
-            throw new NotImplementedException("Volume.Assign comes with the stand-in host's disks");
+            if (GetVolumeNameFromMountPoint(mountPoint) != null)
+            {
+                return false;
+            }
+            return HostDisks.Show(volumeId, mountPoint);
         }
 
+        /// <summary>Takes the volume away from the folder; a drive letter's folder is removed.</summary>
         public static void Unassign(string volumeId, string mountPoint)
         {
-            throw new NotImplementedException("Volume.Unassign comes with the stand-in host's disks");
+            bool removed = HostMachine.Change(state => state.MountPoints.RemoveAll(m =>
+                string.Equals(m.Volume, volumeId, StringComparison.OrdinalIgnoreCase) && HostMachine.SameFolder(m.Folder, mountPoint)) > 0);
+            if (removed)
+            {
+                HostDisks.Hide(mountPoint);
+            }
         }
 
         public static bool GetAutoMount()
         {
-            throw new NotImplementedException("Volume.GetAutoMount comes with the stand-in host's disks");
+            return HostMachine.Read().AutoMount;
         }
 
         public static void GetDiskAttributes(int diskNumber, out bool online, out bool forceOnline)
         {
-            throw new NotImplementedException("Volume.GetDiskAttributes comes with the stand-in host's disks");
+            online = HostDisks.FindByNumber(diskNumber).Online;
+            forceOnline = false;
         }
 
+        /// <summary>The number of partitions on the disk \\.\PhysicalDriveN.</summary>
         public static uint GetNumberOfPartitions(string driveDeviceId, bool includeEmpty)
         {
-            throw new NotImplementedException("Volume.GetNumberOfPartitions comes with the stand-in host's disks");
+            return (uint)HostDisks.FindByNumber(HostDisks.NumberOf(driveDeviceId)).Partitions.Count;
         }
 
+        /// <summary>N of \\?\PhysicalDriveN.</summary>
         public static uint GetDriveNum(string deviceName)
         {
-            throw new NotImplementedException("Volume.GetDriveNum comes with the stand-in host's disks");
+            return (uint)HostDisks.NumberOf(deviceName);
         }
     }
 }
