@@ -1,5 +1,6 @@
 // The disks of the stand-in host: attaching an image records it as a new disk (the lowest free
-// number from 1) and reads its partition table into volumes; assigning a volume to a folder
+// number from 1) and reads its partition table into volumes (a partition seen before on a disk
+// with the same signature gets its old volume name back, as on Windows); assigning a volume to a folder
 // copies the volume's files there (read through DiscUtils' FAT and NTFS readers). Writes made in
 // such a folder do not go back into the image.
 using System;
@@ -22,6 +23,13 @@ namespace WelmeVio
                 if (FindByImage(state, image) != null)
                 {
                     throw new Win32Exception(32, image + " is already attached");
+                }
+                foreach (HostVolume volume in partitions)
+                {
+                    if (state.Disks.Exists(d => d.Partitions.Exists(v => v.Name == volume.Name)))
+                    {
+                        volume.Name = VolumeName(Guid.NewGuid().ToString());
+                    }
                 }
                 int number = 1;
                 while (state.Disks.Exists(d => d.Number == number))
@@ -158,6 +166,16 @@ namespace WelmeVio
             return Path.GetFileName(path.TrimEnd('\\').Replace('\\', '/'));
         }
 
+        /// <summary>As Windows remembers a volume by disk signature and partition offset, the same
+        /// partition gets the same \\?\Volume{...}\ name each time it is attached.</summary>
+        private static string VolumeName(string identity)
+        {
+            using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+            {
+                return @"\\?\Volume{" + new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(identity))) + @"}\";
+            }
+        }
+
         private static List<HostVolume> ReadPartitions(string image)
         {
             List<HostVolume> partitions = new List<HostVolume>();
@@ -167,12 +185,14 @@ namespace WelmeVio
                 {
                     return partitions;
                 }
+                // A disk without a signature is known by its base image instead.
+                string identity = disk.Signature != 0 ? disk.Signature.ToString() : ((DiscUtils.Vhd.DiskImageFile)System.Linq.Enumerable.Last(disk.Layers)).UniqueId.ToString();
                 uint index = 0;
                 foreach (PartitionInfo partition in disk.Partitions.Partitions)
                 {
                     HostVolume volume = new HostVolume
                     {
-                        Name = @"\\?\Volume{" + Guid.NewGuid() + @"}\",
+                        Name = VolumeName(identity + "@" + partition.FirstSector),
                         PartitionIndex = ++index,
                         Size = (ulong)(partition.SectorCount * disk.SectorSize),
                         Label = "",

@@ -104,10 +104,11 @@ namespace WelmeVio.IO
         }
 
         /// <summary>Shows a disk's volume at a folder (created when missing); false when no
-        /// attached disk has the volume or the folder already shows a volume.</summary>
+        /// attached disk has the volume, or the folder shows a volume or is not empty.</summary>
         public static bool Assign(string volumeId, string mountPoint)
         {
-            if (GetVolumeNameFromMountPoint(mountPoint) != null)
+            if (HostMachine.Read().MountPoints.Exists(m => HostMachine.SameFolder(m.Folder, mountPoint))
+                || (Directory.Exists(mountPoint) && Directory.GetFileSystemEntries(mountPoint).Length > 0))
             {
                 return false;
             }
