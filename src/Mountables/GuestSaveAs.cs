@@ -212,10 +212,10 @@ namespace MountToolLib.Mountables {
                     Path child = null;
                     while (items.Count > 0) {
                         child = items.Dequeue();
-                        vhdMountable.Reconnect(parent.LogicalPath, child.LogicalPath);
+                        vhdMountable.Reconnect(child.LogicalPath, parent.LogicalPath);
                         parent = child;
                     }
-                    vhdMountable.Merge(parentPath.LogicalPath, childPath.LogicalPath);
+                    vhdMountable.Merge(childPath.LogicalPath, parentPath.LogicalPath);
                 }
             }
             finally {

@@ -42,6 +42,30 @@ namespace MountToolLib.Tests
             return Create(path, new[] { label }, files);
         }
 
+        /// <summary>A dynamic image with one FAT volume holding a copy of a folder's tree.</summary>
+        public static string CreateFrom(string path, string label, string folder)
+        {
+            Create(path, label);
+            using (DiscUtils.Vhd.Disk disk = new DiscUtils.Vhd.Disk(path, FileAccess.ReadWrite))
+            using (FatFileSystem fat = new FatFileSystem(disk.Partitions[0].Open()))
+            {
+                foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+                {
+                    string name = file.Substring(folder.Length + 1).Replace('/', '\\');
+                    if (name.Contains("\\"))
+                    {
+                        fat.CreateDirectory(name.Substring(0, name.LastIndexOf('\\')));
+                    }
+                    using (Stream target = fat.OpenFile(name, FileMode.Create, FileAccess.ReadWrite))
+                    using (FileStream source = File.OpenRead(file))
+                    {
+                        source.CopyTo(target);
+                    }
+                }
+            }
+            return path;
+        }
+
         /// <summary>Writes a file into the first volume of an image (through its parents).</summary>
         public static void WriteFile(string image, string name, string text)
         {

@@ -73,14 +73,31 @@ namespace MountToolLib.Tests
             return backup;
         }
 
-        /// <summary>Adds the Hyper-V writer's metadata naming one guest whose disk is hostFolder\diskName.</summary>
-        public static void WriteHyperVWriter(string backup, string guestId, string guestName, string hostFolder, string diskName)
+        /// <summary>Adds the Hyper-V writer's metadata naming one guest and its files, given as
+        /// pairs of host folder and file name.</summary>
+        public static void WriteHyperVWriter(string backup, string guestId, string guestName, params string[] files)
         {
+            string lists = "";
+            for (int i = 0; i < files.Length; i += 2)
+            {
+                lists += "<FILE_LIST path=\"" + files[i] + "\" filespec=\"" + files[i + 1] + "\"/>";
+            }
             File.WriteAllText(Path.Combine(backup, "w_66841cd4-6ded-4f4b-8f17-fd23f8ddc3de.xml"),
                 "<WRITER_METADATA><IDENTIFICATION writerId=\"66841cd4-6ded-4f4b-8f17-fd23f8ddc3de\" instanceId=\"i\" friendlyName=\"Hyper-V\"/>" +
                 "<RESTORE_METHOD method=\"RESTORE_IF_CAN_REPLACE\"/>" +
-                "<FILE_GROUP componentName=\"" + guestId + "\" caption=\"Online\\" + guestName + "\" logicalPath=\"\">" +
-                "<FILE_LIST path=\"" + hostFolder + "\" filespec=\"" + diskName + "\"/></FILE_GROUP></WRITER_METADATA>");
+                "<FILE_GROUP componentName=\"" + guestId + "\" caption=\"Online\\" + guestName + "\" logicalPath=\"\">" + lists + "</FILE_GROUP></WRITER_METADATA>");
+        }
+
+        /// <summary>A guest's configuration (or checkpoint) XML with one IDE disk at diskPath.</summary>
+        public static void WriteGuestConfiguration(string file, string id, string name, string parentId, string diskPath)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file,
+                "<configuration><properties><global_id>" + id + "</global_id><name>" + name + "</name>" +
+                "<parent_instance_id>" + parentId + "</parent_instance_id><last_state_change_time>1000</last_state_change_time></properties>" +
+                "<logical_id>" + id + "</logical_id>" +
+                "<_83f8638b-8dca-4152-9eda-2ca8b33039b4_><controller0><drive0><pathname>" + diskPath + "</pathname><type>VHD</type></drive0></controller0></_83f8638b-8dca-4152-9eda-2ca8b33039b4_>" +
+                "</configuration>");
         }
     }
 }
