@@ -74,14 +74,14 @@ namespace MountToolLib.Traverser
 
         /// <summary>
         /// Disposes the children first, which unmounts their volumes, and only then removes the
-        /// guest folder. Folder removal errors are ignored.
+        /// temporary folder that holds the guest folder. Folder removal errors are ignored.
         /// </summary>
         public void Dispose()
         {
             traversers.DisposeAll();
             try
             {
-                DirectoryRemover.RemoveDirectory(guestMountPath);
+                DirectoryRemover.RemoveDirectory(guestMountPath.Parent);
             }
             catch
             {

@@ -1,7 +1,11 @@
 // Stand-in for the maker's file catalogue (WelmeVio.FileCatalogue and the parts it uses), which a
-// backup engine hosts.
+// backup engine hosts: the catalogue is a folder, and the Hyper-V part of its VSS summary is
+// VssSummary.xml in it.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Linq;
+using Path = WelmeVio.Traverser.Path;
 using WelmeVio.Traverser;
 using WelmeVio.VSSInterop;
 using WelmeVio.VSSInterop.WriterMetadata;
@@ -49,31 +53,76 @@ namespace WelmeVio.FileCatalogue
         }
     }
 
+    /// <summary>Adds what the VSS writers report to a file catalogue.</summary>
     public class VssCatalogueHelper
     {
+        private static readonly Guid HyperVWriter = WelmeVio.Replicator.VssFactory.VssApplicationSupport.WriterGuids.HyperV;
+        private WriterMetadataCollection hyperVMetadata;
+
+        /// <summary>The configuration XMLs of the Hyper-V guests the writers report.</summary>
         public List<Path> GetAllKnownHyperVGuestXMLFiles(WriterMetadataCollection writerMetadataCollection, IVssSelections vssSelections, object filter)
         {
-            throw new NotImplementedException("The file catalogue comes with the engine-hosted parts");
+            hyperVMetadata = writerMetadataCollection;
+            List<Path> files = new List<Path>();
+            foreach (WriterComponentMetadata component in writerMetadataCollection.Components)
+            {
+                foreach (WriterFileMetadata file in component.Files)
+                {
+                    if (component.WriterId == HyperVWriter && file.FileSpec.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
+                    {
+                        files.Add(Path.FromString(file.Path) / file.FileSpec);
+                    }
+                }
+            }
+            return files;
         }
 
+        /// <summary>Writes VssSummary.xml into the catalogue folder: each Hyper-V guest found by
+        /// GetAllKnownHyperVGuestXMLFiles, with the disk chains the collector detects.</summary>
         public void CreateVssSummary(string cataloguePath, string username, string password, string domain, IEnumerable<string> directoryServers, object exchangeSelections, IHyperVGuestInfoCollector collector)
         {
-            throw new NotImplementedException("The file catalogue comes with the engine-hosted parts");
+            XElement summary = new XElement("VssSummary");
+            foreach (WriterComponentMetadata component in hyperVMetadata == null ? new WriterComponentMetadata[0] : hyperVMetadata.Components)
+            {
+                if (component.WriterId == HyperVWriter)
+                {
+                    XElement guest = new XElement("Guest", new XAttribute("id", component.ComponentName), new XAttribute("name", component.Caption.Substring(component.Caption.LastIndexOf('\\') + 1)));
+                    foreach (List<string> chain in collector.DetectVirtualDisksWhichAreUsed(component.ComponentName, hyperVMetadata.Document(HyperVWriter)))
+                    {
+                        guest.Add(new XElement("Chain", chain.ConvertAll(disk => new XElement("Disk", new XAttribute("path", disk)))));
+                    }
+                    summary.Add(guest);
+                }
+            }
+            Directory.CreateDirectory(cataloguePath);
+            summary.Save(System.IO.Path.Combine(cataloguePath, "VssSummary.xml"));
         }
     }
 }
 
 namespace WelmeVio.Replicator.FileCache
 {
+    /// <summary>Keeps copies of files while it lives, in a folder of the stand-in host's temp/.</summary>
     public class FileCache : IDisposable
     {
+        private readonly string folder = System.IO.Path.Combine(HostMachine.Folder("temp"), "filecache-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>Copies each file, read where pathTranslator says it is now (in a shadow copy).</summary>
         public void AddFiles(IEnumerable<Path> files, Func<Path, Path> pathTranslator)
         {
-            throw new NotImplementedException("The file catalogue comes with the engine-hosted parts");
+            Directory.CreateDirectory(folder);
+            foreach (Path file in files)
+            {
+                File.Copy(HostMachine.Resolve(pathTranslator(file).LogicalPath), System.IO.Path.Combine(folder, file.FileName.Name), true);
+            }
         }
 
         public void Dispose()
         {
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

@@ -2,6 +2,8 @@
 // in the folder named by MOUNTTOOL_HOST so that every process sees what the last one left.
 //   drives/<X>/          drive X: (a file drives/<X>.removable marks it removable)
 //   snapshots/<guid>/    one shadow copy: its files and snapshot.xml
+//   writers/*.xml        the metadata each VSS writer reports (WRITER_METADATA, as a backup keeps it)
+//   network/<X>          drive X: mapped to the network share the file names
 //   state.xml            attached disks, their volumes, mount points, automount, exposures, counts
 //   settings/ temp/ logs/
 using System;
@@ -38,6 +40,30 @@ namespace WelmeVio
         internal static string DriveFolder(char letter)
         {
             return Path.Combine(Path.Combine(Root, "drives"), char.ToUpperInvariant(letter).ToString());
+        }
+
+        /// <summary>"X:\rest" as the path of drive X:'s folder; other paths as they are.</summary>
+        internal static string ToHostPath(string path)
+        {
+            if (path != null && path.Length >= 2 && path[1] == ':' && char.IsLetter(path[0]))
+            {
+                return DriveFolder(path[0]) + "/" + path.Substring(2).TrimStart('\\', '/');
+            }
+            return path;
+        }
+
+        /// <summary>A path in a drive's folder as "X:\rest", the form Windows gives it; other
+        /// paths as they are.</summary>
+        internal static string ToDrivePath(string path)
+        {
+            string drives = Canonical(Path.Combine(Root, "drives"));
+            string canonical = Canonical(path);
+            if (canonical != null && canonical.StartsWith(drives + "/") && canonical.Length > drives.Length + 1)
+            {
+                string rest = canonical.Substring(drives.Length + 1);
+                return char.ToUpperInvariant(rest[0]) + @":\" + (rest.Length > 2 ? rest.Substring(2).Replace('/', '\\') : "");
+            }
+            return path;
         }
 
         /// <summary>The stable volume name of drive X:.</summary>

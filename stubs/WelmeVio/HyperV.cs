@@ -1,6 +1,7 @@
 // Stand-in for the maker's WelmeVio.HyperV and WelmeVio.WMI (Hyper-V's WMI classes reached through
 // a dynamic WMI object); the disk images are read from the files themselves.
 using System;
+using System.ComponentModel;
 
 namespace WelmeVio.WMI
 {
@@ -16,11 +17,27 @@ namespace WelmeVio.WMI
 
 namespace WelmeVio.HyperV
 {
+    /// <summary>Hyper-V's image management service; a path "X:\..." is one of drive X:'s folder.</summary>
     public class Msvm_ImageManagementService
     {
+        /// <summary>The image's settings; ParentPath is empty for an image with no parent.</summary>
         public Msvm_VirtualHardDiskSettingData GetVirtualHardDiskSettingData(string path)
         {
-            throw new NotImplementedException("Msvm_ImageManagementService comes with the engine-hosted parts");
+            string parent;
+            try
+            {
+                bool exists;
+                parent = HostMachine.ToDrivePath(HostVhd.ParentOf(HostMachine.ToHostPath(path), out exists));
+            }
+            catch (Win32Exception e)
+            {
+                if (e.NativeErrorCode != HostVhd.ErrorInvalidParameter)
+                {
+                    throw;
+                }
+                parent = "";
+            }
+            return new Msvm_VirtualHardDiskSettingData { ParentPath = parent };
         }
     }
 

@@ -73,9 +73,10 @@ namespace WelmeVio.Replicator
 
         public static class VssApplicationSupport
         {
+            /// <summary>What the writers report now: writers/*.xml in the stand-in host.</summary>
             public static WriterMetadataCollection MetadataCollection
             {
-                get { throw new NotImplementedException("Writer metadata comes with the engine-hosted parts"); }
+                get { return WriterMetadataCollection.Load(System.IO.Path.Combine(HostMachine.Root, "writers")); }
             }
 
             public static class WriterGuids

@@ -68,19 +68,53 @@ namespace WelmeVio.VSSInterop
 
 namespace WelmeVio.VSSInterop.WriterMetadata
 {
+    using System.IO;
+    using System.Xml;
+
     /// <summary>The metadata that the VSS writers of the machine report.</summary>
     public class WriterMetadataCollection
     {
         private readonly List<WriterComponentMetadata> components = new List<WriterComponentMetadata>();
+        private readonly Dictionary<Guid, string> documents = new Dictionary<Guid, string>();
 
         public IEnumerable<WriterComponentMetadata> Components
         {
             get { return components; }
         }
 
-        internal void Add(WriterComponentMetadata component)
+        /// <summary>The writer's metadata document, or null.</summary>
+        internal string Document(Guid writerId)
         {
-            components.Add(component);
+            string document;
+            return documents.TryGetValue(writerId, out document) ? document : null;
+        }
+
+        /// <summary>Reads every writer's WRITER_METADATA document in folder; a drive path
+        /// "X:\..." in it is read as the path in drive X:'s folder of the stand-in host.</summary>
+        internal static WriterMetadataCollection Load(string folder)
+        {
+            WriterMetadataCollection collection = new WriterMetadataCollection();
+            foreach (string file in Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xml") : new string[0])
+            {
+                XmlDocument document = new XmlDocument();
+                document.Load(file);
+                Guid writerId = new Guid(((XmlElement)document.GetElementsByTagName("IDENTIFICATION")[0]).GetAttribute("writerId"));
+                collection.documents[writerId] = document.OuterXml;
+                foreach (XmlElement group in document.GetElementsByTagName("FILE_GROUP"))
+                {
+                    WriterComponentMetadata component = new WriterComponentMetadata(writerId, group.GetAttribute("componentName"), group.GetAttribute("caption"));
+                    foreach (XmlNode list in group.ChildNodes)
+                    {
+                        XmlElement element = list as XmlElement;
+                        if (element != null)
+                        {
+                            component.Add(new WriterFileMetadata(HostMachine.ToHostPath(element.GetAttribute("path")), element.GetAttribute("filespec")));
+                        }
+                    }
+                    collection.components.Add(component);
+                }
+            }
+            return collection;
         }
     }
 
@@ -88,14 +122,16 @@ namespace WelmeVio.VSSInterop.WriterMetadata
     {
         private readonly List<WriterFileMetadata> files = new List<WriterFileMetadata>();
 
-        internal WriterComponentMetadata(Guid writerId, string componentName)
+        internal WriterComponentMetadata(Guid writerId, string componentName, string caption)
         {
             WriterId = writerId;
             ComponentName = componentName;
+            Caption = caption;
         }
 
         public Guid WriterId { get; private set; }
         public string ComponentName { get; private set; }
+        internal string Caption { get; private set; }
 
         public IEnumerable<WriterFileMetadata> Files
         {
