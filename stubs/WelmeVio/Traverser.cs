@@ -376,20 +376,27 @@ namespace WelmeVio.Traverser
         }
     }
 
-    /// <summary>Files must match the wildcard (case ignored); folders are passed so the search
-    /// goes on below them.</summary>
+    /// <summary>Files (or, by applicability, folders) must match the wildcard by name; the
+    /// others are passed, so the search goes on below folders.</summary>
     public class FilePathFilterWildcard : Filter
     {
         private readonly Regex pattern;
+        private readonly Applicability applicability;
 
         public FilePathFilterWildcard(string wildcard)
+            : this(wildcard, true, Applicability.Files)
         {
-            pattern = new Regex("^" + Regex.Escape(wildcard).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
+        }
+
+        internal FilePathFilterWildcard(string wildcard, bool ignoreCase, Applicability applicability)
+        {
+            pattern = new Regex("^" + Regex.Escape(wildcard).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
+            this.applicability = applicability;
         }
 
         public override bool Accepts(Traverser node, int depth)
         {
-            return !node.FileExists() || pattern.IsMatch(node.GetName().Name);
+            return node.FileExists() != (applicability == Applicability.Files) || pattern.IsMatch(node.GetName().Name);
         }
     }
 
@@ -408,54 +415,24 @@ namespace WelmeVio.Traverser
         Directories
     }
 
-    /// <summary>Selects by name the files or folders that the applicability names; the pattern
-    /// may hold several wildcards joined by the separator.</summary>
+    /// <summary>Selects by name the files or folders that the applicability names; a name is
+    /// one path component, so the separator never occurs in it.</summary>
     public class WildcardSelection
     {
-        private readonly string[] wildcards;
+        private readonly string wildcard;
         private readonly bool ignoreCase;
         private readonly Applicability applicability;
 
         public WildcardSelection(string wildcard, string separator, bool ignoreCase, Applicability applicability)
         {
-            wildcards = wildcard.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries);
+            this.wildcard = wildcard;
             this.ignoreCase = ignoreCase;
             this.applicability = applicability;
         }
 
         public Filter Filter
         {
-            get { return new SelectionFilter(this); }
-        }
-
-        private bool Matches(string name)
-        {
-            foreach (string wildcard in wildcards)
-            {
-                string regex = "^" + Regex.Escape(wildcard).Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
-                if (Regex.IsMatch(name, regex, ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        private class SelectionFilter : Filter
-        {
-            private readonly WildcardSelection selection;
-
-            public SelectionFilter(WildcardSelection selection)
-            {
-                this.selection = selection;
-            }
-
-            public override bool Accepts(Traverser node, int depth)
-            {
-                bool isFile = node.FileExists();
-                bool applies = selection.applicability == Applicability.Files ? isFile : !isFile;
-                return !applies || selection.Matches(node.GetName().Name);
-            }
+            get { return new FilePathFilterWildcard(wildcard, ignoreCase, applicability); }
         }
     }
 
