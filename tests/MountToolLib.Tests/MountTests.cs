@@ -208,6 +208,13 @@ namespace MountToolLib.Tests
 
             MountToolConfiguration.Instance.Unmount(again, false);
             Assert.False(Directory.Exists(new DriveLetter('W').Path));
+
+            IMountableDrive forgotten = MountSingle('W');
+            MountToolConfiguration.ResetInstance();
+            Assert.Empty(MountToolConfiguration.Instance.CurrentMountList);
+            Assert.Empty(new MountToolUIServiceUsingSystemBackupInformation().CurrentMountList);
+            MountToolConfiguration.SwitchInstance(null);
+            forgotten.Unmount(true);
         }
 
         [Fact]
