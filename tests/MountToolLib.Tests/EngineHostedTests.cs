@@ -25,11 +25,6 @@ namespace MountToolLib.Tests
         private const string Checkpoint = "DDDDDDDD-0000-0000-0000-00000000000D";
         private readonly string folder = TestHost.NewFolder();
 
-        private static int Attached()
-        {
-            return new VDS().QueryVDisks().Count;
-        }
-
         private static string[] Names(IEnumerable<Path> files)
         {
             return files.Select(f => f.FileName.Name).OrderBy(n => n).ToArray();
@@ -42,7 +37,7 @@ namespace MountToolLib.Tests
             Guid id = Guid.NewGuid();
             string snapshot = TestHost.Snapshot(id, 'F', "PC9", DateTime.UtcNow);
             File.Copy(image, System.IO.Path.Combine(snapshot, "walk.vhd"));
-            int attached = Attached();
+            int attached = TestHost.AttachedImages().Length;
 
             using (VhdTraverser plain = new VhdTraverser(Path.FromString(image), Maybe<Guid>.Nothing, true))
             {
@@ -53,7 +48,7 @@ namespace MountToolLib.Tests
                 Assert.Equal(new[] { "a.txt", "b.txt" }, Names(inShadowCopy.GetAllFiles()));
             }
 
-            Assert.Equal(attached, Attached());
+            Assert.Equal(attached, TestHost.AttachedImages().Length);
             Assert.Null(VssFactory.CreateForQuery().GetSnapshotProperties(id).ExposedName);
         }
 
@@ -62,7 +57,7 @@ namespace MountToolLib.Tests
         {
             string first = DiskImages.Create(System.IO.Path.Combine(folder, "system.vhd"), "SYSTEM", "one.txt", "1");
             string second = DiskImages.Create(System.IO.Path.Combine(folder, "data_" + Guid.NewGuid() + ".vhd"), new[] { "DATA", "MORE" }, "two.txt", "2");
-            int attached = Attached();
+            int attached = TestHost.AttachedImages().Length;
             List<string> seen = new List<string>();
             string guestFolder;
 
@@ -81,7 +76,7 @@ namespace MountToolLib.Tests
 
             Assert.Equal(new[] { "/VM2/data/Volume1", "/VM2/data/Volume1/two.txt", "/VM2/data/Volume2", "/VM2/system/Volume1", "/VM2/system/Volume1/one.txt" },
                 seen.Select(s => s.Substring(s.IndexOf("/VM2/"))).OrderBy(s => s).ToArray());
-            Assert.Equal(attached, Attached());
+            Assert.Equal(attached, TestHost.AttachedImages().Length);
             Assert.False(Directory.Exists(guestFolder));
             Assert.False(Directory.Exists(System.IO.Path.GetDirectoryName(guestFolder)));
         }

@@ -57,25 +57,19 @@ namespace MountToolLib.Tests
             return host.AvailableGuests.Single().AvailableDrives.Single();
         }
 
-        private static string Read(DriveLetter letter, string file)
-        {
-            string path = Path.Combine(letter.Path, file);
-            return File.Exists(path) ? File.ReadAllText(path) : null;
-        }
-
         [Fact]
         public void MountsAGuestsDriveFromAHostBackup()
         {
-            int attached = new Providers.Mountable.VHDMountable.VDS().QueryVDisks().Count;
+            int attached = TestHost.AttachedImages().Length;
             IMountableDrive drive = GuestDrive(false);
             drive.MountedDriveLetter = new DriveLetter('I');
 
             UI.Mount(drive, false, false);
 
-            Assert.Equal("inside the guest", Read(drive.MountedDriveLetter, "guest.txt"));
+            Assert.Equal("inside the guest", TestHost.Read(drive.MountedDriveLetter, "guest.txt"));
             UI.Unmount(drive, false);
             Assert.False(Directory.Exists(new DriveLetter('I').Path));
-            Assert.Equal(attached, new Providers.Mountable.VHDMountable.VDS().QueryVDisks().Count);
+            Assert.Equal(attached, TestHost.AttachedImages().Length);
         }
 
         [Fact]
@@ -86,8 +80,8 @@ namespace MountToolLib.Tests
 
             UI.Mount(drive, false, false);
 
-            Assert.Equal("inside the guest", Read(drive.MountedDriveLetter, "guest.txt"));
-            Assert.Equal("written after the checkpoint", Read(drive.MountedDriveLetter, "after.txt"));
+            Assert.Equal("inside the guest", TestHost.Read(drive.MountedDriveLetter, "guest.txt"));
+            Assert.Equal("written after the checkpoint", TestHost.Read(drive.MountedDriveLetter, "after.txt"));
             UI.Unmount(drive, false);
             Assert.False(Directory.Exists(new DriveLetter('I').Path));
         }

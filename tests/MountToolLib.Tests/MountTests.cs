@@ -22,17 +22,6 @@ namespace MountToolLib.Tests
             get { return MountToolConfiguration.UIInstance; }
         }
 
-        private static string[] AttachedImages()
-        {
-            return new VDS().QueryVDisks().Select(d => d.VhdPath).ToArray();
-        }
-
-        private static string Read(DriveLetter letter, string file)
-        {
-            string path = Path.Combine(letter.Path, file);
-            return File.Exists(path) ? File.ReadAllText(path) : null;
-        }
-
         private static IMountableDrive FirstDrive(string backupRoot)
         {
             int notChecked;
@@ -52,13 +41,13 @@ namespace MountToolLib.Tests
         [Fact]
         public void MountsASingleVhdToADriveLetterAndUnmountsItAgain()
         {
-            string[] attachedBefore = AttachedImages();
+            string[] attachedBefore = TestHost.AttachedImages();
             IMountableDrive drive = MountSingle('M');
 
-            Assert.Equal("hello", Read(drive.MountedDriveLetter, "hello.txt"));
+            Assert.Equal("hello", TestHost.Read(drive.MountedDriveLetter, "hello.txt"));
             Assert.True(drive.IsMounted);
             Assert.Contains(drive, UI.CurrentMountList);
-            string differencing = AttachedImages().Except(attachedBefore).Single();
+            string differencing = TestHost.AttachedImages().Except(attachedBefore).Single();
             Assert.Contains("_difference", differencing);
 
             UI.Unmount(drive, false);
@@ -67,7 +56,7 @@ namespace MountToolLib.Tests
             Assert.DoesNotContain(drive, UI.CurrentMountList);
             Assert.False(Directory.Exists(new DriveLetter('M').Path));
             Assert.Contains(new DriveLetter('M'), UI.GetAvailableDriveLetters());
-            Assert.Equal(attachedBefore, AttachedImages());
+            Assert.Equal(attachedBefore, TestHost.AttachedImages());
             Assert.False(File.Exists(differencing));
         }
 
@@ -84,7 +73,7 @@ namespace MountToolLib.Tests
 
             UI.Mount(drive, false, false);
 
-            Assert.Equal("backed up", Read(drive.MountedDriveLetter, "boot.ini"));
+            Assert.Equal("backed up", TestHost.Read(drive.MountedDriveLetter, "boot.ini"));
             UI.Unmount(drive, false);
             Assert.Equal(original, File.ReadAllBytes(image));
         }
@@ -105,7 +94,7 @@ namespace MountToolLib.Tests
 
             UI.Mount(drive, false, false);
 
-            Assert.Equal("from the shadow copy", Read(drive.MountedDriveLetter, "snap.txt"));
+            Assert.Equal("from the shadow copy", TestHost.Read(drive.MountedDriveLetter, "snap.txt"));
             string exposedAt = VssFactory.CreateForQuery().GetSnapshotProperties(id).ExposedName;
             Assert.True(File.Exists(Path.Combine(exposedAt, "WindowsImageBackup", "PC1", "Backup 2024-01-01 000000", volume + ".vhd")));
             Assert.Equal(new[] { id }, counts.GetKeys().Where(k => k == id));
@@ -189,7 +178,7 @@ namespace MountToolLib.Tests
         {
             IMountableDrive kept = MountSingle('W', "kept.txt", "kept");
             IMountableDrive lost = MountSingle('X', "lost.txt", "lost");
-            string lostImage = AttachedImages().Last();
+            string lostImage = TestHost.AttachedImages().Last();
             MountToolConfiguration.CreateVHDMountable(Guid.NewGuid()).UnmountSpecificVHD(lostImage, true);
 
             MountToolConfiguration.SwitchInstance(null);
@@ -231,23 +220,23 @@ namespace MountToolLib.Tests
             drive.ActionOnMountStatusMismatch = ActionOnMountStatusMismatch.None;
             drive.EnsureStatusReflectsReality();
             Assert.True(drive.IsMounted);
-            Assert.Null(Read(drive.MountedDriveLetter, "hello.txt"));
+            Assert.Null(TestHost.Read(drive.MountedDriveLetter, "hello.txt"));
 
             drive.ActionOnMountStatusMismatch = ActionOnMountStatusMismatch.Mount;
             drive.EnsureStatusReflectsReality();
             Assert.True(drive.IsMounted);
-            Assert.Equal("hello", Read(drive.MountedDriveLetter, "hello.txt"));
+            Assert.Equal("hello", TestHost.Read(drive.MountedDriveLetter, "hello.txt"));
             UI.Unmount(drive, true);
             UI.EnsureStatusReflectsReality();
             Assert.False(Directory.Exists(new DriveLetter('Y').Path));
 
             drive = MountSingle('L');
-            string[] attached = AttachedImages();
+            string[] attached = TestHost.AttachedImages();
             Assert.True(lose(drive));
             Assert.Equal(ActionOnMountStatusMismatch.Unmount, drive.ActionOnMountStatusMismatch);
             drive.EnsureStatusReflectsReality();
             Assert.False(drive.IsMounted);
-            Assert.Equal(attached.Length - 1, AttachedImages().Length);
+            Assert.Equal(attached.Length - 1, TestHost.AttachedImages().Length);
             UI.EnsureStatusReflectsReality();
             Assert.DoesNotContain(drive, UI.CurrentMountList);
         }
@@ -258,7 +247,7 @@ namespace MountToolLib.Tests
             string image = DiskImages.Create(Path.Combine(folder, "shared.vhd"), "SHARED");
             IVHDMountableCreator first = MountToolConfiguration.CreateVHDMountable(Guid.NewGuid());
             IVHDMountableCreator second = MountToolConfiguration.CreateVHDMountable(Guid.NewGuid());
-            int attached = AttachedImages().Length;
+            int attached = TestHost.AttachedImages().Length;
             foreach (IVHDMountableCreator client in new[] { first, second })
             {
                 client.SourcePath = image;
@@ -266,13 +255,13 @@ namespace MountToolLib.Tests
                 client.Mount(false, false);
             }
 
-            Assert.Equal(attached + 1, AttachedImages().Length);
+            Assert.Equal(attached + 1, TestHost.AttachedImages().Length);
             Assert.Equal(first.DriveDeviceID, second.DriveDeviceID);
             first.Unmount(false);
             Assert.True(second.IsMounted);
-            Assert.Equal(attached + 1, AttachedImages().Length);
+            Assert.Equal(attached + 1, TestHost.AttachedImages().Length);
             second.Unmount(false);
-            Assert.Equal(attached, AttachedImages().Length);
+            Assert.Equal(attached, TestHost.AttachedImages().Length);
         }
 
         [Fact]
@@ -285,7 +274,7 @@ namespace MountToolLib.Tests
             AlreadyMountedException refused = Assert.Throws<AlreadyMountedException>(() => UI.Mount(other, false, false));
 
             Assert.Equal(drive.MountedDriveLetter.Path, refused.ExistingMountable.ExposedPath);
-            Assert.Equal("hello", Read(drive.MountedDriveLetter, "hello.txt"));
+            Assert.Equal("hello", TestHost.Read(drive.MountedDriveLetter, "hello.txt"));
             UI.Unmount(drive, false);
         }
 
@@ -301,7 +290,7 @@ namespace MountToolLib.Tests
                 drive.MountedDriveLetter = new DriveLetter('A');
                 embedded.Mount(drive, false, false);
                 string differencing = embedded.GetDifferencingDisks().Single();
-                Assert.Equal("embedded", Read(drive.MountedDriveLetter, "e.txt"));
+                Assert.Equal("embedded", TestHost.Read(drive.MountedDriveLetter, "e.txt"));
 
                 embedded.KeepDifferencing = true;
                 embedded.Unmount(drive, false);

@@ -33,6 +33,19 @@ namespace MountToolLib.Tests
             get { return Path.Combine(Root, "host"); }
         }
 
+        /// <summary>The images attached as disks of the stand-in host, as VDS sees them.</summary>
+        public static string[] AttachedImages()
+        {
+            return new MountToolLib.Providers.Mountable.VHDMountable.VDS().QueryVDisks().ConvertAll(d => d.VhdPath).ToArray();
+        }
+
+        /// <summary>The text of a file at a drive letter, or null.</summary>
+        public static string Read(WelmeVio.IO.DriveLetter letter, string file)
+        {
+            string path = Path.Combine(letter.Path, file);
+            return File.Exists(path) ? File.ReadAllText(path) : null;
+        }
+
         /// <summary>Creates drive X: of the stand-in host; returns its folder.</summary>
         public static string Drive(char letter, bool removable = false)
         {
