@@ -87,6 +87,22 @@ namespace WelmeVio
             return disk;
         }
 
+        /// <summary>The volume with that name on an attached disk, or null.</summary>
+        internal static HostVolume FindVolume(HostState state, string volumeName, out HostDisk disk)
+        {
+            foreach (HostDisk d in state.Disks)
+            {
+                HostVolume volume = d.Partitions.Find(v => !v.Dynamic && string.Equals(v.Name, volumeName, StringComparison.OrdinalIgnoreCase));
+                if (volume != null)
+                {
+                    disk = d;
+                    return volume;
+                }
+            }
+            disk = null;
+            return null;
+        }
+
         /// <summary>The number in \\.\PhysicalDriveN or \\?\PhysicalDriveN.</summary>
         internal static int NumberOf(string deviceName)
         {
@@ -97,13 +113,8 @@ namespace WelmeVio
         /// <summary>Shows the volume's files at folder; false when no attached disk has the volume.</summary>
         internal static bool Show(string volumeName, string folder)
         {
-            HostDisk disk = null;
-            HostVolume volume = null;
-            foreach (HostDisk d in HostMachine.Read().Disks)
-            {
-                volume = volume ?? d.Partitions.Find(v => !v.Dynamic && string.Equals(v.Name, volumeName, StringComparison.OrdinalIgnoreCase));
-                disk = volume != null && disk == null ? d : disk;
-            }
+            HostDisk disk;
+            HostVolume volume = FindVolume(HostMachine.Read(), volumeName, out disk);
             if (volume == null || HostMachine.Canonical(folder) == null)
             {
                 return false;

@@ -71,15 +71,9 @@ namespace WelmeVio.IO
             {
                 throw new IOException("No volume at " + path);
             }
-            foreach (HostDisk disk in HostMachine.Read().Disks)
-            {
-                HostVolume volume = disk.Partitions.Find(v => v.Name == volumeName);
-                if (volume != null)
-                {
-                    return volume.Label;
-                }
-            }
-            return "";
+            HostDisk disk;
+            HostVolume volume = HostDisks.FindVolume(HostMachine.Read(), volumeName, out disk);
+            return volume == null ? "" : volume.Label;
         }
 
         /// <summary>"X:\" for each drive letter of the volume, then its other mount folders.</summary>
