@@ -40,7 +40,7 @@ namespace MountToolExample
                 {
                     foreach (IMountableDrive drive in MountToolConfiguration.Instance.CurrentMountList)
                     {
-                        Console.WriteLine("{0} {1}  [{2}]", drive.MountedDriveLetter, drive.OriginalSourceString, drive.SourcePath);
+                        Console.WriteLine("{0} {1}", drive.MountedDriveLetter, drive.OriginalSourceString);
                     }
                     return 0;
                 }
@@ -82,7 +82,7 @@ namespace MountToolExample
             Console.WriteLine("{0}{1} ({2:yyyy-MM-dd HH:mm})", indent, machine, machine.DateTime);
             foreach (IMountableDrive drive in machine.AvailableDrives)
             {
-                Console.WriteLine("{0}  {1}. drive {2}  [{3}]", indent, ++number, drive.OriginalSourceString, drive.SourcePath);
+                Console.WriteLine("{0}  {1}. drive {2}", indent, ++number, drive.OriginalSourceString);
             }
             foreach (IBackupInformation guest in machine.AvailableGuests)
             {

@@ -74,6 +74,10 @@ namespace WelmeVio.Settings
 
         public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
         {
+            if (saving != null && saving != this)
+            {
+                SaveSettings();
+            }
             BeforeSerialization();
             foreach (FieldInfo field in SettingFields(GetType(), false))
             {
@@ -87,16 +91,32 @@ namespace WelmeVio.Settings
         /// <summary>Runs once the whole graph is loaded.</summary>
         public virtual void OnDeserialization(object sender) { }
 
+        /// <summary>The object whose file is being written; an object saved inside it runs SaveSettings and writes no file.</summary>
+        [ThreadStatic]
+        private static SettingsBase saving;
+
         protected virtual void SaveSettings()
         {
-            string file = SettingsFile;
-            string temp = file + ".tmp";
-            using (FileStream stream = File.Create(temp))
+            if (saving != null)
             {
-                new BinaryFormatter().Serialize(stream, this);
+                return;
             }
-            File.Copy(temp, file, true);
-            File.Delete(temp);
+            saving = this;
+            try
+            {
+                string file = SettingsFile;
+                string temp = file + ".tmp";
+                using (FileStream stream = File.Create(temp))
+                {
+                    new BinaryFormatter().Serialize(stream, this);
+                }
+                File.Copy(temp, file, true);
+                File.Delete(temp);
+            }
+            finally
+            {
+                saving = null;
+            }
         }
 
         protected void LoadSettings()

@@ -65,9 +65,12 @@ namespace MountToolLib.Tests
             drive.MountedDriveLetter = new DriveLetter('I');
 
             UI.Mount(drive, false, false);
+            MountToolConfiguration.SwitchInstance(null);
+            IMountableDrive again = MountToolConfiguration.Instance.CurrentMountList.Single(d => d.TaskId == drive.TaskId);
 
-            Assert.Equal("inside the guest", TestHost.Read(drive.MountedDriveLetter, "guest.txt"));
-            UI.Unmount(drive, false);
+            Assert.True(again.IsMounted);
+            Assert.Equal("inside the guest", TestHost.Read(again.MountedDriveLetter, "guest.txt"));
+            UI.Unmount(again, false);
             Assert.False(Directory.Exists(new DriveLetter('I').Path));
             Assert.Equal(attached, TestHost.AttachedImages().Length);
         }

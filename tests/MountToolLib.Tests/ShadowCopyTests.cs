@@ -37,9 +37,10 @@ namespace MountToolLib.Tests
         }
 
         [Fact]
-        public void WithoutAShadowCopyTheDrivesOwnFolderIsSearched()
+        public void WithoutAShadowCopyHoldingABackupTheDrivesOwnFolderIsSearched()
         {
             TestHost.WriteBackup(TestHost.Drive('G'), "PC2", Guid.NewGuid());
+            TestHost.Snapshot(Guid.NewGuid(), 'G', "HV9", Taken);
             IMountToolUIService ui = MountToolConfiguration.UIInstance;
             ui.GetLocalDrivesWithSnapshots(false);
 
@@ -54,6 +55,7 @@ namespace MountToolLib.Tests
         public void ListsDrivesWithShadowCopiesAndRemovableDrivesHoldingBackups()
         {
             TestHost.Snapshot(Guid.NewGuid(), 'H', "PC3", Taken);
+            TestHost.WriteBackup(TestHost.Snapshot(Guid.NewGuid(), 'T', "PC3", Taken), "PC3", Guid.NewGuid());
             Directory.CreateDirectory(Path.Combine(TestHost.Drive('R', true), "WindowsImageBackup"));
             TestHost.Drive('S', true);
             IMountToolUIService ui = MountToolConfiguration.UIInstance;
@@ -61,7 +63,8 @@ namespace MountToolLib.Tests
             List<DriveLetter> fixedOnly = ui.GetLocalDrivesWithSnapshots(false);
             List<DriveLetter> withRemovable = ui.GetLocalDrivesWithSnapshots(true);
 
-            Assert.Contains(new DriveLetter('H'), fixedOnly);
+            Assert.DoesNotContain(new DriveLetter('H'), fixedOnly);
+            Assert.Contains(new DriveLetter('T'), fixedOnly);
             Assert.DoesNotContain(new DriveLetter('R'), fixedOnly);
             Assert.Contains(new DriveLetter('R'), withRemovable);
             Assert.DoesNotContain(new DriveLetter('S'), withRemovable);

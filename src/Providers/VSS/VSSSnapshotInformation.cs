@@ -19,7 +19,7 @@ namespace MountToolLib.Providers.VSS
 	    private List<VSSBackupLocationProperties> list;
 
 		/// <summary>
-		/// Reads one record per shadow copy of the machine.
+		/// Reads one record per shadow copy of the machine that holds a backup.
 		/// </summary>
 		public VSSSnapshotInformation()
 		{
@@ -28,7 +28,11 @@ namespace MountToolLib.Providers.VSS
 			{
 				foreach (IVssSnapshotProperties snapshot in query.QuerySnapshots())
 				{
-					this.list.Add(new VSSBackupLocationProperties(snapshot));
+					VSSBackupLocationProperties record = new VSSBackupLocationProperties(snapshot);
+					if (record.HasImageFolder)
+					{
+						this.list.Add(record);
+					}
 				}
 			}
 		}
