@@ -44,11 +44,6 @@ namespace MountToolLib.Configuration
         {
             job = null;
             errorMessage = string.Empty;
-            if (outParams == null)
-            {
-                errorMessage = "The method returned no result";
-                return GenericFailure;
-            }
             uint result = (uint)outParams["ReturnValue"];
             if (result != JobStarted)
             {

@@ -28,7 +28,7 @@ namespace Medo.IO
 
         public void Attach(VirtualDiskAttachOptions options)
         {
-            HostDisks.Attach(fileName, (options & VirtualDiskAttachOptions.ReadOnly) != 0);
+            HostDisks.Attach(fileName);
         }
 
         public void Detach()

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows.Forms;
 using Mono.Unix;
-using WelmeVio.Traverser;
 using Path = WelmeVio.Traverser.Path;
 
 namespace WelmeVio.IO
@@ -125,7 +124,7 @@ namespace WelmeVio.HelperApplications
         public static void AttachVDisk(string vhdPath)
         {
             HostVhd.CheckOpen(vhdPath);
-            HostDisks.Attach(vhdPath, false);
+            HostDisks.Attach(vhdPath);
         }
 
         public static void DetachVDisk(string vhdPath)

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml.Linq;
 using Path = WelmeVio.Traverser.Path;
-using WelmeVio.Traverser;
 using WelmeVio.VSSInterop;
 using WelmeVio.VSSInterop.WriterMetadata;
 

@@ -7,16 +7,12 @@ namespace WelmeVio.Globalization
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class LocalizedSettingAttribute : Attribute { }
 
-    /// <summary>Number of format placeholders a translation of the field must keep.</summary>
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class LocalizedSettingVerificationAttribute : Attribute
     {
         public LocalizedSettingVerificationAttribute(int parameterCount, params string[] extra)
         {
-            ParameterCount = parameterCount;
         }
-
-        public int ParameterCount { get; private set; }
     }
 
     public static class LocalizedSettings

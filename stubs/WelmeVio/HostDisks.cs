@@ -15,7 +15,7 @@ namespace WelmeVio
 {
     internal static class HostDisks
     {
-        internal static int Attach(string image, bool readOnly)
+        internal static int Attach(string image)
         {
             List<HostVolume> partitions = ReadPartitions(image);
             return HostMachine.Change(state =>
@@ -36,7 +36,7 @@ namespace WelmeVio
                 {
                     number++;
                 }
-                state.Disks.Add(new HostDisk { Number = number, Image = HostVhd.FullPath(image), ReadOnly = readOnly, Online = true, Partitions = partitions });
+                state.Disks.Add(new HostDisk { Number = number, Image = HostVhd.FullPath(image), Online = true, Partitions = partitions });
                 return number;
             });
         }

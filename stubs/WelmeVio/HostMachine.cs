@@ -216,7 +216,7 @@ namespace WelmeVio
                     }
                     using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                     {
-                        return ((HostState)new DataContractSerializer(typeof(HostState)).ReadObject(stream)).Complete();
+                        return ((HostState)new DataContractSerializer(typeof(HostState)).ReadObject(stream));
                     }
                 }
                 catch (IOException)
@@ -240,16 +240,6 @@ namespace WelmeVio
         [DataMember] internal List<MountPoint> MountPoints = new List<MountPoint>();
         [DataMember] internal List<Exposure> Exposures = new List<Exposure>();
         [DataMember] internal Dictionary<string, int> RefCounts = new Dictionary<string, int>();
-
-        /// <summary>Fills in what an older state file did not hold.</summary>
-        internal HostState Complete()
-        {
-            Disks = Disks ?? new List<HostDisk>();
-            MountPoints = MountPoints ?? new List<MountPoint>();
-            Exposures = Exposures ?? new List<Exposure>();
-            RefCounts = RefCounts ?? new Dictionary<string, int>();
-            return this;
-        }
     }
 
     /// <summary>An attached virtual disk.</summary>
@@ -258,7 +248,6 @@ namespace WelmeVio
     {
         [DataMember] internal int Number;
         [DataMember] internal string Image;
-        [DataMember] internal bool ReadOnly;
         [DataMember] internal bool Online;
         /// <summary>One entry per partition, dynamic ones included.</summary>
         [DataMember] internal List<HostVolume> Partitions;

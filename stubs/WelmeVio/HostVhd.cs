@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Text;
-using DiscUtils;
 using DiscUtils.Streams;
 using DiscUtils.Vhd;
 

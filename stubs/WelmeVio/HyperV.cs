@@ -1,6 +1,5 @@
 // Stand-in for the maker's WelmeVio.HyperV and WelmeVio.WMI (Hyper-V's WMI classes reached through
 // a dynamic WMI object); the disk images are read from the files themselves.
-using System;
 using System.ComponentModel;
 
 namespace WelmeVio.WMI

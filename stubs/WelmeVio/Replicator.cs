@@ -30,11 +30,8 @@ namespace WelmeVio.Replicator
 
     public class LocalFileReplicator
     {
-        private readonly Options options;
-
         public LocalFileReplicator(Options options)
         {
-            this.options = options;
         }
 
         /// <summary>Raised with the system error code when a link cannot be made.</summary>

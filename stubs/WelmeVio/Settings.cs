@@ -29,9 +29,7 @@ namespace WelmeVio.Settings
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]
     public sealed class ClassSettingAttribute : Attribute
     {
-        public ClassSettingAttribute(ClassSectionType sectionType) { SectionType = sectionType; }
-
-        public ClassSectionType SectionType { get; private set; }
+        public ClassSettingAttribute(ClassSectionType sectionType) { }
     }
 
     /// <summary>Marks an instance field that is persisted.</summary>

@@ -75,14 +75,11 @@ namespace WelmeVio.Traverser
 
     public class FileInfo
     {
-        public static readonly FileInfo Empty = new FileInfo(0);
+        public static readonly FileInfo Empty = new FileInfo();
 
-        internal FileInfo(long length)
+        internal FileInfo()
         {
-            Length = length;
         }
-
-        public long Length { get; private set; }
     }
 
     public interface IFileDictionary
@@ -148,7 +145,7 @@ namespace WelmeVio.Traverser
 
         public override FileInfo GetFileInfo()
         {
-            return FileExists() ? new FileInfo(new System.IO.FileInfo(Real).Length) : FileInfo.Empty;
+            return FileExists() ? new FileInfo() : FileInfo.Empty;
         }
 
         public override IFileDictionary GetFiles()
@@ -411,8 +408,7 @@ namespace WelmeVio.Traverser
 
     public enum Applicability
     {
-        Files,
-        Directories
+        Files
     }
 
     /// <summary>Selects by name the files or folders that the applicability names; a name is

@@ -7,8 +7,7 @@ namespace WelmeVio.VSSInterop
 {
     public enum ExposureType
     {
-        Local,
-        Remote
+        Local
     }
 
     [Flags]

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text;
-using DiscUtils;
 using DiscUtils.Fat;
 using DiscUtils.Partitions;
 using DiscUtils.Streams;

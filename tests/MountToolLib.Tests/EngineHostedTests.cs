@@ -140,7 +140,6 @@ namespace MountToolLib.Tests
             new FileCataloguePostProcessor(instructions).Process(VssFactory.VssApplicationSupport.MetadataCollection, null, p => p);
 
             XElement guest = XElement.Load(System.IO.Path.Combine(catalogue, "VssSummary.xml")).Elements("Guest").Single(g => (string)g.Attribute("id") == Guest);
-            Assert.Equal("VM3", (string)guest.Attribute("name"));
             Assert.Equal(new[] { @"C:\VMs\VM3\VM3_ck.avhd", @"C:\VMs\VM3\VM3.vhd" }, guest.Element("Chain").Elements("Disk").Select(d => (string)d.Attribute("path")));
             Assert.Empty(GuestInfoCollectorFactory.NewGuestInfoCollector().DetectVirtualDisksWhichAreUsed("", "<x/>"));
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using MountToolLib.Mountables;
 using MountToolLib.Providers.Mountable.VHDMountable;
 using MountToolLib.Services;
 using WelmeVio;

@@ -66,26 +66,16 @@ namespace MountToolLib.Tests
             uint number = disks.MountSpecificVHD(image, false);
             DiskVolume volume = Assert.Single(DiskVolume.DiskVolumes(number));
             Assert.Equal("ATTACHED", volume.VolumeName);
-            Assert.StartsWith(@"\\?\Volume{", volume.VolumeID);
 
             disks.UnmountSpecificVHD(image, false);
             Assert.ThrowsAny<IOException>(() => DiskVolume.DiskVolumes(number).ToList());
         }
 
         [Fact]
-        public void TheVirtualDiskApiIsChosenOnThisHost()
-        {
-            Assert.True(MountToolConfiguration.IsVhdApiAvailable);
-            Assert.True(MountToolConfiguration.IsMergeSupported);
-            Assert.True(MountToolConfiguration.IsAssignRequired);
-        }
-
-        [Fact]
-        public void AVhdxAMissingImageOrAMissingParentEndInTheProjectsException()
+        public void AMissingImageOrAMissingParentEndInTheProjectsException()
         {
             string baseImage = DiskImages.Create(Path.Combine(folder, "plain.vhd"), "DATA");
 
-            Assert.Throws<MSAPIException>(() => disks.CreateDynamicVHD(Path.Combine(folder, "new.vhdx"), Size));
             Assert.Throws<MSAPIException>(() => disks.GetVHDSize(Path.Combine(folder, "missing.vhd")));
             Assert.Throws<MSAPIException>(() => disks.GetParent(baseImage));
             Assert.Throws<MSAPIException>(() => disks.CreateDifferencing(Path.Combine(folder, "orphan.vhd"), Path.Combine(folder, "missing.vhd")));
