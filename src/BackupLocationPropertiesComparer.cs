@@ -7,12 +7,12 @@ namespace MountToolLib
     public class BackupLocationPropertiesComparer : IComparer<IBackupLocationProperties>
     {
         /// <summary>
-        /// A null sorts before any non-null value. When both are null, this returns -1, not 0.
+        /// A null sorts before any non-null value; two nulls are equal.
         /// </summary>
         public int Compare(IBackupLocationProperties x, IBackupLocationProperties y)
         {
             if (x == null)
-                return -1;
+                return y == null ? 0 : -1;
             if (y == null)
                 return 1;
 

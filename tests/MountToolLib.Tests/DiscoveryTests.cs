@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MountToolLib.Providers.VHD;
 using MountToolLib.Services;
+using WelmeVio.IO;
 using Xunit;
 
 namespace MountToolLib.Tests
@@ -51,6 +53,50 @@ namespace MountToolLib.Tests
 
             Assert.Empty(backups);
             Assert.Equal("PC1", Assert.Single(corrupted).Key.OriginatingMachine);
+        }
+
+        [Fact]
+        public void AsrComponentsWithoutAsrSifMetadataArePassedOver()
+        {
+            string root = TestHost.NewFolder();
+            string backup = TestHost.WriteBackup(root, "PC1", Guid.NewGuid());
+            string components = Path.Combine(backup, "a_Components.xml");
+            File.WriteAllText(components, File.ReadAllText(components).Replace("<COMPONENT componentName=\"ASR\"",
+                "<COMPONENT componentName=\"none\"/><COMPONENT componentName=\"short\"><BACKUP_METADATA metadata=\"x\"/></COMPONENT><COMPONENT componentName=\"ASR\""));
+
+            int notChecked;
+            Dictionary<IBackupLocationProperties, Exception> corrupted;
+            IBackupInformation machine = Assert.Single(Search(root, SnapshotTypes.All, out notChecked, out corrupted));
+
+            Assert.Equal("C: (OS)", Assert.Single(machine.AvailableDrives).OriginalSourceString);
+        }
+
+        [Fact]
+        public void ComponentMetadataWithoutADriveLetterOrAsrSifIsPassedOver()
+        {
+            string root = TestHost.NewFolder();
+            Guid reserved = Guid.NewGuid();
+            string backup = TestHost.WriteBackup(root, "PC1", Guid.NewGuid());
+            File.WriteAllText(Path.Combine(backup, reserved + ".vhd"), "image");
+            string components = Path.Combine(backup, "a_Components.xml");
+            File.WriteAllText(components, File.ReadAllText(components)
+                .Replace("<BACKUP_METADATA", "<BACKUP_METADATA metadata=\"\"/><BACKUP_METADATA")
+                .Replace("&lt;/FixedVolumes&gt;", "&lt;VolumeName VolumeGuid=&quot;\\\\?\\Volume{" + reserved + "}\\&quot; DosPath=&quot;&quot; Label=&quot;Reserved&quot;/&gt;&lt;/FixedVolumes&gt;"));
+
+            VHDBackupInformation found = VHDBackupInformation_XMLComponent.Find("PC1", root).Single();
+
+            Assert.Equal(new[] { "C: (OS)" }, found.Drives.Select(d => d.ToString()));
+        }
+
+        [Fact]
+        public void NullRestorePointsSortAsEqualAndAnEmptyVolumeGuidTakesTheOneFoundLater()
+        {
+            Assert.Equal(0, new BackupLocationPropertiesComparer().Compare(null, null));
+
+            Guid volume = Guid.NewGuid();
+            DriveVolumeInfo info = new DriveVolumeInfo(new DriveLetter('C'), "OS", Guid.Empty, "a.vhd");
+            info.CombineInformation(new DriveVolumeInfo(new DriveLetter('C'), "OS", volume, "a.vhd"));
+            Assert.Equal(volume, info.VolumeID);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml.Linq;
 using MountToolLib.ClusterSharedVolume;
 using MountToolLib.Providers;
+using MountToolLib.Providers.GuestSnapshot;
 using MountToolLib.Providers.Mountable.VHDMountable;
 using MountToolLib.Providers.Mountable.VHDMountable.MSAPI;
 using MountToolLib.Providers.VSS;
@@ -122,6 +123,27 @@ namespace MountToolLib.Tests
             IVHDMountableCreator disks = MountToolConfiguration.CreateVHDMountable(Guid.NewGuid());
             Assert.Equal(System.IO.Path.Combine(backup, "VM3.vhd"), disks.GetParent(System.IO.Path.Combine(restore, "Restore -a- Before - VM3.vhd")).Replace('\\', '/'));
             Assert.Equal(System.IO.Path.Combine(backup, "VM3_ck.avhd"), disks.GetParent(System.IO.Path.Combine(restore, "Restore -aa- Current - VM3.vhd")).Replace('\\', '/'));
+        }
+
+        private static SnapshotBackupInformation Snapshot(string name, string parent, string disk)
+        {
+            SnapshotBackupInformation snapshot = new SnapshotBackupInformation { MachineName = name, MachineGUID = name, ParentID = parent };
+            snapshot.Add(new GuestSnapshotDriveInfo(disk, null));
+            return snapshot;
+        }
+
+        [Fact]
+        public void ACheckpointAddedAfterALookupKeepsTheNamesOfTheOthers()
+        {
+            GuestSnapshotInformation tree = new GuestSnapshotInformation();
+            tree.AddSnapshot(Snapshot("First", null, "a.vhd"));
+            tree.SetCurrentSnapshot(Snapshot("Now", "First", "b.avhd"));
+            Assert.Equal("Restore -aa- Current - b.avhd", tree.GetSnapshotSpecifiedVhdName("b.avhd"));
+
+            tree.AddSnapshot(Snapshot("Later", "Now", "c.avhd"));
+
+            Assert.Equal("Restore -aa- Current - b.avhd", tree.GetSnapshotSpecifiedVhdName("b.avhd"));
+            Assert.Equal("Restore -aaa- Later - c.avhd", tree.GetSnapshotSpecifiedVhdName("c.avhd"));
         }
 
         [Fact]

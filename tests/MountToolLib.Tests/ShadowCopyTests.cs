@@ -84,11 +84,13 @@ namespace MountToolLib.Tests
             IMountableDrive plain = service.GetMountableForSingleVHD(vhd);
             IMountableDrive inShadowCopy = service.GetMountableForSingleVHD(id, Path.Combine(snapshot, "disk.vhd"));
             IMountableDrive missing = service.GetMountableForSingleVHD(vhd + ".missing");
+            IMountableDrive goneShadowCopy = service.GetMountableForSingleVHD(Guid.NewGuid(), vhd);
 
             Assert.Equal(File.GetCreationTime(vhd), plain.OriginalDateTime);
             Assert.Equal(vhd, plain.SourcePath);
             Assert.Equal(Taken.ToLocalTime(), inShadowCopy.OriginalDateTime);
             Assert.Equal(default(DateTime), missing.OriginalDateTime);
+            Assert.Equal(vhd, goneShadowCopy.SourcePath);
         }
 
         [Fact]

@@ -101,14 +101,15 @@ namespace MountToolLib.Tests
                 "<FILE_GROUP componentName=\"" + guestId + "\" caption=\"Online\\" + guestName + "\" logicalPath=\"\">" + lists + "</FILE_GROUP></WRITER_METADATA>");
         }
 
-        /// <summary>A guest's configuration (or checkpoint) XML with one IDE disk at diskPath.</summary>
+        /// <summary>A guest's configuration (or checkpoint) XML with one IDE disk at diskPath, and
+        /// a comment among its nodes.</summary>
         public static void WriteGuestConfiguration(string file, string id, string name, string parentId, string diskPath)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file,
                 "<configuration><properties><global_id>" + id + "</global_id><name>" + name + "</name>" +
                 "<parent_instance_id>" + parentId + "</parent_instance_id><last_state_change_time>1000</last_state_change_time></properties>" +
-                "<logical_id>" + id + "</logical_id>" +
+                "<logical_id>" + id + "</logical_id><!-- devices -->" +
                 "<_83f8638b-8dca-4152-9eda-2ca8b33039b4_><controller0><drive0><pathname>" + diskPath + "</pathname><type>VHD</type></drive0></controller0></_83f8638b-8dca-4152-9eda-2ca8b33039b4_>" +
                 "</configuration>");
         }

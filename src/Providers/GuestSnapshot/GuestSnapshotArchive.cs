@@ -133,8 +133,8 @@ namespace MountToolLib.Providers.GuestSnapshot
 
         /// <summary>
         /// Links each node to its parent when the parent's GUID is known; nodes whose parent is
-        /// missing stay detached and keep an empty sort key. Rebuilding appends children again to
-        /// nodes that were already linked.
+        /// missing stay detached and keep an empty sort key. A rebuild links only the nodes that
+        /// are not linked yet.
         /// </summary>
         private void BuildTree()
         {
@@ -142,7 +142,7 @@ namespace MountToolLib.Providers.GuestSnapshot
             {
                 string parentGUID = node.ParentID == null ? null : node.ParentID.ToLower();
 
-                if ((parentGUID != null) && snapshotNodes.ContainsKey(parentGUID))
+                if ((parentGUID != null) && snapshotNodes.ContainsKey(parentGUID) && (node.ParentNode == null))
                 {
                     GuestSnapshotNode parentNode = snapshotNodes[parentGUID];
                     node.SetParentNode(parentNode);

@@ -61,8 +61,8 @@ namespace MountToolLib.Providers.Network
 
             using (IVssQuery queryInterface = VssFactory.CreateForQuery())
             {
-                // A snapshot that is not found is only logged, so vssSnapshot may be null when it
-                // reaches VSSBackupLocationProperties below.
+                // A snapshot that is not found is only logged; the properties then fall back to the
+                // VHD's own directory and the restore point stays at its default value.
                 IVssSnapshotProperties vssSnapshot = queryInterface.GetSnapshotProperties(vssSnapshotGuid);
 
                 Path vhdLocation = Path.FromString(vhdPath);
@@ -75,8 +75,11 @@ namespace MountToolLib.Providers.Network
                         isVhdFound, isVssFound, vhdLocation.LogicalPath, vssSnapshotGuid));
                 }
 
-                vssProps = new VSS.VSSBackupLocationProperties(vssSnapshot);
-                restorePoint = vssSnapshot.CreationTimestamp.ToLocalTime();
+                if (isVssFound)
+                {
+                    vssProps = new VSS.VSSBackupLocationProperties(vssSnapshot);
+                    restorePoint = vssSnapshot.CreationTimestamp.ToLocalTime();
+                }
             }
         }
 

@@ -122,9 +122,8 @@ namespace MountToolLib.Providers.VHD
         {
             DataMerger merger = new DataMerger();
 
-            string bestGuidString = merger.MergeStrings(volumeID.ToString(), NewData.VolumeID.ToString(), false);
-            // Guid.Empty turns into a string of zeros, which is never empty. The merge therefore
-            // always keeps the existing guid, even when it is all zeros.
+            // An empty existing guid counts as missing, so the new guid is taken in its place.
+            string bestGuidString = merger.MergeStrings(volumeID == Guid.Empty ? null : volumeID.ToString(), NewData.VolumeID.ToString(), false);
             volumeID = new Guid( bestGuidString );
 
             string bestDriveString = merger.MergeStrings(drive.Letter.ToString(), NewData.Drive.Letter.ToString(), false);

@@ -250,9 +250,8 @@ namespace MountToolLib.Providers.VHD
 		{
 			int Slash = PathToClean.IndexOf(":");
 
-			// Expects a ':' at index 1 or later; when there is no ':', Slash - 1 is -2 and
-			// Substring throws.
-			return PathToClean.Substring(Slash - 1);
+			// A path with no ':' at index 1 or later, such as an empty one, is returned as it is.
+			return Slash < 1 ? PathToClean : PathToClean.Substring(Slash - 1);
 		}
 
 		static public XmlDocument GetXMLDocument(String XMLFilePath)

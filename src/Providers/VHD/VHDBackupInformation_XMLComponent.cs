@@ -56,9 +56,8 @@ namespace MountToolLib.Providers.VHD
 
             foreach (XmlNode node in metadataNodes)
             {
-                // Assumes every metadata attribute is at least 8 characters long; a shorter one
-                // makes Substring throw. If several nodes match, the last one wins.
-                if (node.Attributes.GetNamedItem("metadata").Value.ToString().Substring(0, 8) == "<AsrSif>")
+                // If several nodes match, the last one wins.
+                if (node.Attributes.GetNamedItem("metadata").Value.ToString().StartsWith("<AsrSif>", StringComparison.Ordinal))
                 {
                     asrSifNode = node;
                 }
@@ -93,7 +92,8 @@ namespace MountToolLib.Providers.VHD
                 string volumeName = node.Attributes["Label"].Value;
                 string vhdName = GetImageFileName(id, DataPath);
 
-                if (!string.IsNullOrEmpty(vhdName))
+                // A volume with no drive letter, such as a reserved system partition, is skipped.
+                if (!string.IsNullOrEmpty(vhdName) && DosPath.Length >= 2 && DosPath[1] == ':')
                 {
                     // Only the first character of the DosPath is used as the drive letter.
                     DriveLetter driveLetter = new DriveLetter(DosPath[0]);

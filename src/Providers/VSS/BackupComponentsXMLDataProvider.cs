@@ -84,10 +84,8 @@ namespace MountToolLib.Providers.VSS
             string metaData = string.Empty;
             foreach (Component c in asrMetaData.Components)
             {
-                // Throws if a component's metadata is shorter than eight characters; eight is the
-                // length of "<AsrSif>".
-                string test = c.MetaData.Substring(0, 8);
-                if (test == ASR_METADATA_ROOTELEMENT)
+                // A component with no metadata, or metadata that is not AsrSif, is skipped.
+                if (c.MetaData != null && c.MetaData.StartsWith(ASR_METADATA_ROOTELEMENT, StringComparison.Ordinal))
                 {
                     metaData = c.MetaData.ToString();
                     break;

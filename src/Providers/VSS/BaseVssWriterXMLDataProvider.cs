@@ -122,10 +122,10 @@ namespace MountToolLib.Providers.VSS
 
         bool IsXMLFilePath(string DataPath)
         {
-            // The extension check is case-sensitive, so ".XML" is treated as a folder.
+            // The extension check ignores case, so ".XML" is a file too.
             return (!string.IsNullOrEmpty(DataPath)) &&
                    (DataPath.Length >= 4) &&
-                   (DataPath.Substring(DataPath.Length - 4) == ".xml");
+                   DataPath.EndsWith(".xml", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -88,14 +88,14 @@ namespace MountToolLib.Providers.VSS
 		}
 
 		/// <summary>
-		/// Returns the first mount point that does not begin with a backslash, taken to be a drive
-		/// letter path, or null if there is none.
+		/// Returns the first mount point that is a drive root such as "E:\", or null if there is
+		/// none; a mount in a folder on another drive is not the volume's own letter.
 		/// </summary>
 		public static DriveLetter GetCurrentSourceDrive(string volumePath)
 		{
             foreach (string m in Volume.GetVolumeMountPoints(volumePath))
             {
-                if (!m.StartsWith(@"\"))
+                if (m.Length == 3 && m.EndsWith(@":\"))
                 {
                     return new DriveLetter(m[0]);
                 }

@@ -48,14 +48,13 @@ namespace MountToolLib.Providers.VSS
         }
 
         /// <summary>
-        /// GetHashCode uses the id as written while Equals ignores case, so ids differing only in
-        /// case can hash differently.
+        /// Ignores case, as Equals does, so equal writers hash alike.
         /// </summary>
         public override int GetHashCode()
         {
             if (this.WriterId == null)
-                return base.GetHashCode();
-            return this.WriterId.GetHashCode();
+                return 0;
+            return this.WriterId.ToLower().GetHashCode();
         }
 
         public override string ToString()

@@ -40,10 +40,9 @@ namespace MountToolLib.Providers.VSS.Writers
             string guidDeviceName;
             string drive;
             string pathname;
-            // Casting each child to XmlElement throws if a text or comment node is present.
-            foreach (XmlElement deviceNode in XMLData.GetElementsByTagName("configuration")[0].ChildNodes)
+            // Only the element children are read; text and comment nodes are passed over.
+            foreach (XmlElement deviceNode in XMLData.GetElementsByTagName("configuration")[0].SelectNodes("*"))
             {
-                //could be XmlText, XmlElement, or XmlComment
                 backupNodeName = deviceNode.Name.ToString();
                 // Names that start and end with an underscore mark device GUID nodes. An empty
                 // name would throw here.
