@@ -36,6 +36,8 @@ namespace MountToolLib
 		    }
 			else {
 				if (File.Exists(CopyAssistFQPath)) {
+					// The path is quoted, ending in an escaped backslash, so that it stays one argument.
+					args[0] = "\"" + PathToBrowse.TrimEnd('\\') + "\\\\\"";
 					Process.Start(CopyAssistFQPath, string.Join(" ",args));					
 				} else if ((File.Exists(Path.Combine(OriginalSystemPath, Explorer)) == true) || ((File.Exists(Path.Combine(Path.GetDirectoryName(OriginalSystemPath.TrimEnd('\\')), Explorer)) == true))) {
 					Process.Start(Explorer, PathToBrowse);
@@ -45,9 +47,8 @@ namespace MountToolLib
 					oProcess.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
 					oProcess.StartInfo.FileName = "cmd ";
 					oProcess.StartInfo.RedirectStandardOutput = false;
-					// The trailing backslash is trimmed from the path before it is passed to cmd
-					// /k.
-					string Arguments = "/k " + PathToBrowse.TrimEnd('\\');
+					// cmd /k changes into the quoted path, which ends in one backslash.
+					string Arguments = "/k cd /d \"" + PathToBrowse.TrimEnd('\\') + "\\\"";
 					oProcess.StartInfo.Arguments = Arguments;
 					oProcess.Start();
 				}

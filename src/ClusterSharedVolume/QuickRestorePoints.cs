@@ -223,8 +223,8 @@ namespace MountToolLib.ClusterSharedVolume
                                 vmName,
                                 failMessage);
                         }
-                        // The backed-up file is only moved back after the child was created. If
-                        // creation failed, the renamed copy stays where it is.
+                        // The backed-up file is moved back here after the child was created. If
+                        // creation failed, the finally below moves it back.
                         if ((isAvhd || isAvhdx) && localSuccess)
                         {
                             // point the original avhd/x back to its original parent
@@ -259,6 +259,12 @@ namespace MountToolLib.ClusterSharedVolume
                             QuickRestorePointsError.General,
                             vmName,
                             string.Format("{0} : {1}", sourcePath.LogicalPath, ex.Message));
+                    }
+                    finally
+                    {
+                        // A snapshot file renamed above and not yet moved back goes back to its name.
+                        if (!tempPath.IsEmpty && File.Exists(tempPath.LogicalPath) && !File.Exists(parentPath))
+                            File.Move(tempPath.LogicalPath, parentPath);
                     }
 
                     allSucceeded &= localSuccess;

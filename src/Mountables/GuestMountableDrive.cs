@@ -190,6 +190,10 @@ namespace MountToolLib.Mountables
                 EventLog.AlternateLog("GuestMountableDrive", "...not found - create new mountable");
 
                 mountable = GetHostMountableForHostedFile(hostFilePath);
+                if (mountable == null)
+                {
+                    throw new IncompleteBackupOfGuestException("Vhd " + hostFilePath + " is on no volume of the backup");
+                }
                 mountedHostDrives.Add(mountable);
                 OnDataChanged();
             }
@@ -262,14 +266,14 @@ namespace MountToolLib.Mountables
                     EventLog.AlternateLog("GuestMountableDrive", String.Format("Getting parent for '{0}'", hostFilePath));
                     try
                     {
-                        // GetParent failures are only logged. hostFilePath may then stay as the
-                        // child or become null, and the null case falls through to the snapshot
-                        // data below.
+                        // GetParent failures are only logged. hostFilePath then becomes null, and
+                        // the null case falls through to the snapshot data below.
                         hostFilePath = vhdMountable.GetParent(hostFilePath);
                     }
                     catch (MountToolLib.Providers.Mountable.VHDMountable.MSAPIException e)
                     {
                         EventLog.AlternateLog("GuestMountableDrive", String.Format("Get parent failed with error {0}", e.Message));
+                        hostFilePath = null;
                     }
 
                     // The snapshot walk moves one step up for each avhd step. That keeps

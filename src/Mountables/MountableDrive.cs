@@ -203,8 +203,8 @@ namespace MountToolLib.Mountables
             // loop repeats through all possible filenames
             foreach (string s in filePathToTry)
             {
-                // A failed candidate sets hostMountable to null at the end of the loop, so every
-                // new candidate gets a fresh mountable.
+                // A failed candidate sets hostMountable and partitionToExpose to null at the end
+                // of the loop, so every new candidate gets a fresh mountable and partition.
                 if (hostMountable == null)
                 {
                     hostMountable = MountToolConfiguration.CreateVHDMountable(this.TaskId);
@@ -263,6 +263,7 @@ namespace MountToolLib.Mountables
                 // lastException. The next candidate is then tried.
                 try { if (partitionToExpose != null) partitionToExpose.Unmount(true); } catch { }
                 try { if (hostMountable != null) hostMountable.Unmount(true); } catch { }
+                partitionToExpose = null;
                 hostMountable = null;
                 OnDataChanged();
             }

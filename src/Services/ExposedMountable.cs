@@ -60,14 +60,12 @@ namespace MountToolLib.Services
         }
 
         /// <summary>
-        /// Rebuilds the id list when it is missing or its count differs from the persisted clients
-        /// list.
+        /// Builds the id list from the persisted clients list when it is missing; a list that
+        /// exists is the current one.
         /// </summary>
         private void Init()
         {
-            if (this.clientIdList == null
-                || (this.clients != null
-                && this.clients.Count != this.clientIdList.Count))
+            if (this.clientIdList == null)
             {
                 this.clientIdList = new List<Guid>();
                 if (this.clients != null && this.clients.Count > 0)

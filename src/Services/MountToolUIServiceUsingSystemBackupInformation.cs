@@ -506,21 +506,22 @@ namespace MountToolLib.Services
         public List<IBackupInformation> GetAvailableBackups(DriveLetter drive, SnapshotTypes types, out int numBackupsNotChecked, out Dictionary<IBackupLocationProperties, Exception> corruptedBackups)
         {
             List<IBackupInformation> backupInformationList = new List<IBackupInformation>();
-            List<IBackupLocationProperties> backupLocationPropertiesList = this.vssInfo.GetRestorePoints(drive);
+            // A restored instance, or one whose snapshot query failed, reads the snapshots now.
+            if (this.vssInfo == null)
+                this.RefreshVSSInfo();
+            List<IBackupLocationProperties> backupLocationPropertiesList = this.vssInfo == null ? new List<IBackupLocationProperties>() : this.vssInfo.GetRestorePoints(drive);
 
             // If the drive has no shadow-copy restore points, the drive root is searched as a
-            // plain path instead.
+            // plain path instead, which also raises the search event.
             if (backupLocationPropertiesList.Count == 0)
             {
-                backupInformationList = this.GetAvailableBackups(drive.Path, types, out numBackupsNotChecked, out corruptedBackups);
+                return this.GetAvailableBackups(drive.Path, types, out numBackupsNotChecked, out corruptedBackups);
             }
             else
             {
                 backupInformationList = this.GetBackupInformationFromBackupLocationProperties(types, backupLocationPropertiesList, out numBackupsNotChecked, out corruptedBackups);
             }
 
-            // The path search above already raised this event, so on that branch subscribers run
-            // twice and may add the same backups twice.
             SearchForBackupsEventArgs args = new SearchForBackupsEventArgs(drive.Path, types);
             this.OnHandleSearchForBackups(args);
             backupInformationList.AddRange(args.FoundBackups);

@@ -172,7 +172,7 @@ namespace MountToolLib.Traverser
                 }
             }
             else
-                foreach (var mp in volumes)
+                foreach (var mp in volumes.Where(v => v.IsMounted))
                 {
                     yield return GetTraverser(Path.FromString(mp.ExposedPath), skipReparsePoints);
                 }

@@ -123,6 +123,11 @@ namespace MountToolLib.Tests
             IVHDMountableCreator disks = MountToolConfiguration.CreateVHDMountable(Guid.NewGuid());
             Assert.Equal(System.IO.Path.Combine(backup, "VM3.vhd"), disks.GetParent(System.IO.Path.Combine(restore, "Restore -a- Before - VM3.vhd")).Replace('\\', '/'));
             Assert.Equal(System.IO.Path.Combine(backup, "VM3_ck.avhd"), disks.GetParent(System.IO.Path.Combine(restore, "Restore -aa- Current - VM3.vhd")).Replace('\\', '/'));
+            string damaged = System.IO.Path.Combine(folder, "damaged", "VM3");
+            Directory.CreateDirectory(damaged);
+            File.WriteAllText(System.IO.Path.Combine(damaged, "VM3_ck.avhd"), "not a disk");
+            Assert.False(new QuickRestorePoints(Path.FromString(damaged), p => Path.FromString(damaged) / p.FileName).CreateRestorePoints(new[] { new KeyValuePair<string, IEnumerable<Path>>(@"Online\VM3", new[] { Path.FromString(@"C:\VMs\VM3\VM3_ck.avhd") }) }));
+            Assert.Equal(new[] { "VM3_ck.avhd" }, Directory.GetFiles(damaged).Select(System.IO.Path.GetFileName));
         }
 
         private static SnapshotBackupInformation Snapshot(string name, string parent, string disk)

@@ -97,6 +97,34 @@ namespace MountToolLib.Tests
 
             Assert.Throws<IncompleteBackupOfGuestException>(() => UI.Mount(drive, false, false));
             Assert.False(Directory.Exists(new DriveLetter('I').Path));
+
+            IMountableDrive complete = GuestDrive(false);
+            Assert.Throws<IncompleteBackupOfGuestException>(() => ((GuestMountableDrive)complete).GetMountedPathForHostFile(@"D:\VMs\VM1\other.vhd"));
+            complete.ClearIsMounted();
+        }
+
+        [Fact]
+        public void AGuestOnTheSecondImageOfAHostWithoutComponentsIsFound()
+        {
+            string volumeC = Path.Combine(folder, "C");
+            string vm = Path.Combine(volumeC, "VMs", "VM5");
+            Directory.CreateDirectory(vm);
+            DiskImages.Create(Path.Combine(vm, "VM5.vhd"), "GUEST", "guest.txt", "inside the guest");
+            TestHost.WriteGuestConfiguration(Path.Combine(vm, Guest + ".xml"), Guest, "VM5", "", @"C:\VMs\VM5\VM5.vhd");
+            string backup = TestHost.WriteBackup(Path.Combine(folder, "backups"), "HV5", Guid.Empty);
+            File.WriteAllText(Path.Combine(backup, "a_Components.xml"), "not a components file");
+            DiskImages.Create(Path.Combine(backup, Guid.Empty + ".vhd"), "DATA");
+            DiskImages.CreateFrom(Path.Combine(backup, "ffffffff-0000-0000-0000-000000000001.vhd"), "HOST", volumeC);
+            TestHost.WriteHyperVWriter(backup, Guest, "VM5", @"C:\VMs\VM5", "VM5.vhd", @"C:\VMs\VM5", Guest + ".xml");
+            int notChecked;
+            Dictionary<IBackupLocationProperties, Exception> corrupted;
+            IMountableDrive drive = UI.GetAvailableBackups(Path.Combine(folder, "backups"), SnapshotTypes.HyperV, out notChecked, out corrupted).Single().AvailableGuests.Single().AvailableDrives.Single();
+            drive.MountedDriveLetter = new DriveLetter('I');
+
+            UI.Mount(drive, false, false);
+
+            Assert.Equal("inside the guest", TestHost.Read(drive.MountedDriveLetter, "guest.txt"));
+            UI.Unmount(drive, false);
         }
 
         [Fact]

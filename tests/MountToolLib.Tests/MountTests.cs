@@ -118,9 +118,10 @@ namespace MountToolLib.Tests
             IMountableDrive drive = UI.GetMountableForSingleVHD(image);
             drive.MountedDriveLetter = new DriveLetter('Q');
             List<string> offered = new List<string>();
+            IMountablePartition[] volumes = null;
             EventHandler<MultipleVolumesEventArgs> choose = (sender, e) =>
             {
-                IMountablePartition[] volumes = e.IVHDMountable.GetMountableVolumes();
+                volumes = e.IVHDMountable.GetMountableVolumes();
                 offered.AddRange(volumes.Select(v => v.VolumeName));
                 e.SelectedPartition = volumes.Single(v => v.VolumeName == "SECOND");
             };
@@ -136,6 +137,7 @@ namespace MountToolLib.Tests
 
             Assert.Equal(new[] { "FIRST", "SECOND" }, offered);
             Assert.Equal("SECOND", Volume.GetVolumeLabel(drive.MountedDriveLetter.Path));
+            Assert.True(volumes[0].DoesStatusReflectReality());
             UI.Unmount(drive, false);
         }
 
@@ -275,6 +277,38 @@ namespace MountToolLib.Tests
             Assert.Equal(drive.MountedDriveLetter.Path, refused.ExistingMountable.ExposedPath);
             Assert.Equal("hello", TestHost.Read(drive.MountedDriveLetter, "hello.txt"));
             UI.Unmount(drive, false);
+        }
+
+        [Fact]
+        public void TwoDrivesOfOneImageKeepItAttachedUntilTheLastIsUnmounted()
+        {
+            string image = DiskImages.Create(Path.Combine(folder, "both.vhd"), new[] { "FIRST", "SECOND" });
+            EmbeddedMountToolService embedded = new EmbeddedMountToolService();
+            IMountToolService previous = MountToolConfiguration.SwitchInstance(embedded);
+            try
+            {
+                IMountableDrive[] drives = new[] { "FIRST", "SECOND" }.Select((label, i) =>
+                {
+                    IMountableDrive drive = embedded.GetMountableForSingleVHD(image);
+                    drive.HandleMultipleVolumes += (sender, e) => e.SelectedPartition = e.IVHDMountable.GetMountableVolumes().Single(v => v.VolumeName == label);
+                    drive.MountedDriveLetter = new DriveLetter((char)('A' + i));
+                    embedded.Mount(drive, false, false);
+                    return drive;
+                }).ToArray();
+                int attached = TestHost.AttachedImages().Length;
+
+                embedded.EnsureStatusReflectsReality();
+                embedded.Unmount(drives[0], false);
+
+                Assert.Equal(attached, TestHost.AttachedImages().Length);
+                Assert.Equal("SECOND", Volume.GetVolumeLabel(drives[1].MountedDriveLetter.Path));
+                embedded.Unmount(drives[1], false);
+                Assert.Equal(attached - 1, TestHost.AttachedImages().Length);
+            }
+            finally
+            {
+                MountToolConfiguration.SwitchInstance(previous);
+            }
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MountToolLib.Providers.Mountable;
+using MountToolLib.Services;
 using WelmeVio;
 using WelmeVio.IO;
 using WelmeVio.RefCountManager;
@@ -43,12 +44,29 @@ namespace MountToolLib.Tests
             TestHost.Snapshot(Guid.NewGuid(), 'G', "HV9", Taken);
             IMountToolUIService ui = MountToolConfiguration.UIInstance;
             ui.GetLocalDrivesWithSnapshots(false);
+            int searches = 0;
+            EventHandler<SearchForBackupsEventArgs> search = (sender, e) => searches++;
+            ui.HandleSearchForBackups += search;
 
             int notChecked;
             Dictionary<IBackupLocationProperties, Exception> corrupted;
             IBackupInformation machine = Assert.Single(ui.GetAvailableBackups(new DriveLetter('G'), SnapshotTypes.All, out notChecked, out corrupted));
+            ui.HandleSearchForBackups -= search;
 
             Assert.Equal("PC2", machine.OriginalMachineName);
+            Assert.Equal(1, searches);
+
+            string unreadable = TestHost.Snapshot(Guid.NewGuid(), 'G', "HV9", Taken);
+            File.WriteAllText(Path.Combine(unreadable, "snapshot.xml"), "not a shadow copy");
+            try
+            {
+                IMountToolUIService withoutShadowCopies = new MountToolUIServiceUsingSystemBackupInformation(false, false);
+                Assert.Equal("PC2", Assert.Single(withoutShadowCopies.GetAvailableBackups(new DriveLetter('G'), SnapshotTypes.All, out notChecked, out corrupted)).OriginalMachineName);
+            }
+            finally
+            {
+                Directory.Delete(unreadable, true);
+            }
         }
 
         [Fact]

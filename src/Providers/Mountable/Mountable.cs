@@ -446,10 +446,10 @@ namespace MountToolLib.Providers.Mountable
 
         public bool DoesStatusReflectReality()
         {
-            // A mounted status with no mount point can never be true.
-            if (string.IsNullOrEmpty(ExposedPath) && IsMounted)
+            // With no mount point the status is right only when not mounted.
+            if (string.IsNullOrEmpty(ExposedPath))
             {
-                return false;
+                return !IsMounted;
             }
 
             if (IsMounted && !Directory.Exists(ExposedPath))
@@ -1056,6 +1056,9 @@ namespace MountToolLib.Providers.Mountable
             {
                 // this can happen if exposure has already occured but our interface hasn't updated
                 WelmeVio.Logging.EventLog.AlternateLog("SnapshotMountable", "Failed to mount - the VSS system is reporting inconsistent results: " + ex.Message);
+                // The exposure failed, so this user's count is given back.
+                WelmeVio.Commands.Remoting.CommandDaemonProxy.Instance.Execute<int>(
+                    () => WelmeVio.RefCountManager.GuidRefCountManager<WelmeVio.SnapshotsRefCountManager>.Instance.DecrementRefCount(SnapshotGuid));
                 throw new ApplicationException(lsExVSSInconsistentStates, ex);
             }
             #endregion
@@ -1080,6 +1083,7 @@ namespace MountToolLib.Providers.Mountable
                     // ignore - we tried
                 }
                 #endregion
+                throw new ApplicationException(lsExVSSInconsistentStates);
             }
             #endregion
         }
@@ -1159,10 +1163,9 @@ namespace MountToolLib.Providers.Mountable
                 return ExposedPath.TrimEnd('\\') + @"\" + path.PathWithoutVolumeRoot.LogicalPath;
             }
 
-            // This throws ArgumentOutOfRangeException when the trimmed path is shorter than
-            // snapshotRoot. The prefix comparison here is case sensitive, unlike the StartsWith
-            // check above.
-            if (fromPath.TrimEnd(@"\".ToCharArray()).Substring(0, snapshotRoot.Length) != snapshotRoot)
+            // Only a path of this very shadow copy is translated; copy 35 is not copy 3. The
+            // comparison here is case sensitive, unlike the StartsWith check above.
+            if (GetSnapshotRoot(fromPath) != snapshotRoot)
             {
                 return fromPath;
             }
