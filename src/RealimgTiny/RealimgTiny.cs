@@ -135,9 +135,8 @@ namespace RealimgTiny
                         str = "No memory.";
                         return str;
 
-                    // Code 107 (out of chain) shares its text with code 100.
                     case 0x6b:
-                        str = "Failed to open file.";
+                        str = "The file is out of the VHD chain.";
                         return str;
 
                     case 0x6c:
@@ -391,9 +390,10 @@ namespace RealimgTiny
         /// </summary>
         public static int GetMountedDiskInfo(uint diskId, out RealimgTinyMountedDisk disk)
         {
-            // The delegate is only referenced through ptr, so it must stay reachable until the
+            // The delegate is only referenced through ptr, so it is kept reachable until the
             // native call returns.
-            IntPtr ptr = Marshal.GetFunctionPointerForDelegate(new GETMOUNTEDINFOPROC_Delegate(GetMountedDisksCallback));
+            GETMOUNTEDINFOPROC_Delegate callback = new GETMOUNTEDINFOPROC_Delegate(GetMountedDisksCallback);
+            IntPtr ptr = Marshal.GetFunctionPointerForDelegate(callback);
             List<RealimgTinyMountedDisk> list = new List<RealimgTinyMountedDisk>();
             GCHandle handle = new GCHandle();
             int num = 1;
@@ -428,6 +428,7 @@ namespace RealimgTiny
                 {
                     handle.Free();
                 }
+                GC.KeepAlive(callback);
             }
             // A result of 1 means failure, so any partial list is discarded.
             if (num == 1)
@@ -441,16 +442,17 @@ namespace RealimgTiny
         }
 
         /// <summary>
-        /// Unlike GetMountedDiskInfo, there is no try/finally here, so an exception from the native
-        /// call leaves the handle allocated.
+        /// As in GetMountedDiskInfo, the handle is freed and the delegate kept alive on every path.
         /// </summary>
         public static int GetMountedDisks(out RealimgTinyMountedDisk[] disks)
         {
-            IntPtr ptr = Marshal.GetFunctionPointerForDelegate(new GETMOUNTEDINFOPROC_Delegate(GetMountedDisksCallback));
+            GETMOUNTEDINFOPROC_Delegate callback = new GETMOUNTEDINFOPROC_Delegate(GetMountedDisksCallback);
+            IntPtr ptr = Marshal.GetFunctionPointerForDelegate(callback);
             List<RealimgTinyMountedDisk> list = new List<RealimgTinyMountedDisk>();
             GCHandle handle = GCHandle.Alloc(list);
-            int num = GetMountedDisks(ptr, GCHandle.ToIntPtr(handle));
-            handle.Free();
+            int num;
+            try { num = GetMountedDisks(ptr, GCHandle.ToIntPtr(handle)); }
+            finally { handle.Free(); GC.KeepAlive(callback); }
             disks = (num == 1) ? new RealimgTinyMountedDisk[0] : list.ToArray();
             return num;
         }
@@ -477,11 +479,13 @@ namespace RealimgTiny
 
         public static int GetPartitions(string vhdPath, out RealimgTinyPartition[] partitions)
         {
-            IntPtr ptr = Marshal.GetFunctionPointerForDelegate(new GETPARTITIONSPROC_Delegate(GetPartitionsCallback));
+            GETPARTITIONSPROC_Delegate callback = new GETPARTITIONSPROC_Delegate(GetPartitionsCallback);
+            IntPtr ptr = Marshal.GetFunctionPointerForDelegate(callback);
             List<RealimgTinyPartition> list = new List<RealimgTinyPartition>();
             GCHandle handle = GCHandle.Alloc(list);
-            int num = GetPartitions(vhdPath, ptr, GCHandle.ToIntPtr(handle));
-            handle.Free();
+            int num;
+            try { num = GetPartitions(vhdPath, ptr, GCHandle.ToIntPtr(handle)); }
+            finally { handle.Free(); GC.KeepAlive(callback); }
             partitions = (num == 1) ? new RealimgTinyPartition[0] : list.ToArray();
             return num;
         }
@@ -531,8 +535,9 @@ namespace RealimgTiny
         }
 
         /// <summary>
-        /// Mounts the image non-persistently. If reading the mounted disk info fails, the mount is
-        /// tried again, for at most two attempts in all.
+        /// Mounts the image non-persistently. If reading the mounted disk info fails, that disk is
+        /// unmounted and the mount tried again, for at most two attempts in all; when both fail,
+        /// the result is a failure.
         /// </summary>
         public static int Mount(RealimgTinyMountArgs args, out RealimgTinyMountedDisk disk)
         {
@@ -554,8 +559,9 @@ namespace RealimgTiny
                 }
                 catch (MountToolLib.Providers.Mountable.VHDMountable.RealSCSIGetMountedDiskInfoException)
                 {
-                    // The retry remounts the image without unmounting the disk from the failed
-                    // attempt.
+                    // The disk of the failed attempt is unmounted before the retry.
+                    UnmountVHD(diskId, true);
+                    num2 = RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL;
                     num3++;
                     continue;
                 }

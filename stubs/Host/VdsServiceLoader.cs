@@ -150,6 +150,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
         }
 
         public void GetPack(out IVdsPack ppPack) { throw HostVdsService.NotOffered(); }
+        public void GetIdentificationData(IntPtr pLunInfo) { throw HostVdsService.NotOffered(); }
         public void QueryExtents(out IntPtr ppExtentArray, out uint plNumberOfExtents) { throw HostVdsService.NotOffered(); }
     }
 }

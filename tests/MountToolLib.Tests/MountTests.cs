@@ -266,9 +266,10 @@ namespace MountToolLib.Tests
         }
 
         [Fact]
-        public void MountingTheSameVolumeAtASecondLetterIsRefused()
+        public void MountingTheSameVolumeAtASecondLetterIsRefusedInTheNextRunToo()
         {
             IMountableDrive drive = MountSingle('Z');
+            MountToolConfiguration.SwitchInstance(null);
             IMountableDrive other = UI.GetMountableForSingleVHD(drive.SourcePath);
             other.MountedDriveLetter = new DriveLetter('B');
 

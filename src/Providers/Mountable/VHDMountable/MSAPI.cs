@@ -21,13 +21,14 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
         private uint hiddenSectors;
     }
 
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     public struct VDS_PARTITION_INFO_GPT
     {
         private Guid partitionType;
         private Guid partitionId;
         private ulong attributes;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 36)]
         private string name;
     }
 
@@ -382,12 +383,12 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
         public Guid VendorId;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     public struct VDS_FILE_SYSTEM_TYPE_PROP
     {
         public VDS_FILE_SYSTEM_TYPE type;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
         public char[] wszName;
 
         public uint ulFlags;
@@ -425,6 +426,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
     {
         void GetProperties(out VDS_DISK_PROP diskProperties);
         void GetPack(out IVdsPack ppPack);
+        void GetIdentificationData(IntPtr pLunInfo);
         /// <summary>
         /// The pointer refers to plNumberOfExtents VDS_DISK_EXTENT records laid end to end. Read
         /// them by stepping Marshal.SizeOf of that struct from the start address.
@@ -437,13 +439,14 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IVdsPack
     {
-        void CreatePack(out IVdsPack pPack);
+        void GetProperties(IntPtr pPackProp);
+        void GetProvider([MarshalAs(UnmanagedType.IUnknown)] out object ppProvider);
         /// <summary>
         /// With PreserveSig the HRESULT is returned instead of thrown, so the caller must check for
         /// a negative value before using ppEnum.
         /// </summary>
-        [PreserveSig] int QueryDisks(out IEnumVdsObject ppEnum);
         [PreserveSig] int QueryVolumes(out IEnumVdsObject ppEnum);
+        [PreserveSig] int QueryDisks(out IEnumVdsObject ppEnum);
     }
 
     [ComImport]
@@ -459,11 +462,16 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IVdsAdvancedDisk
     {
+        void GetPartitionProperties(ulong ullOffset, out VDS_PARTITION_PROP pPartitionProp);
         /// <summary>
-        /// A failure comes back as the returned HRESULT, not as an exception.
+        /// A failure comes back as the returned HRESULT, not as an exception. The service allocates
+        /// the array, which the marshaler copies and frees.
         /// </summary>
         [PreserveSig]
-        int QueryPartitions(out VDS_PARTITION_PROP[] ppPartitionPropArray, out int plNumberOfPartitions);
+        int QueryPartitions([MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] out VDS_PARTITION_PROP[] ppPartitionPropArray, out int plNumberOfPartitions);
+        void CreatePartition(ulong ullOffset, ulong ullSize, IntPtr para, [MarshalAs(UnmanagedType.IUnknown)] out object ppAsync);
+        void DeletePartition(ulong ullOffset, [MarshalAs(UnmanagedType.Bool)] bool bForce, [MarshalAs(UnmanagedType.Bool)] bool bForceProtected);
+        void ChangeAttributes(ulong ullOffset, IntPtr para);
 
         /// <summary>
         /// ullOffset is the partition's starting byte offset, as in VDS_PARTITION_PROP.ullOffset,
@@ -555,7 +563,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IVdsDisk2
     {
-        void SetSANMode(bool bEnable);
+        void SetSANMode([MarshalAs(UnmanagedType.Bool)] bool bEnable);
     }
 
 
@@ -582,8 +590,12 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IVdsVolumeMF
     {
-        void AddAccessPath(string pwszPath);
-        void DeleteAccessPath(string pwszPath, bool bForce);
+        void GetFileSystemProperties(IntPtr pFileSystemProp);
+        void Format(VDS_FILE_SYSTEM_TYPE type, [MarshalAs(UnmanagedType.LPWStr)] string pwszLabel, uint dwUnitAllocationSize, [MarshalAs(UnmanagedType.Bool)] bool bForce, [MarshalAs(UnmanagedType.Bool)] bool bQuickFormat, [MarshalAs(UnmanagedType.Bool)] bool bEnableCompression, [MarshalAs(UnmanagedType.IUnknown)] out object ppAsync);
+        void AddAccessPath([MarshalAs(UnmanagedType.LPWStr)] string pwszPath);
+        void QueryAccessPaths(out IntPtr pwszPathArray, out int plNumberOfAccessPaths);
+        void QueryReparsePoints(out IntPtr ppReparsePointProps, out int plNumberOfReparsePointProps);
+        void DeleteAccessPath([MarshalAs(UnmanagedType.LPWStr)] string pwszPath, [MarshalAs(UnmanagedType.Bool)] bool bForce);
     }
 
     /// <summary>

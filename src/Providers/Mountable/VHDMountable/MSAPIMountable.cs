@@ -26,6 +26,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 		string driveDeviceID = null;
 		[Setting()]
 		bool keepDifferencing = false;
+		[Setting()]
 		int deviceNumber = -1;
 		#pragma warning disable 0169, 0649
 		//this is obsolete, but its presence in the SettingsInit allows us to load old data
@@ -138,12 +139,12 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 					// parent.
 					foreach (var avhdLink in MaybeGetHardLinkPathForAVHD(api, path))
 					{
-						hardLinkToAvhd = avhdLink.LogicalPath;
-						CreateHardLink(path, avhdLink);
+						// The link may get another name when an unrelated file holds this one.
+						hardLinkToAvhd = CreateHardLink(path, avhdLink).LogicalPath;
 						// Persists the hard link path at once so it can still be found and cleaned
 						// up if the mount fails later.
 						OnDataChanged();
-						mountPath = avhdLink.LogicalPath;
+						mountPath = hardLinkToAvhd;
 					}
 					try
 					{

@@ -160,7 +160,8 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
                 return false;
             }
 
-            EventLog.AlternateLog("RealSCSIAPI.APIIsMounted", string.Format("Looking for {0}, GetMountedDisks returned found [{1}]",
+            if (!disableLogging)
+                EventLog.AlternateLog("RealSCSIAPI.APIIsMounted", string.Format("Looking for {0}, GetMountedDisks returned found [{1}]",
                 mountedVHD, string.Join(", ", mountedDisks.Select(md => md.VHDFileName).ToArray())));
 
             foreach (RealimgTinyMountedDisk diskInfo in mountedDisks)

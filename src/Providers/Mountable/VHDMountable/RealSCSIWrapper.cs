@@ -176,6 +176,8 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 					if (mountRslt == (int)RealimgTinyErrors.RIMGTINY_SUCCESS)
 					{
 						RealimgTinyAPI.Unmount(new RealimgTinyUnmountArgs { DiskId = mountedDisk.DiskId, Force = true });
+						// The parent has now been mounted once, so the creation is tried again.
+						rslt = RealimgTinyAPI.CreateDifferentialVHD(args);
 					}
 					else
 					{
@@ -186,7 +188,8 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 
 				WelmeVio.Logging.EventLog.AlternateLog("RealSCSI", errorMessage);
 				// The user-facing message names the parent, not the child.
-				throw new RealSCSIException(string.Format(lsFailedToCreateDifference, parent), (uint)rslt);
+				if (rslt != RealimgTinyErrors.RIMGTINY_SUCCESS)
+					throw new RealSCSIException(string.Format(lsFailedToCreateDifference, parent), (uint)rslt);
 			}
 			else
 			{

@@ -132,9 +132,8 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 					VDS_FILE_SYSTEM_TYPE_PROP x = (VDS_FILE_SYSTEM_TYPE_PROP)System.Runtime.InteropServices.Marshal.PtrToStructure(pty, typeof(VDS_FILE_SYSTEM_TYPE_PROP));
 					p.Add(x);
 
-					// Steps one struct size at a time through the array. ToInt32 truncates the
-					// address in a 64-bit process.
-					pty = new IntPtr(pty.ToInt32() + System.Runtime.InteropServices.Marshal.SizeOf(typeof(VDS_FILE_SYSTEM_TYPE_PROP)));
+					// Steps one struct size at a time through the array.
+					pty = new IntPtr(pty.ToInt64() + System.Runtime.InteropServices.Marshal.SizeOf(typeof(VDS_FILE_SYSTEM_TYPE_PROP)));
 				}
 
 

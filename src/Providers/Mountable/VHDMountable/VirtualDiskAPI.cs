@@ -156,7 +156,9 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 							// The first pass reads from the child itself, and each later pass
 							// reads from the parent that was just opened.
 							parentPath = parentVDisk.GetParentPath(out bParentPathFound);
-							if (!bParentPathFound || String.IsNullOrEmpty(parentPath))
+							// A parent that could not be reached is checked for a sparse filesystem
+							// before giving up.
+							if (String.IsNullOrEmpty(parentPath) || (!bParentPathFound && !SparseFilesystem.Instance.IsSparseFilesystem(parentPath)))
 							{
 								// No (more) parent path found, we'll just re-throw the open exception...
 								break;
@@ -199,7 +201,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 				else
 				{
 					// Open & attach
-					vDisk.Attach(Medo.IO.VirtualDiskAttachOptions.NoDriveLetter | Medo.IO.VirtualDiskAttachOptions.PermanentLifetime);
+					vDisk.Attach(Medo.IO.VirtualDiskAttachOptions.NoDriveLetter | Medo.IO.VirtualDiskAttachOptions.PermanentLifetime | (readOnly ? Medo.IO.VirtualDiskAttachOptions.ReadOnly : Medo.IO.VirtualDiskAttachOptions.None));
 					EventLog.LogDebug("VirtualDiskAPI", string.Format("VHD '{0}' attached", vhdToMount));
 				}
 

@@ -97,7 +97,9 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 			try
 			{
 				((IVdsDisk2)disk).SetSANMode(true);
-				return true;
+				// Success is what the disk now reports, and Status and IsOnline follow it.
+				this.disk.GetProperties(out props);
+				return IsOnline;
 			}
 			catch { }
 			return false;
