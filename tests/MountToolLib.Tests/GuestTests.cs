@@ -23,9 +23,10 @@ namespace MountToolLib.Tests
         /// <summary>
         /// A host backup whose C: volume holds the guest VM1: its disk VM1.vhd and configuration,
         /// and with a checkpoint, VM1_checkpoint.avhd on top of VM1.vhd and the checkpoint's XML.
-        /// Returns the guest's drive as listed.
+        /// Returns the guest's drive as listed. Without components, the backup's components file is
+        /// unreadable and an empty image comes before the host's.
         /// </summary>
-        private IMountableDrive GuestDrive(bool withCheckpoint, bool withConfiguration = true)
+        private IMountableDrive GuestDrive(bool withCheckpoint, bool withConfiguration = true, bool withComponents = true)
         {
             string volumeC = Path.Combine(folder, "C");
             string vm = Path.Combine(volumeC, "VMs", "VM1");
@@ -49,6 +50,11 @@ namespace MountToolLib.Tests
             Guid volume = Guid.NewGuid();
             string backup = TestHost.WriteBackup(Path.Combine(folder, "backups"), "HV1", volume);
             DiskImages.CreateFrom(Path.Combine(backup, volume + ".vhd"), "HOST", volumeC);
+            if (!withComponents)
+            {
+                File.WriteAllText(Path.Combine(backup, "a_Components.xml"), "not a components file");
+                DiskImages.Create(Path.Combine(backup, Guid.Empty + ".vhd"), "DATA");
+            }
             TestHost.WriteHyperVWriter(backup, Guest, "VM1", files.ToArray());
 
             int notChecked;
@@ -106,19 +112,7 @@ namespace MountToolLib.Tests
         [Fact]
         public void AGuestOnTheSecondImageOfAHostWithoutComponentsIsFound()
         {
-            string volumeC = Path.Combine(folder, "C");
-            string vm = Path.Combine(volumeC, "VMs", "VM5");
-            Directory.CreateDirectory(vm);
-            DiskImages.Create(Path.Combine(vm, "VM5.vhd"), "GUEST", "guest.txt", "inside the guest");
-            TestHost.WriteGuestConfiguration(Path.Combine(vm, Guest + ".xml"), Guest, "VM5", "", @"C:\VMs\VM5\VM5.vhd");
-            string backup = TestHost.WriteBackup(Path.Combine(folder, "backups"), "HV5", Guid.Empty);
-            File.WriteAllText(Path.Combine(backup, "a_Components.xml"), "not a components file");
-            DiskImages.Create(Path.Combine(backup, Guid.Empty + ".vhd"), "DATA");
-            DiskImages.CreateFrom(Path.Combine(backup, "ffffffff-0000-0000-0000-000000000001.vhd"), "HOST", volumeC);
-            TestHost.WriteHyperVWriter(backup, Guest, "VM5", @"C:\VMs\VM5", "VM5.vhd", @"C:\VMs\VM5", Guest + ".xml");
-            int notChecked;
-            Dictionary<IBackupLocationProperties, Exception> corrupted;
-            IMountableDrive drive = UI.GetAvailableBackups(Path.Combine(folder, "backups"), SnapshotTypes.HyperV, out notChecked, out corrupted).Single().AvailableGuests.Single().AvailableDrives.Single();
+            IMountableDrive drive = GuestDrive(false, withComponents: false);
             drive.MountedDriveLetter = new DriveLetter('I');
 
             UI.Mount(drive, false, false);
