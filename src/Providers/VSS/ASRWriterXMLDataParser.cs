@@ -26,11 +26,11 @@ namespace MountToolLib.Providers.VSS
             ASRWriterXMLData result = new ASRWriterXMLData();
 
             // Get the system name
-            XmlNode systemNode = XMLData.GetElementsByTagName(TAGNAME_SYSTEM)[0] as XmlNode;
+            XmlNode systemNode = XMLData.GetElementsByTagName(TAGNAME_SYSTEM)[0];
             result.MachineName = GetNodeAttribute(systemNode, ATTRIBUTENAME_MACHINENAME);
 
             // Get information about fixed volumes
-            XmlNode fixedVolumesNode = XMLData.GetElementsByTagName(TAGNAME_FIXEDVOLUMES)[0] as XmlNode;
+            XmlNode fixedVolumesNode = XMLData.GetElementsByTagName(TAGNAME_FIXEDVOLUMES)[0];
             result.NumberOfVolumes = Int32.Parse(GetNodeAttribute(fixedVolumesNode, ATTRIBUTENAME_NUMVOLUMENAMES));
 
             VolumeName volumeName;

@@ -33,7 +33,7 @@ namespace MountToolLib.Providers.VSS
         public List<VHDBackupInformation> GetBackupInformation()
         {
             List<VHDBackupInformation> informationList = new List<VHDBackupInformation>();
-            VHDBackupInformation backupInformation = new VHDBackupInformation("");
+            VHDBackupInformation backupInformation = new VHDBackupInformation(DEFAULT_MACHINE_NAME);
 
             string driveLetter;
             Guid volumeID;
@@ -49,7 +49,7 @@ namespace MountToolLib.Providers.VSS
                     if (driveLetter != string.Empty)
                     {
                         volumeID = ExtractVolumeGuid(fileGroup.ComponentName);
-                        volumeName = "";
+                        volumeName = DEFAULT_DRIVE_NAME;
                         imageFileName = GetImageFileName(volumeID);
 
                         if (!string.IsNullOrEmpty(imageFileName))

@@ -27,7 +27,7 @@ namespace MountToolLib.Providers.VSS
         {
             BackupComponentsXMLData result = new BackupComponentsXMLData();
 
-            XmlNode backupComponentsNode = XMLData.GetElementsByTagName(TAGNAME_BACKUPCOMPONENTS)[0] as XmlNode;
+            XmlNode backupComponentsNode = XMLData.GetElementsByTagName(TAGNAME_BACKUPCOMPONENTS)[0];
             result.SnapshotSetID = GetNodeAttribute(backupComponentsNode, ATTRIBUTENAME_SNAPSHOTSETID);
 
             WriterComponent writerComponent;

@@ -15,10 +15,10 @@ namespace MountToolLib.Providers.VSS
 
         public BackupComponentsXMLData MetaDataCollection
         {
-            get { return this.metaData1; }
+            get { return this.backupComponentsData; }
         }
 
-        private BackupComponentsXMLData metaData1 = new BackupComponentsXMLData();
+        private BackupComponentsXMLData backupComponentsData = new BackupComponentsXMLData();
 
         /// <summary>
         /// Parsing happens in the constructor, so a missing or unreadable document leaves an empty
@@ -37,12 +37,12 @@ namespace MountToolLib.Providers.VSS
 
             if (base.XMLData != null)
             {
-                this.metaData1 = (BackupComponentsXMLData)new BackupComponentsXMLDataParser().GetXMLDataFromXMLDocument(base.XMLData);
+                this.backupComponentsData = (BackupComponentsXMLData)new BackupComponentsXMLDataParser().GetXMLDataFromXMLDocument(base.XMLData);
             }
             else
             {
                 // An empty data set keeps later lookups working when no document could be loaded.
-                this.metaData1 = new BackupComponentsXMLData();
+                this.backupComponentsData = new BackupComponentsXMLData();
             }
         }
 
@@ -68,9 +68,9 @@ namespace MountToolLib.Providers.VSS
             List<VHDBackupInformation> output = new List<VHDBackupInformation>();
 
             WriterComponent asrMetaData = null;
-            foreach (WriterComponent wc in metaData1.WriterComponents)
+            foreach (WriterComponent wc in backupComponentsData.WriterComponents)
             {
-                if (wc.WriterID == VSS.VSSWriter.ASR.WriterId)
+                if (wc.WriterID == VSSWriter.ASR.WriterId)
                 {
                     asrMetaData = wc;
                     break;
@@ -87,7 +87,7 @@ namespace MountToolLib.Providers.VSS
                 // A component with no metadata, or metadata that is not AsrSif, is skipped.
                 if (c.MetaData != null && c.MetaData.StartsWith(ASR_METADATA_ROOTELEMENT, StringComparison.Ordinal))
                 {
-                    metaData = c.MetaData.ToString();
+                    metaData = c.MetaData;
                     break;
                 }
             }

@@ -19,7 +19,7 @@ namespace MountToolLib.Providers.VSS
             {
                 return string.Empty;
             }
-            return attribute.Value.ToString();
+            return attribute.Value;
         }
     }
 }

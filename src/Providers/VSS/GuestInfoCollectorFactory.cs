@@ -39,7 +39,8 @@ namespace MountToolLib.Providers.VSS
         /// A list of list of virtual disk paths used by the system.
         /// </returns>
         public List<List<string>> DetectVirtualDisksWhichAreUsed(string guestId, string vssMetadataXMLForHyperV)
-        {   EventLog.AlternateLog("HyperV", string.Format("DEBUG: VssMetadataBasedHyperVGuestInfoCollector.DetectVirtualDisksWhichAreUsed call for {0}", guestId));
+        {
+            EventLog.AlternateLog("HyperV", string.Format("DEBUG: VssMetadataBasedHyperVGuestInfoCollector.DetectVirtualDisksWhichAreUsed call for {0}", guestId));
 
             if (string.IsNullOrEmpty(guestId))
             {
@@ -149,11 +150,11 @@ namespace MountToolLib.Providers.VSS
                 // Skipping paths already resolved stops an endless loop on a repeated parent.
                 if (!vdDependencies.Keys.Any(key => key.Equals(vdPath, StringComparison.CurrentCultureIgnoreCase)))
                 {
-                    Msvm_VirtualHardDiskSettingData vssSettings = null;
+                    Msvm_VirtualHardDiskSettingData vhdSettings = null;
                     
                     try
                     {
-                        vssSettings = WMIDynamicObject<Msvm_ImageManagementService>.Instance.GetVirtualHardDiskSettingData(vdPath);
+                        vhdSettings = WMIDynamicObject<Msvm_ImageManagementService>.Instance.GetVirtualHardDiskSettingData(vdPath);
                     }
                     catch (Exception ex)
                     {
@@ -166,7 +167,7 @@ namespace MountToolLib.Providers.VSS
                     }
 
                     // If WMI fails, the disk is recorded with no parent, so its chain ends there.
-                    string parentPath = vssSettings != null ? vssSettings.ParentPath : string.Empty;
+                    string parentPath = vhdSettings != null ? vhdSettings.ParentPath : string.Empty;
                     vdDependencies[vdPath] = parentPath;
 
                     if (!StringHelper.IsNullOrWhiteSpace(parentPath) &&

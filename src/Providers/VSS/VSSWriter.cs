@@ -38,10 +38,9 @@ namespace MountToolLib.Providers.VSS
 
         public override bool Equals(object obj)
         {
-            // Also false when obj is null, because the is check already fails for null.
-            if (!(obj is VSSWriter) || obj == null)
-                return false;
             VSSWriter that = obj as VSSWriter;
+            if (that == null)
+                return false;
 
             return (this.WriterId == null && that.WriterId == null) ||
                    (this.WriterId != null && that.WriterId != null && this.WriterId.ToLower() == that.WriterId.ToLower());

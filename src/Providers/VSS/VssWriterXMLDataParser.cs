@@ -1,4 +1,3 @@
-using MountToolLib.Providers.VSS;
 using System;
 using System.Xml;
 
@@ -34,36 +33,36 @@ namespace MountToolLib.Providers.VSS
             string InstanceId = GetNodeAttribute(id, ATTRIBUTENAME_INSTANCEID);
             string FriendlyName = GetNodeAttribute(id, ATTRIBUTENAME_FRIENDLYNAME);
             
-            XmlNode rMethodNode = XMLData.GetElementsByTagName(TAGNAME_RESTOREMETHOD)[0];
+            XmlNode restoreMethodNode = XMLData.GetElementsByTagName(TAGNAME_RESTOREMETHOD)[0];
             // Unlike the other attributes, a missing method attribute throws here.
-            string RestoreMethod = rMethodNode.Attributes.GetNamedItem(ATTRIBUTENAME_METHOD).Value.ToString();
+            string RestoreMethod = restoreMethodNode.Attributes.GetNamedItem(ATTRIBUTENAME_METHOD).Value;
             
             VssWriterXMLData results = new VssWriterXMLData(WriterId, FriendlyName, InstanceId, RestoreMethod);
 
-            FileGroup tbFileGroup;
-            FileList tbFileList;
-            foreach(XmlNode fileGroup in XMLData.GetElementsByTagName(TAGNAME_FILE_GROUP))
+            FileGroup fileGroup;
+            FileList fileList;
+            foreach(XmlNode fileGroupNode in XMLData.GetElementsByTagName(TAGNAME_FILE_GROUP))
             {
-                tbFileGroup = new FileGroup();
-                tbFileGroup.Caption = GetNodeAttribute(fileGroup, ATTRIBUTENAME_CAPTION);
-                tbFileGroup.ComponentName = GetNodeAttribute(fileGroup, ATTRIBUTENAME_COMPONENTNAME);
-                tbFileGroup.LogicalPath = GetNodeAttribute(fileGroup, ATTRIBUTENAME_LOGICALPATH);
+                fileGroup = new FileGroup();
+                fileGroup.Caption = GetNodeAttribute(fileGroupNode, ATTRIBUTENAME_CAPTION);
+                fileGroup.ComponentName = GetNodeAttribute(fileGroupNode, ATTRIBUTENAME_COMPONENTNAME);
+                fileGroup.LogicalPath = GetNodeAttribute(fileGroupNode, ATTRIBUTENAME_LOGICALPATH);
 
                 // Every child node becomes a file list, so text or comment children would reach
                 // GetNodeAttribute and throw.
-                foreach(XmlNode entry in fileGroup.ChildNodes)
+                foreach(XmlNode entry in fileGroupNode.ChildNodes)
                 {
-                    tbFileList = new FileList();
-                    tbFileList.FileSpec = GetNodeAttribute(entry, ATTRIBUTENAME_FILESPEC);
-                    tbFileList.Path = GetNodeAttribute(entry, ATTRIBUTENAME_PATH);
-                    long dw;
-                    bool parsedInt = Int64.TryParse(GetNodeAttribute(entry, ATTRIBUTENAME_FILESPECBACKUPTYPE), out dw);
+                    fileList = new FileList();
+                    fileList.FileSpec = GetNodeAttribute(entry, ATTRIBUTENAME_FILESPEC);
+                    fileList.Path = GetNodeAttribute(entry, ATTRIBUTENAME_PATH);
+                    long backupType;
+                    bool parsedInt = Int64.TryParse(GetNodeAttribute(entry, ATTRIBUTENAME_FILESPECBACKUPTYPE), out backupType);
                     // Bit 0x00010000 marks a file created during backup, e.g. 65536 or 65537 gives
                     // true and 1 gives false; text that is not a number gives false.
-                    tbFileList.IsCreatedDuringBackup = parsedInt && ((dw & VSS_FSTB_CREATED_DURING_BACKUP) > 0);
-                    tbFileGroup.FileLists.Add(tbFileList);
+                    fileList.IsCreatedDuringBackup = parsedInt && ((backupType & VSS_FSTB_CREATED_DURING_BACKUP) > 0);
+                    fileGroup.FileLists.Add(fileList);
                 }
-                results.BackupLocationData.FileGroups.Add(tbFileGroup);
+                results.BackupLocationData.FileGroups.Add(fileGroup);
             }
             return results;
         }

@@ -35,35 +35,35 @@ namespace MountToolLib.Providers.VSS.Writers
             }
             output.LogicalID = XMLData.GetElementsByTagName("logical_id")[0].InnerText;
 
-            XmlNode backupNode;
-            string backupNodeName;
-            string guidDeviceName;
+            XmlNode driveNode;
+            string deviceGuid;
+            string controller;
             string drive;
             string pathname;
             // Only the element children are read; text and comment nodes are passed over.
             foreach (XmlElement deviceNode in XMLData.GetElementsByTagName("configuration")[0].SelectNodes("*"))
             {
-                backupNodeName = deviceNode.Name.ToString();
+                deviceGuid = deviceNode.Name;
                 // Names that start and end with an underscore mark device GUID nodes. An empty
                 // name would throw here.
-                if(backupNodeName.Substring(0, 1) == "_" && backupNodeName.Substring(backupNodeName.Length-1, 1) == "_" )
+                if(deviceGuid.Substring(0, 1) == "_" && deviceGuid.Substring(deviceGuid.Length-1, 1) == "_" )
                 {
-                    //backupNodeName is GUID
-                    foreach (XmlNode n in deviceNode.GetElementsByTagName("type"))
+                    //deviceGuid is GUID
+                    foreach (XmlNode typeNode in deviceNode.GetElementsByTagName("type"))
                     {
-                        if (n.InnerText == GUID_MODIFIER)
+                        if (typeNode.InnerText == GUID_MODIFIER)
                         {
                             // The parent of the type node is the drive node; its parent in turn is
                             // the controller.
-                            backupNode = n.ParentNode;
-                            drive = backupNode.Name;
+                            driveNode = typeNode.ParentNode;
+                            drive = driveNode.Name;
                             pathname = string.Empty;
 
-                            foreach (XmlNode pn in backupNode.ChildNodes)//thanks MS for not providing GetElementsByName
+                            foreach (XmlNode child in driveNode.ChildNodes)//thanks MS for not providing GetElementsByName
                             {
-                                if (pn.Name == ATTRIBUTENAME_PATHNAME)
+                                if (child.Name == ATTRIBUTENAME_PATHNAME)
                                 {
-                                    pathname = pn.InnerText;
+                                    pathname = child.InnerText;
                                     break;
                                 }
                             }
@@ -71,8 +71,8 @@ namespace MountToolLib.Providers.VSS.Writers
                             // Disks without a path name are skipped.
                             if (! string.IsNullOrWhiteSpace(pathname))
                             {
-                                guidDeviceName = backupNode.ParentNode.Name;
-                                output.Devices.Add(new DeviceGuid(backupNodeName, guidDeviceName, drive, pathname));
+                                controller = driveNode.ParentNode.Name;
+                                output.Devices.Add(new DeviceGuid(deviceGuid, controller, drive, pathname));
                             }
                         }
                     }

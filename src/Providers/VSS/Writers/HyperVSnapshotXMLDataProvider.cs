@@ -44,8 +44,7 @@ namespace MountToolLib.Providers.VSS.Writers
             snapshotInformation.ParentID = dataContainer.ParentInstanceID;
             // Throws if the last state change time is missing or not a number; the value is stored
             // as ticks without conversion.
-            var lastStateChangeTicks = long.Parse(dataContainer.LastStateChangeTime);
-            snapshotInformation.TimeStampTicks = lastStateChangeTicks;
+            snapshotInformation.TimeStampTicks = long.Parse(dataContainer.LastStateChangeTime);
             
             // Guest data passed in explicitly takes priority over the lookup by machine GUID.
             if(guestComponentData == null && this.backupComponentData != null)
