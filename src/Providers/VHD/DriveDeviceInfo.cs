@@ -32,11 +32,11 @@ namespace MountToolLib.Providers.VHD
                 return false;
             }
 
-            DriveDeviceInfo Obj = obj as DriveDeviceInfo;
+            DriveDeviceInfo other = obj as DriveDeviceInfo;
 
-            return (Obj.ControllerNumber == ControllerNumber
-                && Obj.DeviceID == DeviceID
-                && Obj.DriveNumber == DriveNumber);
+            return (other.ControllerNumber == ControllerNumber
+                && other.DeviceID == DeviceID
+                && other.DriveNumber == DriveNumber);
         }
 
         public override int GetHashCode()

@@ -99,9 +99,7 @@ namespace MountToolLib.Providers.VHD
 
         private bool DataCompleteCheck()
         {
-            // Guid is a value type and can never be null. Only the empty guid and the empty path
-            // actually mark the data as incomplete here.
-            if(volumeName == null || volumeID == null || drive == null || logicalPath == null)
+            if(volumeName == null || drive == null || logicalPath == null)
             {
                 return false;
             }
@@ -175,7 +173,7 @@ namespace MountToolLib.Providers.VHD
                 // name" is trimmed to its first 32 characters.
                 if (sb.Length > MAX_VOLUME_LABEL_LENGTH)
                 {
-                    return (sb.ToString()).Substring(0, MAX_VOLUME_LABEL_LENGTH);
+                    return sb.ToString().Substring(0, MAX_VOLUME_LABEL_LENGTH);
                 }
 
                 return sb.ToString();

@@ -9,6 +9,7 @@ using WelmeVio.Traverser;
 using Path = WelmeVio.Traverser.Path;
 
 using MountToolLib.Providers.VSS;
+using MountToolLib.Providers.GuestSnapshot;
 using MountToolLib.Mountables;
 
 using MountToolLib.Providers.VSS.Writers;
@@ -83,12 +84,12 @@ namespace MountToolLib.Providers.VHD
             string result = imageName;
 
             // The avhd/avhdx check above guarantees a '.', so LastIndexOf never returns -1 here.
-            string imageWithoutExtenion = imageName.Substring(0, imageName.LastIndexOf('.'));
+            string imageWithoutExtension = imageName.Substring(0, imageName.LastIndexOf('.'));
             string extension = System.IO.Path.GetExtension(imageName);
 
             // Only the last underscore segment is treated as the id, so underscores earlier in the
             // name are kept and rejoined.
-            string[] imageParts = imageWithoutExtenion.Split('_');
+            string[] imageParts = imageWithoutExtension.Split('_');
             if (imageParts.Length > 1)
             {
                 string guid = imageParts[imageParts.Length - 1];
@@ -120,7 +121,7 @@ namespace MountToolLib.Providers.VHD
         /// Throws IncompleteBackupOfGuestException when the snapshot XML is neither in the metadata
         /// nor present at its mounted path.
         /// </summary>
-        public Providers.GuestSnapshot.SnapshotBackupInformation GetSpecificSnapshot(string snapshotID, IGetMountedPathForHostFile hostRef)
+        public SnapshotBackupInformation GetSpecificSnapshot(string snapshotID, IGetMountedPathForHostFile hostRef)
         {
             string hostPath = GetSnapshotXmlSourcePath(snapshotID);
 
@@ -182,7 +183,7 @@ namespace MountToolLib.Providers.VHD
         /// Returns the current snapshot for the VM. That is, the snapshot named with the GUID of the
         /// VM, as opposed to one named for some other checkpoint
         /// </summary>
-        public Providers.GuestSnapshot.SnapshotBackupInformation GetCurrentSnapshot(IGetMountedPathForHostFile hostRef)
+        public SnapshotBackupInformation GetCurrentSnapshot(IGetMountedPathForHostFile hostRef)
         {
             // The current snapshot is the XML named after the machine GUID.
             return GetSpecificSnapshot(this.MachineGUID, hostRef);
@@ -196,11 +197,11 @@ namespace MountToolLib.Providers.VHD
         /// <param name="hostRef">The object to resolve a metadata path to a host path</param>
         /// <param name="allSnapshots">return a list of protected snapshots</param>
         /// <returns>List<string> of logical filenames that are found in the vss backup</returns>
-        public List<string> GetUnreferencedVHDs(IGetMountedPathForHostFile hostRef, out List<Providers.GuestSnapshot.SnapshotBackupInformation> allSnapshots)
+        public List<string> GetUnreferencedVHDs(IGetMountedPathForHostFile hostRef, out List<SnapshotBackupInformation> allSnapshots)
         {
             // allSnapshots is always assigned, even when no XML is found, so callers can rely on a
             // non-null list.
-            allSnapshots = new List<Providers.GuestSnapshot.SnapshotBackupInformation>();
+            allSnapshots = new List<SnapshotBackupInformation>();
             HyperVSnapshotXMLDataProvider xmlDataProvider = new HyperVSnapshotXMLDataProvider();
 
             // The extension check is exact after lowercasing, unlike the "*.vhd*" wildcard that
@@ -240,9 +241,9 @@ namespace MountToolLib.Providers.VHD
                 {
                     // ignore the result - it's being processed in place
                     xmlDataProvider.LoadHyperVSnapshotXMLFile(mountedFilename);
-                    Providers.GuestSnapshot.SnapshotBackupInformation snapshotResults = xmlDataProvider.GetBackupInformation(guestComponentData);
+                    SnapshotBackupInformation snapshotResults = xmlDataProvider.GetBackupInformation(guestComponentData);
                     allSnapshots.Add(snapshotResults);
-                    foreach (Providers.GuestSnapshot.GuestSnapshotDriveInfo driveInfo in snapshotResults.Drives)
+                    foreach (GuestSnapshotDriveInfo driveInfo in snapshotResults.Drives)
                     {
                         // Removal relies on Path equality; a path that differs only in form from
                         // the metadata path is not removed.

@@ -376,21 +376,21 @@ namespace MountToolLib.Providers.VHD
             {
                 // The whole file is read into memory, so its length must fit in an int.
                 byte[] binaryFile = new byte[fileStream.Length];
-                int bufferSize1 = (int)fileStream.Length;
+                int remaining = (int)fileStream.Length;
                 using (BinaryReader binaryReader = new BinaryReader(fileStream))
                 {
                     int sum = 0, read = 0;
                     do
                     {
-                        read = binaryReader.Read(binaryFile, sum, bufferSize1);
+                        read = binaryReader.Read(binaryFile, sum, remaining);
                         // A read of 0 ends the loop early, and the rest of the buffer stays
                         // zeroed.
                         if (read == 0)
                             break;
 
                         sum += read;
-                        bufferSize1 -= read;
-                    } while (bufferSize1 > 0);
+                        remaining -= read;
+                    } while (remaining > 0);
 
                     return binaryFile;
                 }
@@ -407,18 +407,18 @@ namespace MountToolLib.Providers.VHD
                 using (Stream backupStream = new BackupMainDataStreamRead(XMLFilePath, false))
                 {
                     byte[] binaryFile = new byte[backupStream.Length];
-                    int bufferSize1 = (int)backupStream.Length;
+                    int remaining = (int)backupStream.Length;
 
                     int sum = 0, read = 0;
                     do
                     {
-                        read = backupStream.Read(binaryFile, sum, bufferSize1);
+                        read = backupStream.Read(binaryFile, sum, remaining);
                         if (read == 0)
                             break;
 
                         sum += read;
-                        bufferSize1 -= read;
-                    } while (bufferSize1 > 0);
+                        remaining -= read;
+                    } while (remaining > 0);
 
                     return binaryFile;
                 }
@@ -430,18 +430,18 @@ namespace MountToolLib.Providers.VHD
 		{
 			// Converting through UTF-8 bytes and back yields the same characters, except that
 			// invalid surrogates are replaced.
-			System.Text.Encoding enc1 = System.Text.Encoding.UTF8;
+			System.Text.Encoding utf8 = System.Text.Encoding.UTF8;
 
-			System.Text.Encoding enc2 = System.Text.Encoding.Unicode;
+			System.Text.Encoding utf16 = System.Text.Encoding.Unicode;
 
 
-			byte[] utf16_bytes = enc2.GetBytes(unicodeString);
+			byte[] utf16_bytes = utf16.GetBytes(unicodeString);
 
-			byte[] utf8_bytes = System.Text.Encoding.Convert(enc2, enc1, utf16_bytes);
+			byte[] utf8_bytes = System.Text.Encoding.Convert(utf16, utf8, utf16_bytes);
 
-			char[] utf8_chars = new char[enc1.GetCharCount(utf8_bytes, 0, utf8_bytes.Length)];
+			char[] utf8_chars = new char[utf8.GetCharCount(utf8_bytes, 0, utf8_bytes.Length)];
 
-			enc1.GetChars(utf8_bytes, 0, utf8_bytes.Length, utf8_chars, 0);
+			utf8.GetChars(utf8_bytes, 0, utf8_bytes.Length, utf8_chars, 0);
 
 			return new String(utf8_chars);
 		}
@@ -466,7 +466,7 @@ namespace MountToolLib.Providers.VHD
 			
 			foreach (Path file in filteredTraverser.GetAllFiles())
             {
-                return file.LogicalPath.ToString();
+                return file.LogicalPath;
 			}
 			return "";
 		}
@@ -492,14 +492,14 @@ namespace MountToolLib.Providers.VHD
 
             foreach (Walker.WalkResult r in depthTraverser.Walk())
 			{
-                String fileLocation = r.Path.LogicalPath.ToString();
+                String fileLocation = r.Path.LogicalPath;
 
                 // The match is case-sensitive and by suffix, so any path whose text ends with
                 // Filter counts, not only whole folder names.
                 if (fileLocation.Length > Filter.Length && 
                     fileLocation.Substring(fileLocation.Length - Filter.Length) == Filter)
 				{
-                    results.Add(r.Path.LogicalPath.ToString());
+                    results.Add(r.Path.LogicalPath);
 				}
 			}
 

@@ -16,9 +16,9 @@ namespace MountToolLib.Providers.VHD
             var hostVolumes =  VHDBackupHelper.GetHostVolumesAndVhds(ComputerName, DevicePath);
             var hostVhds=new List<string>();
             // Only the logical paths are kept; the volume guids are dropped.
-            foreach (var volId in hostVolumes.Values)
+            foreach (var vhdPath in hostVolumes.Values)
             {
-                hostVhds.Add(volId.LogicalPath);
+                hostVhds.Add(vhdPath.LogicalPath);
             }
 
             DelayedHostDriveVolumeInfo info = new DelayedHostDriveVolumeInfo(hostVhds);

@@ -57,7 +57,7 @@ namespace MountToolLib.Providers.VHD
             foreach (XmlNode node in metadataNodes)
             {
                 // If several nodes match, the last one wins.
-                if (node.Attributes.GetNamedItem("metadata").Value.ToString().StartsWith("<AsrSif>", StringComparison.Ordinal))
+                if (node.Attributes.GetNamedItem("metadata").Value.StartsWith("<AsrSif>", StringComparison.Ordinal))
                 {
                     asrSifNode = node;
                 }
@@ -70,7 +70,7 @@ namespace MountToolLib.Providers.VHD
             }
 
             XmlDocument metaDataDoc = new XmlDocument();
-            string metaDataText = asrSifNode.Attributes.GetNamedItem("metadata").Value.ToString();
+            string metaDataText = asrSifNode.Attributes.GetNamedItem("metadata").Value;
 
             metaDataDoc.LoadXml(metaDataText);
 
@@ -78,7 +78,7 @@ namespace MountToolLib.Providers.VHD
 
             // SelectSingleNode returns null when there is no System node, so that case throws
             // NullReferenceException before this check is reached.
-            if (systemNode.OuterXml.ToString() == "")
+            if (systemNode.OuterXml == "")
             {
                 throw new ApplicationException(lsExAsrSifSystemNodeNotFound);
             }
