@@ -34,11 +34,11 @@ namespace MountToolLib
                 string domain = string.Empty;
                 // When several logons are listed, only the last one is used; with no logons the
                 // credentials stay empty strings.
-                foreach (LogonUPD eupd in catalogueBuilderInstructions.HyperVExchangeGuestLogon)
+                foreach (LogonUPD logon in catalogueBuilderInstructions.HyperVExchangeGuestLogon)
                 {
-                    username = eupd.Username;
-                    password = eupd.Password;
-                    domain = eupd.Domain;
+                    username = logon.Username;
+                    password = logon.Password;
+                    domain = logon.Domain;
                 }
                 VssCatalogueHelper helper = new VssCatalogueHelper();
                 WelmeVio.FileCatalogue.BackupManagement.IHyperVGuestInfoCollector defaultCollector = GuestInfoCollectorFactory.NewGuestInfoCollector();
@@ -61,15 +61,15 @@ namespace MountToolLib
                             }
                             catch (Exception exception)
                             {
-                                EventLog.LogError(WelmeVio.Logging.ErrorLevel.Error, "FileCataloguePostProcessor", "", "Failed to add HyperV XML to file cache", exception);
+                                EventLog.LogError(ErrorLevel.Error, "FileCataloguePostProcessor", "", "Failed to add HyperV XML to file cache", exception);
                             }
                         }
                         helper.CreateVssSummary(catalogueBuilderInstructions.CataloguePath, username, password, domain, directoryServersSelected, null, defaultCollector);
                     }
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    EventLog.LogError(WelmeVio.Logging.ErrorLevel.Error, "FileCataloguePostProcessor", "", "Failed to post process file catalogue", exception2);
+                    EventLog.LogError(ErrorLevel.Error, "FileCataloguePostProcessor", "", "Failed to post process file catalogue", exception);
                 }
             }
         }

@@ -77,7 +77,7 @@ namespace MountToolLib
         IMountableDrive GetMountableForSingleVHD(string vhdPath);
         void EnsureStatusReflectsReality();
         /// <summary>
-        /// Retreive a full list of all mounted instances.
+        /// Retrieve a full list of all mounted instances.
         /// </summary>
         List<IMountableDrive> CurrentMountList { get; }
     }
@@ -107,7 +107,7 @@ namespace MountToolLib
 
         /// <summary>
         /// Even if notifications are not enabled - upon request, this object will return a full list of all backups it wants to advertise.
-        /// Exceptions may be thrown, but the backup will still be returned.  E.g. in restoring a virtual machine from a backup, an exception will occur indicating whether there was a catastrophic failure to restore the guest VM itself.  The backup may still be avaialble for viewing - e.g. if only some of the machines could not be restored.
+        /// Exceptions may be thrown, but the backup will still be returned.  E.g. in restoring a virtual machine from a backup, an exception will occur indicating whether there was a catastrophic failure to restore the guest VM itself.  The backup may still be available for viewing - e.g. if only some of the machines could not be restored.
         /// </summary>
         /// <returns></returns>
         /// <param name="numBackupsNotChecked">The number of backups that wasn't handed to this host because they're too new to be interesting</param>

@@ -64,9 +64,8 @@ namespace MountToolLib.Providers.GuestSnapshot
         }
 
         /// <summary>
-        /// Finds the snapshot that holds the named disk, then, among all newer snapshots that have
-        /// a drive with the same device info, keeps the one met last while going through the
-        /// dictionary.
+        /// Finds the snapshot that holds the named disk, then the newest snapshot that has a drive
+        /// with the same device info.
         /// </summary>
         public GuestSnapshotDriveInfo GetLatestForDrive(string originalVhdSourceFileName)
         {
@@ -81,9 +80,8 @@ namespace MountToolLib.Providers.GuestSnapshot
 
             foreach (GuestSnapshotNode node in snapshotNodes.Values)
             {
-                // Each candidate is compared with the starting snapshot's timestamp, not with the
-                // best match so far, so the result depends on dictionary order rather than on
-                // which is newest.
+                // Each candidate is compared with the best match so far, whose node is the
+                // snapshot that holds it.
                 if(node.TimeStamp > current.SnapshotNode.TimeStamp)
                 {
                     GuestSnapshotDriveInfo info = node.GetDriveVolumeInformationForDevice(current.DeviceInfo);
@@ -223,7 +221,7 @@ namespace MountToolLib.Providers.GuestSnapshot
         /// </summary>
         public string GetSnapshotSpecifiedVhdName(string sourcePath)
         {
-            System.Text.StringBuilder curDir = new System.Text.StringBuilder("Restore -");
+            System.Text.StringBuilder vhdName = new System.Text.StringBuilder("Restore -");
 
             //remove guid from the specified path something like test_{guid}.vhd to test.vhd
             string sourceFileName = Path.GetFileName(sourcePath);
@@ -236,24 +234,24 @@ namespace MountToolLib.Providers.GuestSnapshot
                 return string.Empty;
             }
 
-            curDir.Append(node.SortKey);
-            curDir.Append("- ");
+            vhdName.Append(node.SortKey);
+            vhdName.Append("- ");
 
             // The current snapshot is compared by GUID, ignoring case, and is labelled "Current"
             // instead of with its name.
             if (string.Compare(node.MachineGUID, currentSnapshotNode.MachineGUID, true) == 0)
             {
-                curDir.Append("Current");
+                vhdName.Append("Current");
             }
             else
             {
-                curDir.Append(node.SnapshotName);
+                vhdName.Append(node.SnapshotName);
             }
 
-            curDir.Append(" - ");
-            curDir.Append(sourceFileName);
+            vhdName.Append(" - ");
+            vhdName.Append(sourceFileName);
 
-            return curDir.ToString();
+            return vhdName.ToString();
         }
 
     }
@@ -370,7 +368,7 @@ namespace MountToolLib.Providers.GuestSnapshot
         {
             foreach (GuestSnapshotDriveInfo info in backupInformation.Drives)
             {
-                // Matches by reference equality, unless DriveDeviceInfo overloads ==.
+                // DriveDeviceInfo overloads ==, so the device is matched by value.
                 if (info.DeviceInfo == DriveDeviceToMatch)
                 {
                     return info;

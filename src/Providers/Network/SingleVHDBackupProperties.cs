@@ -30,7 +30,7 @@ namespace MountToolLib.Providers.Network
         private DateTime restorePoint;
 
         [Setting]
-        private Providers.VSS.VSSBackupLocationProperties vssProps;
+        private VSSBackupLocationProperties vssProps;
         #endregion
 
         public SingleVHDBackupProperties(string vhdPath)
@@ -77,7 +77,7 @@ namespace MountToolLib.Providers.Network
 
                 if (isVssFound)
                 {
-                    vssProps = new VSS.VSSBackupLocationProperties(vssSnapshot);
+                    vssProps = new VSSBackupLocationProperties(vssSnapshot);
                     restorePoint = vssSnapshot.CreationTimestamp.ToLocalTime();
                 }
             }
@@ -173,7 +173,7 @@ namespace MountToolLib.Providers.Network
 
         public bool IsVSSBackup
         {
-            get { return vssProps != null ? true : false; }
+            get { return vssProps != null; }
         }
 
         private bool FileExists(Path filePath)

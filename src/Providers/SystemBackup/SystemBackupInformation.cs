@@ -15,7 +15,7 @@ namespace MountToolLib.Providers.SystemBackup
     public class SystemBackupInformation
     {
         private Dictionary<VSSWriter, string> writerPaths = null;
-        private List<GuestVHDBackupInformation> GuestSystemsInformation = new List<GuestVHDBackupInformation>();
+        private List<GuestVHDBackupInformation> guestSystemsInformation = new List<GuestVHDBackupInformation>();
         private IBackupLocationProperties backupLocation;
         private VHDBackupInformation systemInformation = null;
         private string originalMachineName;
@@ -29,7 +29,7 @@ namespace MountToolLib.Providers.SystemBackup
             // information must load before guests, because the components pass sets componentData,
             // which the guest loader hands on.
             LoadWriterPaths();
-            LoadsystemInformation();
+            LoadSystemInformation();
             LoadGuestSystemInformation();
         }
 
@@ -66,13 +66,13 @@ namespace MountToolLib.Providers.SystemBackup
                 driveList.Add(new MountableDrive(info, backupLocation));
             }
 
-            foreach (GuestVHDBackupInformation guestInfo in GuestSystemsInformation)
+            foreach (GuestVHDBackupInformation guestInfo in guestSystemsInformation)
             {
-                IBackupInformation snaps = GetSnapshotForGuest(guestInfo);
+                IBackupInformation guestBackup = GetSnapshotForGuest(guestInfo);
 
-                if (snaps.AvailableDrives.Length > 0)
+                if (guestBackup.AvailableDrives.Length > 0)
                 {
-                    guestList.Add(snaps);
+                    guestList.Add(guestBackup);
                 }
             }
 
@@ -142,7 +142,7 @@ namespace MountToolLib.Providers.SystemBackup
 
                 // componentData stays null if there was no components writer, and the Hyper-V
                 // provider then receives null.
-                GuestSystemsInformation = provider.GetBackupInformation(componentData);
+                guestSystemsInformation = provider.GetBackupInformation(componentData);
             }
         }
 
@@ -152,11 +152,9 @@ namespace MountToolLib.Providers.SystemBackup
         /// ones. Loading stops at the first stage that leaves the data complete. Zero or several
         /// matches at a stage are ignored.
         /// </summary>
-        private void LoadsystemInformation()
+        private void LoadSystemInformation()
         {
-            List<VHDBackupInformation> items = new List<VHDBackupInformation>();
-
-            items = LoadSystemInformationFromComponents();
+            List<VHDBackupInformation> items = LoadSystemInformationFromComponents();
 
             if (items.Count == 1)
             {
@@ -247,12 +245,12 @@ namespace MountToolLib.Providers.SystemBackup
             List<VHDBackupInformation> returnMatches = new List<VHDBackupInformation>();
             WelmeVio.Functional.Maybe<VHDBackupInformation_XMLComponent> matches = VHDBackupInformation_FromLocalVolumes.Match(originalMachineName, backupLocation.BackupPath);
 
-                // Enumerating a Maybe gives zero or one item, so the list returned never has more
-                // than one entry.
-                foreach (VHDBackupInformation match in matches)
-                {
-                    returnMatches.Add(match);
-                }
+            // Enumerating a Maybe gives zero or one item, so the list returned never has more
+            // than one entry.
+            foreach (VHDBackupInformation match in matches)
+            {
+                returnMatches.Add(match);
+            }
 
             return returnMatches;
         }
