@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using MountToolLib.Providers.VHD;
 using WelmeVio.IO;
 using WelmeVio.Logging;
-using MountToolLib.Mountables;
 using WelmeVio.Traverser;
 using WelmeVio.Settings;
 using MountToolLib.Providers.GuestSnapshot;
@@ -210,8 +209,8 @@ namespace MountToolLib.Mountables
             return System.IO.Path.Combine(mountRootPath, VHDBackupHelper.GetRelativePath(hostFilePath));
         }
 
-		private const string lsUnableToFixTheVhdChainForTheSpecifiedVolumeParen = "Unable to fix the vhd chain for the specified volume - parent not found";
-		private const string lsUnableToFixTheVhdChainForTheSpecifiedVolumeMaybe = "Unable to fix the vhd chain for the specified volume - maybe the avhd is in a newer format that this computer cannot read?";
+		private const string lsUnableToFixTheVhdChainParentNotFound = "Unable to fix the vhd chain for the specified volume - parent not found";
+		private const string lsUnableToFixTheVhdChainNewerAvhdFormat = "Unable to fix the vhd chain for the specified volume - maybe the avhd is in a newer format that this computer cannot read?";
 
 
         /// <summary>
@@ -247,8 +246,8 @@ namespace MountToolLib.Mountables
                     }
                     catch (Exception e)
                     {
-                        //failure on thet guest avhd? Note - "Failure" also when already linked
-                        throw new InvalidVHDException(lsUnableToFixTheVhdChainForTheSpecifiedVolumeMaybe, e);
+                        //failure on the guest avhd? Note - "Failure" also when already linked
+                        throw new InvalidVHDException(lsUnableToFixTheVhdChainNewerAvhdFormat, e);
                     }
                 }
 
@@ -283,7 +282,7 @@ namespace MountToolLib.Mountables
                     {
                         snapshotDrive = snapshotDrive.SnapshotParent; //this is just for error reporting - if our calculated vhd parent is null, we can
                                                    //throw a better error to the caller via the xml - calculated item is preferred, though
-                                                   //since watever it is, it's where MS thinks it looks for it
+                                                   //since whatever it is, it's where MS thinks it looks for it
                     }
 
                     if (hostFilePath == null)
@@ -296,7 +295,7 @@ namespace MountToolLib.Mountables
                             ((snapshotDrive.LogicalPath.TrimEnd(new char[] { '\\' }).ToLower() == lastAvhd.TrimEnd(new char[] { '\\' }).ToLower())))
                         {
                             EventLog.AlternateLog("GuestMountableDrive", String.Format("... failed via xml"));
-                            throw new InvalidVHDException(lsUnableToFixTheVhdChainForTheSpecifiedVolumeParen);
+                            throw new InvalidVHDException(lsUnableToFixTheVhdChainParentNotFound);
                         }
                         else
                         {
@@ -428,7 +427,7 @@ namespace MountToolLib.Mountables
                     // failure is rethrown.
                     if (frontOfStack.Count != 1) //the bad drive is nowhere in the check points - not much we can do to try to use old gold
                     {
-                        throw; //cant do anything anymore - rethrow the orignal error
+                        throw; //cant do anything anymore - rethrow the original error
                     }
 
                     List<SnapshotBackupInformation> snapshots;
@@ -732,7 +731,7 @@ namespace MountToolLib.Mountables
             if (String.IsNullOrEmpty(hostedFilename)) { return null; }
 
             //figure out if it's in one of the volumes we know about
-            var volumeInfo = MountToolLib.Providers.VHD.VHDBackupInformation.GetVolumeForPath(hostVolumes, hostedFilename);
+            var volumeInfo = VHDBackupInformation.GetVolumeForPath(hostVolumes, hostedFilename);
             if (volumeInfo == null)
             {
                 return null;

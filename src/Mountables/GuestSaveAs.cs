@@ -154,14 +154,14 @@ namespace MountToolLib.Mountables {
         /// that already exist. Duplicates are listed once.
         /// </summary>
         private List<Path> CheckFilesToBeOverwritten(Path destDirectory) {
-            List<Path> overwritters = new List<Path>();
+            List<Path> toBeOverwritten = new List<Path>();
             foreach (Path vd in VirtualDisks) {
                 Path dest = vd.Reparent(vd.Parent, destDirectory);
-                if (FileRoutines.Exists(dest.FullPath) && (!overwritters.Contains(dest))) {
-                    overwritters.Add(dest);
+                if (FileRoutines.Exists(dest.FullPath) && (!toBeOverwritten.Contains(dest))) {
+                    toBeOverwritten.Add(dest);
                 }
             }
-            return overwritters;
+            return toBeOverwritten;
         }
 
         /// <summary>
