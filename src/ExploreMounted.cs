@@ -31,8 +31,8 @@ namespace MountToolLib
 			if(openAsModalDialogue) {
 				// In modal mode the CopyAssist form is loaded in-process by type name, with no
 				// file check. This fails if the CopyAssist assembly cannot be resolved.
-				IHasMainForm obj = (IHasMainForm)Activator.CreateInstance(Type.GetType("CopyAssist.MainFormProvider,CopyAssist"));
-				obj.GetMainForm(args).ShowDialog(owner);
+				IHasMainForm mainFormProvider = (IHasMainForm)Activator.CreateInstance(Type.GetType("CopyAssist.MainFormProvider,CopyAssist"));
+				mainFormProvider.GetMainForm(args).ShowDialog(owner);
 		    }
 			else {
 				if (File.Exists(CopyAssistFQPath)) {
@@ -42,15 +42,15 @@ namespace MountToolLib
 				} else if ((File.Exists(Path.Combine(OriginalSystemPath, Explorer)) == true) || ((File.Exists(Path.Combine(Path.GetDirectoryName(OriginalSystemPath.TrimEnd('\\')), Explorer)) == true))) {
 					Process.Start(Explorer, PathToBrowse);
 				} else {					
-					Process oProcess = new Process();
-					oProcess.StartInfo.UseShellExecute = false;
-					oProcess.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-					oProcess.StartInfo.FileName = "cmd ";
-					oProcess.StartInfo.RedirectStandardOutput = false;
+					Process commandPrompt = new Process();
+					commandPrompt.StartInfo.UseShellExecute = false;
+					commandPrompt.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+					commandPrompt.StartInfo.FileName = "cmd ";
+					commandPrompt.StartInfo.RedirectStandardOutput = false;
 					// cmd /k changes into the quoted path, which ends in one backslash.
 					string Arguments = "/k cd /d \"" + PathToBrowse.TrimEnd('\\') + "\\\"";
-					oProcess.StartInfo.Arguments = Arguments;
-					oProcess.Start();
+					commandPrompt.StartInfo.Arguments = Arguments;
+					commandPrompt.Start();
 				}
 			}
 		}

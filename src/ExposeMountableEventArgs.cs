@@ -4,7 +4,7 @@ namespace MountToolLib
 {
 
     /// <summary>
-    /// Event args for <see cref="IMountToolService.ExposeMountable"/>
+    /// Event args for <see cref="IMountToolService.RequestExposeMountable"/>
     /// </summary>
     [Serializable]
     public class ExposeMountableEventArgs : EventArgs

@@ -143,9 +143,9 @@ namespace MountToolLib
                     // re-entered on the same thread.
                     instance = null;
                     instance = RawInstance;
-                    var msTusub = (instance as Services.MountToolUIServiceUsingSystemBackupInformation);
-                    if (msTusub != null)
-                        msTusub.SaveSettingsDirectToFile();
+                    var uiService = instance as Services.MountToolUIServiceUsingSystemBackupInformation;
+                    if (uiService != null)
+                        uiService.SaveSettingsDirectToFile();
                 }
             }
         }

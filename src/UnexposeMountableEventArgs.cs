@@ -3,7 +3,7 @@ using System;
 namespace MountToolLib
 {
     /// <summary>
-    /// Event args for <see cref="IMountToolService.UnexposeMountable"/>
+    /// Event args for <see cref="IMountToolService.RequestUnexposeMountable"/>
     /// </summary>
     [Serializable]
     public class UnexposeMountableEventArgs : System.EventArgs

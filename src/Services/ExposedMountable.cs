@@ -71,8 +71,7 @@ namespace MountToolLib.Services
                 if (this.clients != null && this.clients.Count > 0)
                 {
                     // The cast assumes every persisted client is a Guid.
-                    List<Guid> temp = new List<Guid>((Guid[])this.clients.ToArray(typeof(Guid)));
-                    temp.ForEach(delegate(Guid guid) { this.clientIdList.Add(guid); });
+                    this.clientIdList.AddRange((Guid[])this.clients.ToArray(typeof(Guid)));
                 }
             }
         }
@@ -123,20 +122,18 @@ namespace MountToolLib.Services
                 return;
             }
 
-            // The variable holds whether the parameters are the same, not whether they differ, so
-            // the false branch below is the mismatch case. When neither side can compare
-            // parameters it stays true.
-            bool hasMismatchedParams = true;
+            // When neither side can compare parameters they count as the same.
+            bool hasSameParams = true;
             if (this.Mountable is IMountableCompareParameters)
             {
-                hasMismatchedParams = ((IMountableCompareParameters)this.Mountable).IsSameMountableParameters(args.Mountable);
+                hasSameParams = ((IMountableCompareParameters)this.Mountable).IsSameMountableParameters(args.Mountable);
             }
             else if (args.Mountable is IMountableCompareParameters)
             {
-                hasMismatchedParams = ((IMountableCompareParameters)args.Mountable).IsSameMountableParameters(this.Mountable);
+                hasSameParams = ((IMountableCompareParameters)args.Mountable).IsSameMountableParameters(this.Mountable);
             }
             // A mismatch is only logged; the request still goes on below.
-            if (!hasMismatchedParams)
+            if (!hasSameParams)
             {
                 if (this.Mountable.IsMounted)
                 {
@@ -167,7 +164,7 @@ namespace MountToolLib.Services
             }
 
             // we've wrung out what we can; the argument shouldn't contain anything we
-            // cant' deal with. pass it along for passage into the tight part of the wad
+            // can't deal with. pass it along for passage into the tight part of the wad
             // (read: tools).
             args.Mountable = this.Mountable;
             // Ids are not checked for duplicates, so a task that asks twice has to unexpose twice.

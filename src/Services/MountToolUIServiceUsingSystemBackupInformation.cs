@@ -484,9 +484,8 @@ namespace MountToolLib.Services
                 path = path.Substring(0, path.IndexOf("WindowsImageBackup"));
             }
 
-            SimplePathBackupInformation vsi;
-            vsi = new SimplePathBackupInformation(path);
-            List<IBackupInformation> allBackups = this.GetBackupInformationFromBackupLocationProperties(types, vsi.Backups, out numBackupsNotChecked, out corruptedBackups);
+            SimplePathBackupInformation pathInfo = new SimplePathBackupInformation(path);
+            List<IBackupInformation> allBackups = this.GetBackupInformationFromBackupLocationProperties(types, pathInfo.Backups, out numBackupsNotChecked, out corruptedBackups);
             SearchForBackupsEventArgs args = new SearchForBackupsEventArgs(path, types);
             // Subscribers add backups from other sources; these are added after the system backups
             // and are not limited by MaxRestorePoints.
@@ -633,7 +632,7 @@ namespace MountToolLib.Services
 
         public IMountableDrive GetMountableForSingleVHD(Guid vssSnapshotGuid, string vhdPath)
         {
-            return GetMountableForSingleVHD(new Providers.Network.SingleVHDBackupProperties(vssSnapshotGuid, vhdPath));
+            return GetMountableForSingleVHD(new SingleVHDBackupProperties(vssSnapshotGuid, vhdPath));
         }
 
         public static IMountableDrive GetMountableForSingleVHD(SingleVHDBackupProperties props)

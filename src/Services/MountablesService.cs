@@ -191,9 +191,9 @@ namespace MountToolLib.Services
 
             if (this.exposedMountableDict != null)
             {
-                EnumerableEx.ForAll(exposedMountableDict.Values, delegate(ExposedMountable snapshot)
+                EnumerableEx.ForAll(exposedMountableDict.Values, delegate(ExposedMountable exposed)
                 {
-                    exposedMountables.Add(snapshot);
+                    exposedMountables.Add(exposed);
                 });
             }
         }
