@@ -147,34 +147,34 @@ namespace MountToolLib.Traverser
                     if (volumes == null)
                         yield return new EmptyTraverser();
                     else
-                        foreach (var mp in volumes)
+                        foreach (var volume in volumes)
                         {
                             try
                             {
                                 var volumeExposedPath = rootPath / (Path.Component)string.Format("Volume{0}", volNum++);
                                 System.IO.Directory.CreateDirectory(volumeExposedPath.LogicalPath);
-                                mp.ExposedPath = volumeExposedPath.LogicalPath;
-                                mp.Mount(readOnly, true);
+                                volume.ExposedPath = volumeExposedPath.LogicalPath;
+                                volume.Mount(readOnly, true);
                                 // Set after any one volume mounts. Dispose only unmounts volumes
                                 // and removes folders once this is true.
                                 partitionsMounted = true;
                             }
                             catch (Exception ex)
                             {
-                                EventLog.LogError(this, ErrorLevel.Error, "", "GetTraversers", ex, string.Format("Could not mount volume. VHD path: {0}, volume name: {1}", vhdPath, mp.VolumeName));
+                                EventLog.LogError(this, ErrorLevel.Error, "", "GetTraversers", ex, string.Format("Could not mount volume. VHD path: {0}, volume name: {1}", vhdPath, volume.VolumeName));
                                 // A volume that fails to mount is logged and left out. The others
                                 // are still listed.
                                 continue;
                             }
 
-                            yield return GetTraverser(Path.FromString(mp.ExposedPath), skipReparsePoints);
+                            yield return GetTraverser(Path.FromString(volume.ExposedPath), skipReparsePoints);
                         }
                 }
             }
             else
-                foreach (var mp in volumes.Where(v => v.IsMounted))
+                foreach (var volume in volumes.Where(v => v.IsMounted))
                 {
-                    yield return GetTraverser(Path.FromString(mp.ExposedPath), skipReparsePoints);
+                    yield return GetTraverser(Path.FromString(volume.ExposedPath), skipReparsePoints);
                 }
         }
 

@@ -23,16 +23,15 @@ namespace MountToolLib.Traverser
         {
             name = guestName;
 
-            var bkpsTempPath = BaseMountable.GetTempMountPath(BasicPreferences.GetInstance().TempPath, "");
-            guestMountPath = Path.FromString(bkpsTempPath) / (Path.Component)name;
+            var tempMountPath = BaseMountable.GetTempMountPath(BasicPreferences.GetInstance().TempPath, "");
+            guestMountPath = Path.FromString(tempMountPath) / (Path.Component)name;
             // The folder is created in the constructor, even if nothing is ever enumerated.
             System.IO.Directory.CreateDirectory(guestMountPath.LogicalPath);
             
             // Empty chains are dropped, and only the first path of each chain is mounted. ToArray
             // fixes the set, so Dispose reaches the same objects that were enumerated.
             traversers =
-                (from vdc in vhdChains where vdc.Length > 0 select new { vdc, Path = vdc[0] })
-                .Select(a => new VhdAllPartitionsTraverser(a.Path, readOnly, guestMountPath, true)).ToArray();
+                (from vdc in vhdChains where vdc.Length > 0 select new VhdAllPartitionsTraverser(vdc[0], readOnly, guestMountPath, true)).ToArray();
         }
 
         public override Path GetPath()

@@ -127,7 +127,7 @@ namespace MountToolLib.Providers.Mountable
 		{            
             List<DiskPartition> partitions; //unused, just a holder
             List<DiskVolume> volumes;
-            bool result = DiskVolume.FindMountedVolumes(info.DeviceNumber, out partitions, out volumes, 
+            DiskVolume.FindMountedVolumes(info.DeviceNumber, out partitions, out volumes, 
                 partition => {
                     if (partition.IsDynamic)
                         throw new UnsupportedDynamicVolumeInVhdException();

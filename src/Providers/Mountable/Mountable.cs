@@ -703,7 +703,7 @@ namespace MountToolLib.Providers.Mountable
         public static string GetTempMountPath(string workingDirectory, string suffix = "")
         {
             // Get the path this way to ensure uniqueness
-            string path = WelmeVio.Traverser.Path.GetRandomTempFilePath().LogicalPath;
+            string path = Path.GetRandomTempFilePath().LogicalPath;
 
             if (!string.IsNullOrWhiteSpace(workingDirectory))
             {
@@ -723,7 +723,7 @@ namespace MountToolLib.Providers.Mountable
         /// <returns></returns>
         public string GetTempDifferencingMountPath(string extension)
         {
-            string path = WelmeVio.Traverser.Path.GetRandomTempFilePath().LogicalPath;
+            string path = Path.GetRandomTempFilePath().LogicalPath;
 
             if (!string.IsNullOrWhiteSpace(WorkingDirectory))
             {
@@ -996,7 +996,7 @@ namespace MountToolLib.Providers.Mountable
 
         public static bool IsClientAccessibleVSS(WelmeVio.VSSInterop.IVssSnapshotProperties props)
         {
-            return (((int)props.SnapshotAttributes) & ((int)WelmeVio.VSSInterop.SnapshotLibraryAttributes.ClientAccessible)) == ((int)WelmeVio.VSSInterop.SnapshotLibraryAttributes.ClientAccessible);
+            return (props.SnapshotAttributes & WelmeVio.VSSInterop.SnapshotLibraryAttributes.ClientAccessible) == WelmeVio.VSSInterop.SnapshotLibraryAttributes.ClientAccessible;
         }
 
         public string GetClientAccessiblePath()

@@ -64,23 +64,23 @@ namespace MountToolLib.Providers.Mountable
             if(snapshotGuids.Any())
             {
                 var query = VssFactory.CreateForQuery();
-                foreach (var snapshootGuid in snapshotGuids)
+                foreach (var snapshotGuid in snapshotGuids)
                 {
                     try
                     {
-                        IVssSnapshotProperties snapshotProperties = query.GetSnapshotProperties(snapshootGuid);
+                        IVssSnapshotProperties snapshotProperties = query.GetSnapshotProperties(snapshotGuid);
                         if (StringHelper.IsNullOrWhiteSpace(snapshotProperties.ExposedName) || !Directory.Exists(snapshotProperties.ExposedName))
                         {
-                            GuidRefCountManager<SnapshotsRefCountManager>.Instance.Reset(snapshootGuid);
+                            GuidRefCountManager<SnapshotsRefCountManager>.Instance.Reset(snapshotGuid);
                         }
                     }
                     catch (Exception exception)
                     {
                         // Any failure, including a snapshot that no longer exists, resets the
                         // counter so it cannot stay held.
-                        EventLog.LogError(WelmeVio.Logging.ErrorLevel.HardError, "CleanupSnapshotRefCounters", "", "", exception);
+                        EventLog.LogError(ErrorLevel.HardError, "CleanupSnapshotRefCounters", "", "", exception);
                         // Whatever is wrong, try to reset the counter.
-                        GuidRefCountManager<SnapshotsRefCountManager>.Instance.Reset(snapshootGuid);
+                        GuidRefCountManager<SnapshotsRefCountManager>.Instance.Reset(snapshotGuid);
                     }
                 }
             }
