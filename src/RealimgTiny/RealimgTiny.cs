@@ -4,6 +4,7 @@ namespace RealimgTiny
     using MountToolLib;
     using MountToolLib.Providers;
     using MountToolLib.Providers.Mountable;
+    using MountToolLib.Providers.Mountable.VHDMountable;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -92,208 +93,159 @@ namespace RealimgTiny
         /// </summary>
         public static string GetErrorString(int error)
         {
-            string str = string.Empty;
             // Any other code, including 144 to 146 and 149 upward, is treated as a Win32 error
             // number and described by the system message.
-            if ((((error >= 100) && (error <= 142)) || (error == 1)) || (error == 0) || (error == 143) || (error == 147) || (error == 148))
+            if ((error >= ERROR_FIRST && error <= ERROR_LAST) || error == ERROR_RI_UNSUCCESSFUL || error == RIMGTINY_SUCCESS || error == ERROR_RI_OFFLINE_POLICY || error == ERROR_RI_REBOOT_REQUIRED || error == ERROR_RI_SERVICE_MARKED_FOR_DELETION)
             {
                 switch (error)
                 {
-                    case 0:
-                        str = "No error";
-                        return str;
+                    case RIMGTINY_SUCCESS:
+                        return "No error";
 
-                    case 1:
-                        str = "Error.";
-                        return str;
+                    case ERROR_RI_UNSUCCESSFUL:
+                        return "Error.";
 
-                    case 100:
-                        str = "Failed to open file.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_OPEN_FILE:
+                        return "Failed to open file.";
 
-                    case 0x65:
-                        str = "Failed to create file.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_CREATE_FILE:
+                        return "Failed to create file.";
 
-                    case 0x66:
-                        str = "Failed to read file.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_READ_FILE:
+                        return "Failed to read file.";
 
-                    case 0x67:
-                        str = "Failed to write file.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_WRITE_FILE:
+                        return "Failed to write file.";
 
-                    case 0x68:
-                        str = "Failed to get parent VHD file.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_GET_PARENT:
+                        return "Failed to get parent VHD file.";
 
-                    case 0x69:
-                        str = "The file is not a differential VHD.";
-                        return str;
+                    case ERROR_RI_NOT_DIFFERENTIAL:
+                        return "The file is not a differential VHD.";
 
-                    case 0x6a:
-                        str = "No memory.";
-                        return str;
+                    case ERROR_RI_NO_MEMORY:
+                        return "No memory.";
 
-                    case 0x6b:
-                        str = "The file is out of the VHD chain.";
-                        return str;
+                    case ERROR_RI_OUT_OF_CHAIN:
+                        return "The file is out of the VHD chain.";
 
-                    case 0x6c:
-                        str = "Invalid index value.";
-                        return str;
+                    case ERROR_RI_INVALID_INDEX:
+                        return "Invalid index value.";
 
-                    case 0x6d:
-                        str = "No free space.";
-                        return str;
+                    case ERROR_RI_NO_FREE_SPACE:
+                        return "No free space.";
 
-                    case 110:
-                        str = "Invalid timestamp value.";
-                        return str;
+                    case ERROR_RI_INVALID_TIMESTAMP:
+                        return "Invalid timestamp value.";
 
-                    case 0x6f:
-                        str = "Failed to open snapshot.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_OPEN_SNAPSHOT:
+                        return "Failed to open snapshot.";
 
-                    case 0x70:
-                        str = "Failed to create snapshot.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_CREATE_SNAPSHOT:
+                        return "Failed to create snapshot.";
 
-                    case 0x71:
-                        str = "Failed to getx profile index.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_GET_INDEX:
+                        return "Failed to getx profile index.";
 
-                    case 0x72:
-                        str = "Failed to get free space.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_GET_FREE_SPACE:
+                        return "Failed to get free space.";
 
-                    case 0x73:
-                        str = "Failed to get profile timestamp.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_GET_TIMESTAMP:
+                        return "Failed to get profile timestamp.";
 
-                    case 0x74:
-                        str = "Failed to open volume.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_OPEN_VOLUME:
+                        return "Failed to open volume.";
 
-                    case 0x75:
-                        str = "The driver is already installed.";
-                        return str;
+                    case ERROR_RI_DRIVER_ALREADY_INSTALLED:
+                        return "The driver is already installed.";
 
-                    case 0x76:
-                        str = "The driver is not installed.";
-                        return str;
+                    case ERROR_RI_DRIVER_NOT_INSTALLED:
+                        return "The driver is not installed.";
 
-                    case 0x77:
-                        str = "Failed to create bitmap file.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_CREATE_BITMAP:
+                        return "Failed to create bitmap file.";
 
-                    case 120:
-                        str = "The file is not a VHD image.";
-                        return str;
+                    case ERROR_RI_NOT_VHD_FILE:
+                        return "The file is not a VHD image.";
 
-                    case 0x79:
-                        str = "Physical volume size doesn't equal VHD volume size. This mode is not supported yet.";
-                        return str;
+                    case ERROR_RI_VOLUME_SIZE_DISMATCH:
+                        return "Physical volume size doesn't equal VHD volume size. This mode is not supported yet.";
 
-                    case 0x7a:
-                        str = "Failed to lock volume.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_LOCK_VOLUME:
+                        return "Failed to lock volume.";
 
-                    case 0x7c:
-                        str = "VHD file locates on restoring volume.";
-                        return str;
+                    case ERROR_RI_VHD_ON_RESTORING_VOLUME:
+                        return "VHD file locates on restoring volume.";
 
-                    case 0x7d:
-                        str = "Can't restore system volume.";
-                        return str;
+                    case ERROR_RI_CANT_RESTORE_SYSTEM_VOLUME:
+                        return "Can't restore system volume.";
 
-                    case 0x7e:
-                        str = "Failed to get volume length.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_GET_VOLUME_LENGTH:
+                        return "Failed to get volume length.";
 
-                    case 0x7f:
-                        str = "Failed to open VHD file.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_OPEN_VHD:
+                        return "Failed to open VHD file.";
 
-                    case 0x80:
-                        str = "Failed to read VHD file.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_READ_VHD:
+                        return "Failed to read VHD file.";
 
-                    case 0x81:
-                        str = "No partitions on VHD disk.";
-                        return str;
+                    case ERROR_RI_NO_PARTITIONS_ON_VHD:
+                        return "No partitions on VHD disk.";
 
-                    case 130:
-                        str = "VHD volume size is greater than physical volume size. This mode is not supported yet.";
-                        return str;
+                    case ERROR_RI_VHD_SIZE_BIGGER_THAN_VOLUME_SIZE:
+                        return "VHD volume size is greater than physical volume size. This mode is not supported yet.";
 
-                    case 0x83:
-                        str = "Failed to write volume.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_WRITE_VOLUME:
+                        return "Failed to write volume.";
 
-                    case 0x84:
-                        str = "Failed to modify boot sector.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_MODIFY_BOOT_SECTOR:
+                        return "Failed to modify boot sector.";
 
-                    case 0x85:
-                        str = "Failed to resize $Bitmap file.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_RESIZE_BITMAP:
+                        return "Failed to resize $Bitmap file.";
 
-                    case 0x86:
-                        str = "Failed to open disk.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_OPEN_DISK:
+                        return "Failed to open disk.";
 
-                    case 0x87:
-                        str = "Failed to write disk.";
-                        return str;
+                    case ERROR_RI_FAILED_TO_WRITE_DISK:
+                        return "Failed to write disk.";
 
-                    case 0x88:
-                        str = "VHD file locates on restoring disk.";
-                        return str;
+                    case ERROR_RI_VHD_ON_RESTORING_DISK:
+                        return "VHD file locates on restoring disk.";
 
-                    case 0x89:
-                        str = "VHD disk size is greater than physical disk size. This mode is not supported yet.";
-                        return str;
+                    case ERROR_RI_VHD_SIZE_BIGGER_THAN_DISK_SIZE:
+                        return "VHD disk size is greater than physical disk size. This mode is not supported yet.";
 
-                    case 0x8a:
-                        str = "Can't resize dynamic volume.";
-                        return str;
+                    case ERROR_RI_DYNAMIC_VOLUMES_IS_NOT_SUPPORTED:
+                        return "Can't resize dynamic volume.";
 
                     // From here on several messages end in a newline, so callers appending text
                     // will see a line break.
-                    case 0x8b:
-                        str = "No free space on disk to resize volume.\n";
-                        return str;
+                    case ERROR_RI_NO_FREE_SPACE_ON_DISK:
+                        return "No free space on disk to resize volume.\n";
 
-                    case 140:
-                        str = "Profiles information is not stored on this VHD image.\n";
-                        return str;
+                    case ERROR_RI_NO_PROFILES_IN_VHD:
+                        return "Profiles information is not stored on this VHD image.\n";
 
-                    case 0x8d:
-                        str = "Incorrect VHD image to restore volume.\n";
-                        return str;
+                    case ERROR_RI_INCORRECT_IMAGE:
+                        return "Incorrect VHD image to restore volume.\n";
 
-                    case 0x8e:
-                        str = "Disk is in use.\n";
-                        return str;
+                    case ERROR_RI_DISK_IN_USE:
+                        return "Disk is in use.\n";
 
-                    case 0x8f:
-                        str = "SAN policy is Offline.\n";
-                        return str;
+                    case ERROR_RI_OFFLINE_POLICY:
+                        return "SAN policy is Offline.\n";
 
-                    case 0x93:
-                        str = "Reboot is required.\n";
-                        return str;
+                    case ERROR_RI_REBOOT_REQUIRED:
+                        return "Reboot is required.\n";
 
-                    case 0x94:
-                        str = "Service marked for deletion.\n";
-                        return str;
+                    case ERROR_RI_SERVICE_MARKED_FOR_DELETION:
+                        return "Service marked for deletion.\n";
                 }
-                return str;
+                return string.Empty;
             }
             // Example: 5 gives the system text for that Win32 code followed by " Error: 5".
-            str = new Win32Exception(error).Message + " Error: " + error.ToString(CultureInfo.InvariantCulture);
-            return str;
+            return new Win32Exception(error).Message + " Error: " + error.ToString(CultureInfo.InvariantCulture);
         }
     }
 
@@ -386,7 +338,7 @@ namespace RealimgTiny
 
         /// <summary>
         /// Returns the first disk the native callback reports for diskId, or an empty disk when the
-        /// call returns 1 or reports nothing.
+        /// call returns ERROR_RI_UNSUCCESSFUL or reports nothing.
         /// </summary>
         public static int GetMountedDiskInfo(uint diskId, out RealimgTinyMountedDisk disk)
         {
@@ -396,30 +348,30 @@ namespace RealimgTiny
             IntPtr ptr = Marshal.GetFunctionPointerForDelegate(callback);
             List<RealimgTinyMountedDisk> list = new List<RealimgTinyMountedDisk>();
             GCHandle handle = new GCHandle();
-            int num = 1;
+            int result = RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL;
             try
             {
                 // The list is handed to native code as a GCHandle pointer and recovered in the
                 // callback; the handle must be freed on every path.
                 handle = GCHandle.Alloc(list);
-                bool flag = false;
+                bool called = false;
                 // The native call is tried at most twice, retrying only on NullReferenceException;
                 // if both tries throw, the retry exception below is raised.
                 for (int i = 0; i < 2; i++)
                 {
                     try
                     {
-                        num = GetMountedDiskInfo(diskId, ptr, GCHandle.ToIntPtr(handle));
-                        flag = true;
+                        result = GetMountedDiskInfo(diskId, ptr, GCHandle.ToIntPtr(handle));
+                        called = true;
                         break;
                     }
                     catch (NullReferenceException)
                     {
                     }
                 }
-                if (!flag)
+                if (!called)
                 {
-                    throw new MountToolLib.Providers.Mountable.VHDMountable.RealSCSIGetMountedDiskInfoException();
+                    throw new RealSCSIGetMountedDiskInfoException();
                 }
             }
             finally
@@ -430,15 +382,15 @@ namespace RealimgTiny
                 }
                 GC.KeepAlive(callback);
             }
-            // A result of 1 means failure, so any partial list is discarded.
-            if (num == 1)
+            // A failure result means any partial list is discarded.
+            if (result == RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL)
             {
                 disk = new RealimgTinyMountedDisk();
-                return num;
+                return result;
             }
             RealimgTinyMountedDisk[] diskArray = list.ToArray();
             disk = (diskArray.Length == 0) ? new RealimgTinyMountedDisk() : diskArray[0];
-            return num;
+            return result;
         }
 
         /// <summary>
@@ -450,31 +402,31 @@ namespace RealimgTiny
             IntPtr ptr = Marshal.GetFunctionPointerForDelegate(callback);
             List<RealimgTinyMountedDisk> list = new List<RealimgTinyMountedDisk>();
             GCHandle handle = GCHandle.Alloc(list);
-            int num;
-            try { num = GetMountedDisks(ptr, GCHandle.ToIntPtr(handle)); }
+            int result;
+            try { result = GetMountedDisks(ptr, GCHandle.ToIntPtr(handle)); }
             finally { handle.Free(); GC.KeepAlive(callback); }
-            disks = (num == 1) ? new RealimgTinyMountedDisk[0] : list.ToArray();
-            return num;
+            disks = (result == RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL) ? new RealimgTinyMountedDisk[0] : list.ToArray();
+            return result;
         }
 
         /// <summary>
-        /// A null parentVHDPath is rejected with 1 before any native call; on any result other than
-        /// 1 it is replaced with the parent path.
+        /// A null parentVHDPath is rejected with ERROR_RI_UNSUCCESSFUL before any native call; on
+        /// any other result it is replaced with the parent path.
         /// </summary>
         public static int GetParent(string childVHDPath, ref string parentVHDPath)
         {
             if (parentVHDPath == null)
             {
-                return 1;
+                return RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL;
             }
             // The buffer holds 520 characters, and the native call fills it with the parent path.
             StringBuilder szParentImage = new StringBuilder(520);
-            int vHDParent = GetVHDParent(childVHDPath, szParentImage);
-            if (vHDParent != 1)
+            int result = GetVHDParent(childVHDPath, szParentImage);
+            if (result != RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL)
             {
                 parentVHDPath = szParentImage.ToString();
             }
-            return vHDParent;
+            return result;
         }
 
         public static int GetPartitions(string vhdPath, out RealimgTinyPartition[] partitions)
@@ -483,11 +435,11 @@ namespace RealimgTiny
             IntPtr ptr = Marshal.GetFunctionPointerForDelegate(callback);
             List<RealimgTinyPartition> list = new List<RealimgTinyPartition>();
             GCHandle handle = GCHandle.Alloc(list);
-            int num;
-            try { num = GetPartitions(vhdPath, ptr, GCHandle.ToIntPtr(handle)); }
+            int result;
+            try { result = GetPartitions(vhdPath, ptr, GCHandle.ToIntPtr(handle)); }
             finally { handle.Free(); GC.KeepAlive(callback); }
-            partitions = (num == 1) ? new RealimgTinyPartition[0] : list.ToArray();
-            return num;
+            partitions = (result == RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL) ? new RealimgTinyPartition[0] : list.ToArray();
+            return result;
         }
 
         /// <summary>
@@ -497,21 +449,20 @@ namespace RealimgTiny
         private static void GetMountedDisksCallback(IntPtr pParam, uint diskId, ushort partitionCount, bool bWritable, bool bPersistable, bool status, IntPtr szVHDFileName, uint winDiskId)
         {
             GCHandle handle = GCHandle.FromIntPtr(pParam);
-            string str = Marshal.PtrToStringUni(szVHDFileName);
-            List<RealimgTinyMountedDisk> target = (List<RealimgTinyMountedDisk>) handle.Target;
+            string vhdFileName = Marshal.PtrToStringUni(szVHDFileName);
+            List<RealimgTinyMountedDisk> disks = (List<RealimgTinyMountedDisk>) handle.Target;
             RealimgTinyMountedDisk item = new RealimgTinyMountedDisk {
                 DiskId = diskId,
                 PartitionCount = partitionCount,
                 IsReadOnly = !bWritable,
                 IsMounted = status,
-                VHDFileName = str,
+                VHDFileName = vhdFileName,
                 WindowsDriveNumber = winDiskId
             };
             // Builds the Windows device path from the Windows disk number, e.g. winDiskId 3 gives
             // \\.\PHYSICALDRIVE3.
-            string str2 = $@"\\.\PHYSICALDRIVE{winDiskId}";
-            item.DeviceID = str2;
-            target.Add(item);
+            item.DeviceID = $@"\\.\PHYSICALDRIVE{winDiskId}";
+            disks.Add(item);
         }
 
         private static void GetPartitionsCallback(IntPtr pParam, int iPartitionIndex, ref long startingOffset, ref long partitionSize)
@@ -542,33 +493,33 @@ namespace RealimgTiny
         public static int Mount(RealimgTinyMountArgs args, out RealimgTinyMountedDisk disk)
         {
             uint diskId = 0;
-            int num2 = 1;
-            int num4 = 0;
-            int num3 = 0;
-            while (num3 < 2)
+            int result = RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL;
+            int infoResult = 0;
+            int attempt = 0;
+            while (attempt < 2)
             {
-                num2 = MountVHD(args.VHDPath, ref diskId, !args.IsReadOnly, args.AssignDriveLetter, false);
+                result = MountVHD(args.VHDPath, ref diskId, !args.IsReadOnly, args.AssignDriveLetter, false);
                 // A mount failure ends the attempts straight away, and its code is returned.
-                if (num2 != 0)
+                if (result != RealimgTinyErrors.RIMGTINY_SUCCESS)
                 {
                     break;
                 }
                 try
                 {
-                    num4 = GetMountedDiskInfo(diskId, out disk);
+                    infoResult = GetMountedDiskInfo(diskId, out disk);
                 }
-                catch (MountToolLib.Providers.Mountable.VHDMountable.RealSCSIGetMountedDiskInfoException)
+                catch (RealSCSIGetMountedDiskInfoException)
                 {
                     // The disk of the failed attempt is unmounted before the retry.
                     UnmountVHD(diskId, true);
-                    num2 = RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL;
-                    num3++;
+                    result = RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL;
+                    attempt++;
                     continue;
                 }
-                return num4;
+                return infoResult;
             }
             disk = new RealimgTinyMountedDisk();
-            return num2;
+            return result;
         }
 
         /// <summary>
@@ -580,27 +531,27 @@ namespace RealimgTiny
         {
             if (loggingInProgress_)
             {
-                return 0;
+                return RealimgTinyErrors.RIMGTINY_SUCCESS;
             }
-            int num = StartLogging(Marshal.GetFunctionPointerForDelegate(LoggingDelegate), Marshal.GetFunctionPointerForDelegate(dlg));
-            if (num == 0)
+            int result = StartLogging(Marshal.GetFunctionPointerForDelegate(LoggingDelegate), Marshal.GetFunctionPointerForDelegate(dlg));
+            if (result == RealimgTinyErrors.RIMGTINY_SUCCESS)
             {
                 loggingInProgress_ = true;
             }
-            return num;
+            return result;
         }
 
         public static int StopLoggingNow()
         {
             if (!loggingInProgress_)
             {
-                return 0;
+                return RealimgTinyErrors.RIMGTINY_SUCCESS;
             }
-            int num = StopLogging();
+            int result = StopLogging();
             // The flag is cleared even when the native stop fails, so a later StartLogging call
             // will reach the DLL again.
             loggingInProgress_ = false;
-            return num;
+            return result;
         }
 
         public static int Unmount(RealimgTinyUnmountArgs args)

@@ -10,17 +10,17 @@ namespace RealimgTiny
         /// </summary>
         public static string FormatDataSize(ulong dataSize, int roundLimit, int precision)
         {
-            string[] strArray = new string[] { "B", "KB", "MB", "GB", "TB" };
+            string[] units = new string[] { "B", "KB", "MB", "GB", "TB" };
             int index = 0;
-            double num2 = dataSize;
-            while ((num2 / 1024.0) > roundLimit)
+            double size = dataSize;
+            while ((size / 1024.0) > roundLimit)
             {
-                num2 /= 1024.0;
+                size /= 1024.0;
                 index++;
             }
             // Past TB there is no unit, so the scaled number is returned in invariant format with
             // no suffix and no precision applied.
-            return ((index <= 4) ? (num2.ToString("0." + new string('0', precision)) + " " + strArray[index]) : num2.ToString(CultureInfo.InvariantCulture));
+            return ((index <= 4) ? (size.ToString("0." + new string('0', precision)) + " " + units[index]) : size.ToString(CultureInfo.InvariantCulture));
         }
     }
 }

@@ -54,7 +54,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
         /// MountVHD catches this type to retry the mount with the third argument false.
         /// </summary>
         public SANPolicyOfflineException() :
-            base("SAN Policy is OFFLINE", 143u) { }
+            base("SAN Policy is OFFLINE", (uint)RealimgTinyErrors.ERROR_RI_OFFLINE_POLICY) { }
         public SANPolicyOfflineException(SerializationInfo info, StreamingContext context)
             : base(info, context) { }
     }
@@ -88,7 +88,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
         {
             // A wrapped failure has no API code, so a fixed code and an empty description are
             // used.
-            this.ErrorCode = 32771u;
+            this.ErrorCode = (uint)ReturnCode.Unknown;
             this.ErrorDescription = "";
         }
     }
@@ -108,8 +108,8 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
         public RealSCSIException(string message, Exception innerException) :
             base(message, innerException)
         {
-            // Wrapped failures always carry error code 1.
-            this.ErrorCode = 1u;
+            // Wrapped failures always carry ERROR_RI_UNSUCCESSFUL.
+            this.ErrorCode = (uint)RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL;
         }
 
         public RealSCSIException(SerializationInfo info, StreamingContext context)

@@ -112,7 +112,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 				WelmeVio.Logging.EventLog.AlternateLog("RealSCSI", string.Format("Uninstalling RealSCSI driver 0x{0:X4}.", RealimgTinyAPI.GetDriverVersion()));
 				int rslt = RealimgTinyAPI.UninstallDriver();
 				WelmeVio.Logging.EventLog.AlternateLog("RealSCSI", string.Format("Uninstalling RealSCSI driver returns: {0} ({1})", rslt, RealimgTinyErrors.GetErrorString(rslt)));
-				if (rslt != (int)RealimgTinyErrors.RIMGTINY_SUCCESS)
+				if (rslt != RealimgTinyErrors.RIMGTINY_SUCCESS)
 				{
 					// This throws only when a driver was present and its removal failed; with no
 					// driver installed the method does nothing.
@@ -169,11 +169,11 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 
 				// create differencing might fail if the top level VHD is not Virtual Server Compatible
 				// Let's take the top level VHD (parent), and mount it read only.  Then we will unmount it.
-				if (rslt == 1)
+				if (rslt == RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL)
 				{
 					RealimgTinyMountedDisk mountedDisk;
 					int mountRslt = RealimgTinyAPI.Mount(new RealimgTinyMountArgs { VHDPath = parent, IsReadOnly = true, AssignDriveLetter = false }, out mountedDisk);
-					if (mountRslt == (int)RealimgTinyErrors.RIMGTINY_SUCCESS)
+					if (mountRslt == RealimgTinyErrors.RIMGTINY_SUCCESS)
 					{
 						RealimgTinyAPI.Unmount(new RealimgTinyUnmountArgs { DiskId = mountedDisk.DiskId, Force = true });
 						// The parent has now been mounted once, so the creation is tried again.
@@ -327,11 +327,11 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 			args.AssignDriveLetter = assignDriveLetter;
 			int rslt = RealimgTinyAPI.Mount(args, out mountedDisk);
 
-			if (rslt == (int)RealimgTinyErrors.RIMGTINY_SUCCESS)
+			if (rslt == RealimgTinyErrors.RIMGTINY_SUCCESS)
 			{
 				WelmeVio.Logging.EventLog.AlternateLog("RealSCSI", string.Format("Mounted VHD {0} with {1} partitions", vhd, mountedDisk.PartitionCount));
 			}
-			else if (rslt == 143)
+			else if (rslt == RealimgTinyErrors.ERROR_RI_OFFLINE_POLICY)
 			{
 				WelmeVio.Logging.EventLog.AlternateLog("RealSCSI", string.Format("SAN Policy is OFFLINE when mounting VHD {0}", vhd));
 				throw new SANPolicyOfflineException();
@@ -391,7 +391,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 			}
 			// The unmount is by path, not by disk id, so vhd must name the image that was mounted.
 			int rslt = RealimgTinyAPI.Unmount(new RealimgTinyUnmountArgs { UnmountByPath = true, VHDPath = vhd, Force = force });
-			if (rslt != (int)RealimgTinyErrors.RIMGTINY_SUCCESS)
+			if (rslt != RealimgTinyErrors.RIMGTINY_SUCCESS)
 			{
 				WelmeVio.Logging.EventLog.AlternateLog("RealSCSI", string.Format("Result = {0} when unmounting {1}, by force = {2}", rslt, vhd, force));
 				throw new RealSCSIException("Failed to unmount", (uint)rslt);
@@ -428,14 +428,14 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 				throw new RealSCSIException("Failed to determine VHD size", (uint)rslt);
 			}
 			// Only the first partition's size is returned. An image with no partitions throws with
-			// code 1.
+			// ERROR_RI_UNSUCCESSFUL.
 			foreach (var partition in partitions)
 			{
 				// The partition size IS the vhd size isn't it? @#$%!
 				return (ulong)partition.PartitionSize;
 			}
 			// Should not ever get this far
-			throw new RealSCSIException("No partition found in the VHD when determining VHD size", 1);
+			throw new RealSCSIException("No partition found in the VHD when determining VHD size", (uint)RealimgTinyErrors.ERROR_RI_UNSUCCESSFUL);
 		}
 
 		/// <summary>
