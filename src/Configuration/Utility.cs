@@ -11,15 +11,9 @@ namespace MountToolLib.Configuration
     public static class Utility
     {
         /// <summary>
-        /// WMI method results: the call finished, or it goes on as a job.
-        /// </summary>
-        private const uint Completed = 0;
-        private const uint JobStarted = 4096;
-        /// <summary>
         /// Msvm_ConcreteJob states: 7 = completed; 2, 3 and 4 = new, starting, running.
         /// </summary>
         private const ushort JobCompleted = 7;
-        private const uint GenericFailure = 32768;
 
         /// <summary>
         /// The first instance of the WMI class serviceName in scope, or null when there is none.
@@ -38,14 +32,14 @@ namespace MountToolLib.Configuration
 
         /// <summary>
         /// The result of a WMI method call; a call that started a job is waited for. 0 means
-        /// success; a failed job gives 32768 with the job's error description.
+        /// success; a failed job gives ReturnCode.Failed with the job's error description.
         /// </summary>
         public static uint GetInvokeResult(ManagementBaseObject outParams, ManagementScope scope, out ManagementObject job, out string errorMessage)
         {
             job = null;
             errorMessage = string.Empty;
             uint result = (uint)outParams["ReturnValue"];
-            if (result != JobStarted)
+            if (result != (uint)ReturnCode.Started)
             {
                 return result;
             }
@@ -59,9 +53,9 @@ namespace MountToolLib.Configuration
             if ((ushort)job["JobState"] != JobCompleted)
             {
                 errorMessage = (string)job["ErrorDescription"];
-                return GenericFailure;
+                return (uint)ReturnCode.Failed;
             }
-            return Completed;
+            return (uint)ReturnCode.Completed;
         }
 
         /// <summary>
@@ -78,7 +72,7 @@ namespace MountToolLib.Configuration
                     return disk;
                 }
             }
-            throw new MSAPIException("Failed to mount", GenericFailure, "The mounted disk was not found");
+            throw new MSAPIException("Failed to mount", (uint)ReturnCode.Failed, "The mounted disk was not found");
         }
     }
 }

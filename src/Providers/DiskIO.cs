@@ -17,7 +17,7 @@ namespace MountToolLib.Providers
             List<DriveLetter> drives = new List<DriveLetter>();
             // The net use output is split on every colon, so a piece ending in a space and one
             // letter is the text just before a drive colon.
-            string[] netUses = GetNetUse().Split(new char[] { char.Parse(":") });
+            string[] netUses = GetNetUse().Split(new char[] { ':' });
 
             foreach (string s in netUses)
             {
@@ -26,7 +26,7 @@ namespace MountToolLib.Providers
                 // Z.
                 if (s.LastIndexOf(" ") == s.Length - 2)
                 {
-                    drives.Add(new DriveLetter(s.Substring(s.Length - 1)[0]));
+                    drives.Add(new DriveLetter(s[s.Length - 1]));
                 }
             }
 

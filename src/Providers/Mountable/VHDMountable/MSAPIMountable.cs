@@ -21,7 +21,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 	[Serializable, ClassSetting(ClassSectionType.None|ClassSectionType.MapHistory)]
 	public class MSAPIMountable : APIMountable, IVHDMountableCreator, IVHDMountableInfo, IVHDMountable, IMountable, IVHDCreator, IMountableCompareParameters
 	{
-		#region S3: private fields
+		#region private fields
 		[Setting()]
 		string driveDeviceID = null;
 		[Setting()]
@@ -35,7 +35,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 		#pragma warning restore 0169, 0649
 		#endregion
 		
-		#region A2: Exposed Properties
+		#region Exposed Properties
 
 		public string DriveDeviceID
 		{
@@ -81,7 +81,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 		}
 		#endregion
 
-		#region A1: Constructors (ctor, cctor, destructor)
+		#region Constructors
 		public MSAPIMountable() : base()
 		{
 			Initialize(deserializing: false);
@@ -109,7 +109,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 		}
 		#endregion
 
-		#region A3: Public methods
+		#region Public methods
 		protected override void Initialize(bool deserializing)
 		{
 			if (!deserializing)
@@ -169,12 +169,12 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 				DiskPart.SetAutoMount(true);
 				try
 				{
-					var ret = api.APIMountVHD(MountedVhd, readOnly);
+					var disk = api.APIMountVHD(MountedVhd, readOnly);
 					// The device number from the mount is used for every later disk step, so
 					// onlining, attribute checks and volume enumeration all act on this disk only.
-					DiskPart.EnsureOnlineAndRemoveMountPoints((int)ret.DeviceNumber);
+					DiskPart.EnsureOnlineAndRemoveMountPoints((int)disk.DeviceNumber);
 					bool online, forceOnline;
-					Volume.GetDiskAttributes((int)ret.DeviceNumber, out online, out forceOnline);
+					Volume.GetDiskAttributes((int)disk.DeviceNumber, out online, out forceOnline);
 					if (!online)
 						throw new UnsupportedFormatException(new ApplicationException("Disk could not be onlined"));
 
@@ -183,7 +183,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 						// Volumes that stay offline under shadow protection would be invisible to
 						// later file access, so protection is lifted for each one. A failure here
 						// is logged only on servers and does not stop the mount.
-						foreach (var vol in DiskVolume.DiskVolumes(ret.DeviceNumber))
+						foreach (var vol in DiskVolume.DiskVolumes(disk.DeviceNumber))
 						{
 							RemoveShadowProtection(vol.VolumeID);
 						}
@@ -195,11 +195,11 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 							LogError(ErrorLevel.REDError, "M01", "Failed to remove shadow protection", e);
 					}
 
-					if (!allowNoPartitions && !DiskVolume.DoesDiskHavePartitions(ret.DeviceNumber))
+					if (!allowNoPartitions && !DiskVolume.DoesDiskHavePartitions(disk.DeviceNumber))
 						throw new UnsupportedFormatException();
 
 					mount = true;
-					return ret;
+					return disk;
 				}
 				finally
 				{
@@ -239,9 +239,9 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 		{ 
 			// Only a volume that is both at snapshot protection level and offline because of it is
 			// changed. Any other state returns with nothing done.
-			using (IVssSnapshotMgmt smt = VssFactory.SnapshotMgmt.Create())
+			using (IVssSnapshotMgmt snapshotMgmt = VssFactory.SnapshotMgmt.Create())
 			{
-				var mgmt = smt as IVssSnapshotMgmt3;
+				var mgmt = snapshotMgmt as IVssSnapshotMgmt3;
 				IVssVolumeProtectionInfo spmInfo = mgmt.GetVolumeProtectLevel(volumeID);
 				if (spmInfo.ProtectionLevel == VSS_PROTECTION_LEVEL.VSS_PROTECTION_LEVEL_SNAPSHOT && spmInfo.VolumeIsOfflineForProtection)
 				{
@@ -376,7 +376,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 
 		#endregion
 
-		#region A2: Exposed Properties
+		#region Exposed Properties
 		public bool IsApiAvailable
 		{
 			get
@@ -397,7 +397,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 		}
 		#endregion
 
-		#region A3: Public methods
+		#region Public methods
 		public override ulong GetVHDSize(string vhdPath)
 		{
 			return GetAPI(vhdPath).APIGetVHDSize(vhdPath);
@@ -448,7 +448,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 				throw new InvalidVHDException(String.Format("Cannot mount vhd that doesn't exist: {0}", vhd), new FileNotFoundException("Cannot mount vhd that doesn't exist", vhd));
 			mountedReadOnly    = readOnly;
 			mountedAllowingNoPartitions = allowNoPartitions;
-			Exception tempException = null;
+			Exception lastException = null;
 			// Tries each available supporting API in order. After a failed attempt, state is
 			// unmounted before the next one. The last error is wrapped when all fail;
 			// NotSupportedException is thrown when none applied.
@@ -478,11 +478,11 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 							// oh well try again
 						}
 
-						tempException = e;
+						lastException = e;
 					}
 				}
 			}
-			Exception exception = tempException == null ? (Exception)new NotSupportedException(string.Format("No supported API to mount {0}", MountedVhd)) : new MSAPIException(string.Format("Problem mounting {0}: {1}", MountedVhd, tempException.Message), tempException);
+			Exception exception = lastException == null ? (Exception)new NotSupportedException(string.Format("No supported API to mount {0}", MountedVhd)) : new MSAPIException(string.Format("Problem mounting {0}: {1}", MountedVhd, lastException.Message), lastException);
 			EventLog.AlternateLog("MSAPIMountable.Mount", exception.ToString());
 			throw exception;
 		}
@@ -494,7 +494,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 			// API sees it mounted, the local state is still cleared.
 			if (!string.IsNullOrEmpty(MountedVhd))
             {
-                Exception tempException = null;
+                Exception lastException = null;
                 bool success = false;
                 bool triedAndFailed = false;
                 foreach (var api in APIs)
@@ -529,13 +529,13 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 						catch
 						{
 						}
-						tempException = e;
+						lastException = e;
                     }
                 }
 
 	            if (triedAndFailed && !success)
                 {
-	                Exception exception = tempException == null ? (Exception)new NotSupportedException(string.Format("No supported API to unmount {0}", MountedVhd)) : new MSAPIException(string.Format("Problem unmounting {0}: {1}", MountedVhd, tempException.Message), tempException);
+	                Exception exception = lastException == null ? (Exception)new NotSupportedException(string.Format("No supported API to unmount {0}", MountedVhd)) : new MSAPIException(string.Format("Problem unmounting {0}: {1}", MountedVhd, lastException.Message), lastException);
 					EventLog.AlternateLog("MSAPIMountable.Unmount", exception.ToString());
 					throw exception;
                 }
@@ -575,9 +575,9 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 					}
 				}
 				{
-					var apiObtainer = new RealSCSIAPI();
-					if (apiObtainer.IsVhdApiAvailable)
-						apis.Add(apiObtainer);
+					var realScsiApi = new RealSCSIAPI();
+					if (realScsiApi.IsVhdApiAvailable)
+						apis.Add(realScsiApi);
 				}
 				return apis;
 			}

@@ -72,7 +72,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 
 		}
 
-		#region VDS managment methods
+		#region VDS management methods
 
 		/// <summary>
 		/// Gets the Vds service
@@ -115,30 +115,30 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 			{
 
 
-				IntPtr ptFormat = System.IntPtr.Zero;
+				IntPtr typesArray = System.IntPtr.Zero;
 
-				IntPtr pty;
-				UInt32 pntFormatCount;
+				IntPtr current;
+				UInt32 typeCount;
 				// The service allocates the returned array with CoTaskMem, so it is freed with
 				// FreeCoTaskMem below.
-				Service.QueryFileSystemTypes(out ptFormat, out pntFormatCount);
+				Service.QueryFileSystemTypes(out typesArray, out typeCount);
 
-				pty = ptFormat;
+				current = typesArray;
 
-				List<VDS_FILE_SYSTEM_TYPE_PROP> p = new List<VDS_FILE_SYSTEM_TYPE_PROP>();
+				List<VDS_FILE_SYSTEM_TYPE_PROP> types = new List<VDS_FILE_SYSTEM_TYPE_PROP>();
 
-				for (; pntFormatCount > 0; pntFormatCount--)
+				for (; typeCount > 0; typeCount--)
 				{
-					VDS_FILE_SYSTEM_TYPE_PROP x = (VDS_FILE_SYSTEM_TYPE_PROP)System.Runtime.InteropServices.Marshal.PtrToStructure(pty, typeof(VDS_FILE_SYSTEM_TYPE_PROP));
-					p.Add(x);
+					VDS_FILE_SYSTEM_TYPE_PROP type = (VDS_FILE_SYSTEM_TYPE_PROP)System.Runtime.InteropServices.Marshal.PtrToStructure(current, typeof(VDS_FILE_SYSTEM_TYPE_PROP));
+					types.Add(type);
 
 					// Steps one struct size at a time through the array.
-					pty = new IntPtr(pty.ToInt64() + System.Runtime.InteropServices.Marshal.SizeOf(typeof(VDS_FILE_SYSTEM_TYPE_PROP)));
+					current = new IntPtr(current.ToInt64() + System.Runtime.InteropServices.Marshal.SizeOf(typeof(VDS_FILE_SYSTEM_TYPE_PROP)));
 				}
 
 
 				// This free is skipped if the marshalling loop throws.
-				System.Runtime.InteropServices.Marshal.FreeCoTaskMem(ptFormat);
+				System.Runtime.InteropServices.Marshal.FreeCoTaskMem(typesArray);
 			}
 			catch (StackOverflowException)
 			{
@@ -217,7 +217,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 		#endregion
 
 
-		#region Disk and VDiks management methods
+		#region Disk and VDisk management methods
 
 		/// <summary>
 		/// Queries unallocated public disks

@@ -136,9 +136,9 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 				var res = new List<VDS_DISK_EXTENT>();
 				while (nNumberOfExtents > 0)
 				{
-					VDS_DISK_EXTENT tmp = (VDS_DISK_EXTENT)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(VDS_DISK_EXTENT));
-					res.Add(tmp);
-					ptr = new IntPtr(ptr.ToInt64() + System.Runtime.InteropServices.Marshal.SizeOf(tmp));
+					VDS_DISK_EXTENT extent = (VDS_DISK_EXTENT)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(VDS_DISK_EXTENT));
+					res.Add(extent);
+					ptr = new IntPtr(ptr.ToInt64() + System.Runtime.InteropServices.Marshal.SizeOf(extent));
 					nNumberOfExtents--;
 				}
 				System.Runtime.InteropServices.Marshal.FreeCoTaskMem(rgDiskExtents);

@@ -16,8 +16,8 @@ namespace MountToolLib.Providers.Mountable.VHDMountable.MSAPI {
     /// </summary>
     public class MSAPI : IVHDAPI {
 
-        private static readonly string lsThisVersionOfHyperVDoesNotSupportMountingFromThe = "The selected vhd file or the file system type is not supported. Try copying the backup locally and mounting from there.";
-        private static readonly string lsTheMicrosoftImagingAPIIsNotAvailableOnThisComput = "The Microsoft Imaging API is not available on this computer";
+        private static readonly string lsUnsupportedVhdOrFileSystem = "The selected vhd file or the file system type is not supported. Try copying the backup locally and mounting from there.";
+        private static readonly string lsTheMicrosoftImagingAPIIsNotAvailableOnThisComputer = "The Microsoft Imaging API is not available on this computer";
 
         public static bool AllowHyperVAPI {
             get {
@@ -53,7 +53,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable.MSAPI {
         protected ManagementObject CreateImagingManagementObject() {
             ManagementObject imageManagementService = GetImagingManagementObject();
             if (imageManagementService == null) {
-                throw new NotSupportedException(lsTheMicrosoftImagingAPIIsNotAvailableOnThisComput);
+                throw new NotSupportedException(lsTheMicrosoftImagingAPIIsNotAvailableOnThisComputer);
             }
             return imageManagementService;
         }
@@ -96,7 +96,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable.MSAPI {
         /// </summary>
         private string APIGetVirtualHardDiskInfoProperty(string vhdPath, string propertyName, bool disableLogging) {
             if (WindowsInfo.Instance.IsServerPost2008R2) {
-                // The id v2, and returns ManagementObject instead of XML as an out parameterinstead
+                // v2 returns a ManagementObject instead of XML as an out parameter
                 throw new NotSupportedException("In v2 either use the GetVirtualHardDiskSettingData or GetVirtualHardDiskState methods");
             }
             if (!disableLogging) {
@@ -301,12 +301,12 @@ namespace MountToolLib.Providers.Mountable.VHDMountable.MSAPI {
 
                             return Utility.GetRelatedVDSDiskForJob(imageManagementService.Scope, jobObj);
                         }
-                        // 32768 is the WMI generic failure code. Within it, the English and German
+                        // Failed is the WMI generic failure code. Within it, the English and German
                         // format-version messages are the only ones mapped to NonNTFSVHDException;
                         // any other text falls through to MSAPIException.
-                        if (result == 32768) {
+                        if (result == (uint)ReturnCode.Failed) {
                             if (strErr.Contains("The version does not support this version of the file format") || strErr.Contains("diese Version des Dateiformats nicht")) {
-                                string msg = lsThisVersionOfHyperVDoesNotSupportMountingFromThe;
+                                string msg = lsUnsupportedVhdOrFileSystem;
                                 EventLog.AlternateLog("MSAPI", msg);
                                 throw new NonNTFSVHDException(msg);
                             }

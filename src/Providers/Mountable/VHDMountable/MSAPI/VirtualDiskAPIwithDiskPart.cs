@@ -41,7 +41,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable.MSAPI
 		/// <summary>
 		/// Mounts only if not already mounted
 		/// </summary>
-		public override IDriveSpecifier APIMountVHD(string vhdToMount, bool readOnlyIGNORED)
+		public override IDriveSpecifier APIMountVHD(string vhdToMount, bool readOnly)
 		{
 			try
 			{
@@ -60,7 +60,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable.MSAPI
 					throw;
 			}
 
-			return base.APIMountVHD(vhdToMount, readOnlyIGNORED);
+			return base.APIMountVHD(vhdToMount, readOnly);
 		}
 
 		public override void APICreateDifferencingVHD(string childVhd, string parentVhd)
@@ -78,10 +78,10 @@ namespace MountToolLib.Providers.Mountable.VHDMountable.MSAPI
 					EventLog.LogDebug("VirtualDiskAPIwithDiskPart", String.Format("Falling back on DiskPart to create differencing VHD '{0}' based on '{1}'", childVhd, parentVhd));
 					DiskPart.CreateDifferencingVDisk(childVhd, parentVhd);
 				}
-				catch (Exception die)
+				catch (Exception diskPartException)
 				{
-					EventLog.LogError(ErrorLevel.AMBERError, "VirtualDiskAPIwithDiskPart", "", String.Format("DiskPart failed to create differencing VHD '{0}' based on '{1}'", childVhd, parentVhd), die);
-					throw new MSAPIException("Failed to create difference", die);
+					EventLog.LogError(ErrorLevel.AMBERError, "VirtualDiskAPIwithDiskPart", "", String.Format("DiskPart failed to create differencing VHD '{0}' based on '{1}'", childVhd, parentVhd), diskPartException);
+					throw new MSAPIException("Failed to create difference", diskPartException);
 				}
 			}
 		}
