@@ -50,10 +50,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
             get;
         }
     }
-}
 
-namespace MountToolLib.Providers.Mountable.VHDMountable
-{
     /// <summary>
     /// A mountable virtual hard disk that can also create and attach disk images.
     /// </summary>
